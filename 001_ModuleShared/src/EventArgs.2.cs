@@ -1,0 +1,12 @@
+using System;
+
+namespace ModuleShared
+{
+    /// <summary>
+    /// Generic carrier for event payloads that need no dedicated EventArgs type.
+    /// </summary>
+    public class EventArgs<T> : EventArgs
+    {
+        public T Data { get; set; }
+    }
+}

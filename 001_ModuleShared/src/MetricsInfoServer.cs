@@ -1,0 +1,63 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ModuleShared
+{
+    public sealed class MetricsInfoServer : IDisposable
+    {
+        private UdpClient client;
+        private CancellationToken token;
+        private readonly int port;
+        public event EventHandler<EventArgs<MetricsInfoPacket>> MetricsReceived;
+        private readonly ILogger log;
+        private readonly Func<Guid, string> keySource;
+
+        public MetricsInfoServer(int Port, ILogger log, Func<Guid, string> HMAKKeySource)
+        {
+            port = Port;
+            this.log = log;
+            keySource = HMAKKeySource;
+        }
+
+        public bool Init()
+        {
+            try
+            {
+                client = new UdpClient
+                {
+                    ExclusiveAddressUse = false
+                };
+
+                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                client.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+                token = new CancellationToken();
+                Task.Run(() => WaitForPackets(token));
+                log.Info($"Metrics server started OK on port {port}");
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private async Task WaitForPackets(CancellationToken token)
+        {
+            while (!token.IsCancellationRequested)
+            {
+                UdpReceiveResult data = await client.ReceiveAsync(token);
+                MetricsInfoPacket packet = MetricsInfoPacket.Parse(data.Buffer, keySource);
+                if (packet != null)
+                {
+                    MetricsReceived?.Invoke(this, new EventArgs<MetricsInfoPacket>(packet));
+                }
+            }
+        }
+
+        public void Dispose() => client?.Dispose();
+    }
+}

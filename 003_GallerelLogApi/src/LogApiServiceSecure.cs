@@ -1,0 +1,9 @@
+namespace Gallerel.LogApi
+{
+    public class LogApiServiceSecure : LogApiService
+    {
+        public LogApiServiceSecure()
+        {
+        }
+    }
+}
