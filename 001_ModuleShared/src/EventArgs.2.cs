@@ -7,6 +7,8 @@ namespace ModuleShared
     /// </summary>
     public class EventArgs<T> : EventArgs
     {
+        public EventArgs(T Data) => this.Data = Data;
+
         public T Data { get; set; }
     }
 }

@@ -28,7 +28,7 @@ namespace ModuleShared
         }
 
         [JsonConstructor]
-        private RunningTask() : base()
+        public RunningTask() : base()
         {
 
         }

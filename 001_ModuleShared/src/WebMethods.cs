@@ -169,7 +169,7 @@ namespace ModuleShared
 			var t = Permission.GetType();
 			// Node form is namespace.class.member with "Permissions" removed from the class name
 			// and "Module" or "Plugin" stripped from the namespace.
-			string ns = t.Namespace.Replace("SylaLor.WebServer", "Core").RegexReplace("Module|Plugin");
+			string ns = t.Namespace.Replace("SylaLor.WebServer", "Core").RegexReplace("Module|Plugin", "");
 			string className = t.Name.Replace("Permissions", "");
 			string node = Permission.ToString();
 

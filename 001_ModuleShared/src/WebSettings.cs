@@ -245,17 +245,18 @@ namespace ModuleShared
         /// Settings are read-only by default. Subcategory defaults to null, the other strings to
         /// empty.
         /// </summary>
-        public WebSettingAttribute(string Name, string Description = "", bool ReadOnly = true, string Tag = "", string CustomFieldType = "", string Keywords = "", bool AlwaysAllowRead = false, string Placeholder = "", string Suffix = "", string Meta = "", string Subcategory = null, int Order = 10)
+        public WebSettingAttribute(string Name, string Description = "", bool ReadOnly = true, string Tag = "", string CustomFieldType = "", string Keywords = "", bool AlwaysAllowRead = false, string Placeholder = "", string Suffix = "", string Meta = "", string Subcategory = null, int Order = 10, string options = "", string inputType = "")
         {
             this.ReadOnly = ReadOnly;
             this.Name = Name;
             this.Description = Description;
             this.Tag = Tag;
-            this.CustomFieldType = CustomFieldType;
+            // 006 names the field type inputType and the suffix options.
+            this.CustomFieldType = string.IsNullOrEmpty(CustomFieldType) ? inputType : CustomFieldType;
             this.Keywords = Keywords;
             this.AlwaysAllowRead = AlwaysAllowRead;
             this.Placeholder = Placeholder;
-            this.Suffix = Suffix;
+            this.Suffix = string.IsNullOrEmpty(Suffix) ? options : Suffix;
             this.Meta = Meta;
             this.Subcategory = Subcategory;
             this.Order = Order;
@@ -315,7 +316,7 @@ namespace ModuleShared
         /// Order defaults to 10; how values are ranked against each other is not defined here.
         /// </summary>
         public string Subcategory { get; private set; }
-        public int Order { get; }
+        public int Order { get; set; }
 
         /// <summary>
         /// When true, marks the field in the WebUI with a "required" indicator
