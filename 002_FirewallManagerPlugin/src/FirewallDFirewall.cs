@@ -73,7 +73,7 @@ namespace FirewallManagerPlugin
             {
                 // Runs the reload only after a successful add, since a --permanent change has no
                 // effect on the running firewall until it is reloaded.
-                exitCode &= Utilities.RunUtility(utilPath, "--reload");
+                exitCode = Utilities.RunUtility(utilPath, "--reload");
             }
             // The rule is recorded and saved even when the command failed, so the stored list can
             // contain ports the firewall does not have.
@@ -101,7 +101,7 @@ namespace FirewallManagerPlugin
             int exitCode = Utilities.RunUtility(utilPath, options);
             if (exitCode == 0)
             {
-                exitCode &= Utilities.RunUtility(utilPath, "--reload");
+                exitCode = Utilities.RunUtility(utilPath, "--reload");
             }
             // Removes every stored entry whose port, protocol and comment all match, so a
             // different comment leaves the entry in place.

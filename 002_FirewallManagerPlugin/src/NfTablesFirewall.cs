@@ -110,8 +110,9 @@ namespace FirewallManagerPlugin
             {
                 throw new InvalidOperationException("nft is not installed.");
             }
-            // The -a flag adds the "# handle N" suffix that DeleteRule relies on.
-            string output = Utilities.GetUtilityOutput(utilPath, "list chain filter input -a");
+            // The -a flag adds the "# handle N" suffix that DeleteRule relies on; nft takes its
+            // options before the command.
+            string output = Utilities.GetUtilityOutput(utilPath, "-a list chain filter input");
             foreach (string line in output.Split(Environment.NewLine))
             {
                 Match match = nftRegex.Match(line);
