@@ -125,7 +125,8 @@ namespace CaldaNix.LicencingClient
             binding.SendTimeout = TimeSpan.FromSeconds(30);
             binding.ReceiveTimeout = binding.SendTimeout;
 
-            LSClient = new ActivationService.ServiceClient(binding, new EndpointAddress(serverURI));
+            // LICENCE_SERVER_URI points the client at another licensing server, such as one on this machine.
+            LSClient = new ActivationService.ServiceClient(binding, new EndpointAddress(Environment.GetEnvironmentVariable("LICENCE_SERVER_URI") ?? serverURI));
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
 
             if (outgoingIPBinding != null && outgoingIPBinding != IPAddress.Any && outgoingIPBinding != IPAddress.IPv6Any)
