@@ -1500,7 +1500,7 @@ namespace LocalFileBackupPlugin
                                     0u,
                                     out var fileStats) == 0)
                                 {
-                                    if ((fileStats.Mode & 256) > 0)
+                                    if ((fileStats.Mode & (ushort)LinuxFileMaskBits.S_IEXEC) > 0)
                                     {
                                         toWrite.Comment = "AMP:unixflags:+x";
                                     }

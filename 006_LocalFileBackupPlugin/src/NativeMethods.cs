@@ -42,7 +42,7 @@ public struct StatxTimeStamp
 [Flags]
 internal enum LinuxFileMaskBits : short
 {
-    S_IEXEC = 256, // Owner has execute permission
-    S_IXGRP = 16, // Group has execute permission
+    S_IEXEC = 64, // Owner has execute permission
+    S_IXGRP = 8, // Group has execute permission
     S_IXOTH = 1, // Others (not in group) have execute permission
 }

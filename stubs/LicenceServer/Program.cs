@@ -1,13 +1,13 @@
 // Stand-in for the licensing server (the SOAP service the licensing client in 009 calls). It
 // serves that contract over HTTPS on 127.0.0.1 and refuses everything: no activation or refresh
 // succeeds, licence summaries are refused with a fault, and UpdateActivation answers false.
-//   LicenceServer [--port=8443] [--cert=licence-server.crt] [--key=licence-server.key]
+//   LicenceServer [--port=8443] [--cert=../localhost.crt] [--key=../localhost.key]  (made by stubs/make-cert.sh)
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 
 var options = args.Select(a => a.TrimStart('-').Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
 var port = int.Parse(options.GetValueOrDefault("port", "8443"));
-var certificate = X509Certificate2.CreateFromPemFile(options.GetValueOrDefault("cert", "licence-server.crt"), options.GetValueOrDefault("key", "licence-server.key"));
+var certificate = X509Certificate2.CreateFromPemFile(options.GetValueOrDefault("cert", "../localhost.crt"), options.GetValueOrDefault("key", "../localhost.key"));
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();

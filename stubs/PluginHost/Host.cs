@@ -69,7 +69,7 @@ namespace PluginHost
 
         /// <summary>
         /// Runs one step: "app.Start", "app.Join Name=x", "feature.IFirewallManager.AddRule ...",
-        /// or the name of a scheduled task or API method, with Name=Value arguments. Returns the
+        /// "api.Method", or the name of a scheduled task or API method, with Name=Value arguments. Returns the
         /// result once any Task it gives has finished, and a task of the task manager has ended.
         /// </summary>
         public async Task<object?> RunAsync(string step, IDictionary<string, string> arguments)
@@ -88,6 +88,14 @@ namespace PluginHost
                 target = Features.Features.FirstOrDefault(f => f.Key.Name == parts[1]).Value ?? throw new ArgumentException($"No feature {parts[1]} is registered");
                 method = target.GetType().GetMethods().FirstOrDefault(m => m.Name == parts[2] && m.GetParameters().All(p => arguments.ContainsKey(p.Name!) || p.HasDefaultValue))
                     ?? throw new ArgumentException($"{parts[1]} has no {parts[2]} taking those arguments");
+            }
+            else if (step.StartsWith("api.") && API?.FindMethod(step[4..]) is MethodInfo named)
+            {
+                // api.Name picks the API method where a scheduled task has the same name.
+                step = step[4..];
+                target = API;
+                method = named;
+                AmpSession.Current = new Session { LastInvokedMethod = step };
             }
             else if (Plugin.GetType().GetMethods().FirstOrDefault(m => m.Name == step && m.GetCustomAttribute<ScheduleableTaskAttribute>() != null) is MethodInfo task)
             {
@@ -119,6 +127,8 @@ namespace PluginHost
             if (result is RunningTask running && running.TaskManager != null)
             {
                 await running.WaitForCompletionAsync();
+                // A plugin may still be finishing (events, releasing locks) just after its task ends.
+                await Task.Delay(200);
             }
 
             return result;

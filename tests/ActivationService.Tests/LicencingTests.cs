@@ -22,14 +22,15 @@ namespace ActivationService.Tests
         {
             var root = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(root.FullName, "All.sln"))) root = root.Parent;
-            var dir = Path.Combine(root.FullName, "stubs", "LicenceServer");
-            Process.Start("sh", new[] { Path.Combine(dir, "make-cert.sh"), dir }).WaitForExit();
+            var stubs = Path.Combine(root.FullName, "stubs");
+            var dir = Path.Combine(stubs, "LicenceServer");
+            Process.Start("sh", new[] { Path.Combine(stubs, "make-cert.sh") }).WaitForExit();
 
             int port;
             using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; }
             var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
             var dll = Path.Combine(dir, "bin", configuration, "net10.0", "LicenceServer.dll");
-            server = Process.Start(new ProcessStartInfo("dotnet", new[] { dll, $"--port={port}", $"--cert={dir}/licence-server.crt", $"--key={dir}/licence-server.key" }) { RedirectStandardOutput = true });
+            server = Process.Start(new ProcessStartInfo("dotnet", new[] { dll, $"--port={port}", $"--cert={stubs}/localhost.crt", $"--key={stubs}/localhost.key" }) { RedirectStandardOutput = true });
             var ready = new TaskCompletionSource();
             server.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); if (e.Data?.Contains("listening") == true) ready.TrySetResult(); };
             server.BeginOutputReadLine();
