@@ -6,6 +6,7 @@ using IBSS.Libraries.Common.Cache;
 using IBSS.Libraries.Core;
 using IBSS.Libraries.Core.Exceptions;
 using IBSS.Libraries.Model.Config.SystemParameters;
+using LazyCache;
 using Newtonsoft.Json;
 using Polly;
 
@@ -251,6 +252,7 @@ namespace Gallerel.LogApi
 
         private bool RemoveContextProperties(ContextPropertiesFilters contextPropertiesFilters, IDictionary<string, string> contextProperties)
         {
+            bool removed = false;
             if (contextPropertiesFilters.Enabled && contextPropertiesFilters.Filters != null)
             {
                 foreach (ContextPropertiesFilter filter in contextPropertiesFilters.Filters.Where(f => f.Enabled))
@@ -259,17 +261,15 @@ namespace Gallerel.LogApi
                     {
                         if (ShouldRemoveContextPropertyByRegExFilter(filter.RegExFilter, contextPropertyName))
                         {
-                            contextProperties.Remove(contextPropertyName);
-
-                            // A property was removed! Return True!
-                            return true;
+                            // Every property a filter matches is removed.
+                            removed |= contextProperties.Remove(contextPropertyName);
                         }
                     }
                 }
             }
 
-            // Nothing removed, return False.
-            return false;
+            // True when any property was removed.
+            return removed;
         }
 
         private bool ShouldRemoveContextPropertyByRegExFilter(string regExpression, string contextProperty)
