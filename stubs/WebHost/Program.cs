@@ -1,6 +1,7 @@
 // Stand-in for the web server that hosts the Gallerel log services: self-hosts the WCF services of
 // Gallerel.LogApi (their endpoints and bindings come from App.config) under one base address on
-// 127.0.0.1. The port is the appSetting "Port", or the environment variable WEBHOST_PORT.
+// 127.0.0.1, and the REST log API of Gallerel.LogApiHost on a second port. The ports are the
+// appSettings "Port" and "ApiPort", or the environment variables WEBHOST_PORT and WEBAPI_PORT.
 //   mono WebHost.exe            (stops on Enter, or when standard input closes)
 using System;
 using System.Collections.Generic;
@@ -39,6 +40,11 @@ namespace WebHost
                 }
             }
 
+            var apiPort = Environment.GetEnvironmentVariable("WEBAPI_PORT") ?? ConfigurationManager.AppSettings["ApiPort"] ?? "8735";
+            var api = new ApiListener($"http://127.0.0.1:{apiPort}/");
+            api.Start();
+            Console.WriteLine($"REST log API: http://127.0.0.1:{apiPort}/api/ and /swagger/docs/v1");
+
             Console.WriteLine($"WebHost listening on {baseAddress}");
             if (Console.In.ReadLine() == null)
             {
@@ -46,6 +52,7 @@ namespace WebHost
                 Thread.Sleep(Timeout.Infinite);
             }
 
+            api.Dispose();
             hosts.ForEach(h => h.Close());
             return 0;
         }

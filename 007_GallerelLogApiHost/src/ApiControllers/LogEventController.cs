@@ -1,6 +1,6 @@
-using VALRITO.Libraries.Api;
-using VALRITO.Libraries.Contracts.LogRestApi;
-using VALRITO.Libraries.Models.Generic.Api.Collection_Json;
+using IBSS.Libraries.Api;
+using IBSS.Libraries.Contracts.LogRestApi;
+using IBSS.Libraries.Models.Generic.Api.Collection_Json;
 using Newtonsoft.Json;
 using LazyCache;
 using log4net;
@@ -14,8 +14,8 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
-using VALRITO.Libraries.Common.Cache;
-using VALRITO.Libraries.Common.Generic;
+using IBSS.Libraries.Common.Cache;
+using IBSS.Libraries.Common.Generic;
 using System.Configuration;
 using System.Linq;
 using Gallerel.LogApi;
@@ -160,7 +160,7 @@ namespace Gallerel.LogApiHost.ApiControllers
                     // can tell a client which shape was sent and why binding produced nothing.
                     Jsons.TryDeserializeObject<List<LogEvent>>(req, "body", out var le1, out var error1);
 
-                    if (le1 != null)
+                    if (le1 == null)
                     {
                         Jsons.TryDeserializeObject<LogEvent>(req, "body", out var le2, out var error2);
 
