@@ -8,6 +8,7 @@ using IBSS.Libraries.Model.Config.Tables;
 using IBSS.Libraries.Model.Core;
 using IBSS.Libraries.Model.Core.Events;
 using IBSS.Libraries.Models.Generic.Artifacts.Extentions;
+using LazyCache;
 using IBSS.Libraries.Plugins.Core.Sources;
 using IBSS.Libraries.Service;
 using IBSS.Libraries.Service.Contracts;

@@ -107,15 +107,19 @@ namespace IBSS.Libraries.Common
 
 namespace IBSS.Libraries.Common.Generic
 {
-    public static class SequentialGuid
+    /// <summary>
+    /// A guid whose last six bytes are a timestamp, so that guids made later sort after earlier
+    /// ones in SQL Server's uniqueidentifier order. Converts to and from Guid.
+    /// </summary>
+    public struct SequentialGuid
     {
         private static long lastTicks;
 
-        /// <summary>
-        /// A guid whose last six bytes are a timestamp, so that guids made later sort after earlier
-        /// ones in SQL Server's uniqueidentifier order.
-        /// </summary>
-        public static Guid NewSequentialGuid()
+        public SequentialGuid(Guid value) => Value = value;
+
+        public Guid Value { get; }
+
+        public static SequentialGuid NewSequentialGuid()
         {
             long ticks;
             long seen;
@@ -129,7 +133,30 @@ namespace IBSS.Libraries.Common.Generic
             var stamp = BitConverter.GetBytes(ticks / 10);
             Array.Reverse(stamp);
             Array.Copy(stamp, 2, bytes, 10, 6);
-            return new Guid(bytes);
+            return new SequentialGuid(new Guid(bytes));
+        }
+
+        public static implicit operator Guid(SequentialGuid guid) => guid.Value;
+
+        public static implicit operator SequentialGuid(Guid guid) => new SequentialGuid(guid);
+
+        public override string ToString() => Value.ToString();
+    }
+
+    public static class TimeSpans
+    {
+        /// <summary>
+        /// E.g. "1 hour, 2 minutes, 3 seconds"; under a second, the milliseconds.
+        /// </summary>
+        public static string ToReadableString(TimeSpan span)
+        {
+            var parts = new List<string>();
+            void Add(int value, string unit) { if (value > 0) parts.Add($"{value} {unit}{(value == 1 ? "" : "s")}"); }
+            Add(span.Days, "day");
+            Add(span.Hours, "hour");
+            Add(span.Minutes, "minute");
+            Add(span.Seconds, "second");
+            return parts.Count > 0 ? string.Join(", ", parts) : $"{span.Milliseconds} ms";
         }
     }
 

@@ -79,6 +79,14 @@ namespace IBSS.Libraries.Contracts.LogApi
 namespace IBSS.Libraries.Contracts.ServiceContracts
 {
     /// <summary>
+    /// The core services' own operations, beside the base contract.
+    /// </summary>
+    [ServiceContract(Namespace = "http://gallerel/service")]
+    public interface ICoreServices
+    {
+    }
+
+    /// <summary>
     /// What every Gallerel service answers: its information, liveness, configuration and
     /// diagnostics.
     /// </summary>

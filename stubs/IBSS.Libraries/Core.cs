@@ -27,6 +27,12 @@ namespace IBSS.Libraries.Core
     {
         public const string ContextPropertiesFilters = "ContextPropertiesFilters";
         public const string ProductArtifactsPath = "ProductArtifactsPath";
+        public const string CleanUpTimerInterval = "CleanUpTimerInterval";
+        public const string CustomerName = "CustomerName";
+        public const string ProductKey = "ProductKey";
+        public const string DaysToKeepMonitorEvents = "DaysToKeepMonitorEvents";
+        public const string EnvironmentName = "EnvironmentName";
+        public const string Version = "Version";
     }
 
     public class AuditManager
@@ -45,7 +51,12 @@ namespace IBSS.Libraries.Core
         /// </summary>
         public LogAudit Save(string message, LogAuditLevel level)
         {
-            var audit = new LogAudit { Id = Guid.NewGuid(), Message = message, LogAuditLevel = level, Created = DateTime.UtcNow, CreatedBy = user };
+            return Save(new LogAudit { Id = Guid.NewGuid(), Message = message, LogAuditLevel = level, Created = DateTime.UtcNow });
+        }
+
+        public LogAudit Save(LogAudit audit)
+        {
+            audit.CreatedBy = audit.CreatedBy ?? user;
             store.Update<LogAudit>("LogAudits", rows => rows.Add(audit));
             return audit;
         }
@@ -70,6 +81,8 @@ namespace IBSS.Libraries.Core
         /// <summary>
         /// Adds the parameter, or replaces the one with its key.
         /// </summary>
+        public SystemParameter Save(SystemParameter parameter, Guid correlationId) => Save(parameter);
+
         public SystemParameter Save(SystemParameter parameter)
         {
             parameter.Changed = DateTime.UtcNow;

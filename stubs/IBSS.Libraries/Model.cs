@@ -80,11 +80,26 @@ namespace IBSS.Libraries.Model.Log
         Outbound = 1,
     }
 
+    public enum LogAuditStatus
+    {
+        Pending,
+        Completed,
+        Information,
+        Warning,
+        Error,
+        Failure,
+    }
+
     public class LogAudit
     {
         public Guid Id { get; set; }
+        public Guid CorrelationId { get; set; }
+        public string Application { get; set; }
+        public string Operation { get; set; }
         public string Message { get; set; }
+        public LogAuditStatus LogAuditStatus { get; set; }
         public LogAuditLevel LogAuditLevel { get; set; }
+        public double Duration { get; set; }
         public DateTime Created { get; set; }
         public string CreatedBy { get; set; }
     }

@@ -70,6 +70,7 @@ namespace IBSS.Libraries.Models.Generic.Artifacts
         public ArtifactTypes ArtifactType { get; set; }
         public string Name { get; set; }
         public Uri Uri { get; set; }
+        public string XApiKey { get; set; }
     }
 }
 
