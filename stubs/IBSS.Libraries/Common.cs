@@ -146,6 +146,11 @@ namespace IBSS.Libraries.Common.Generic
     public static class TimeSpans
     {
         /// <summary>
+        /// The span cut down to whole multiples of that many seconds.
+        /// </summary>
+        public static TimeSpan Floor(TimeSpan span, int seconds) => TimeSpan.FromSeconds(Math.Floor(span.TotalSeconds / seconds) * seconds);
+
+        /// <summary>
         /// E.g. "1 hour, 2 minutes, 3 seconds"; under a second, the milliseconds.
         /// </summary>
         public static string ToReadableString(TimeSpan span)
@@ -160,7 +165,7 @@ namespace IBSS.Libraries.Common.Generic
         }
     }
 
-    public static class Strings
+    public static partial class Strings
     {
         /// <summary>
         /// The text as a UTF-8 stream at position 0; null gives an empty stream.

@@ -198,6 +198,7 @@ namespace IBSS.Libraries.Contracts.LogRestApi
     {
         Receive = 0,
         Send = 1,
+        Sent = Send,
         TwoWayReceive = 2,
         TwoWaySend = 3,
     }

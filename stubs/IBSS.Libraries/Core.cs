@@ -33,6 +33,23 @@ namespace IBSS.Libraries.Core
         public const string DaysToKeepMonitorEvents = "DaysToKeepMonitorEvents";
         public const string EnvironmentName = "EnvironmentName";
         public const string Version = "Version";
+        public const string AllowRepositoryAutomapping = "AllowRepositoryAutomapping";
+        public const string AvailabilityGroupBackupPath = "AvailabilityGroupBackupPath";
+        public const string DatabaseMaintenance = "DatabaseMaintenance";
+        public const string DaysToKeepLogAudits = "DaysToKeepLogAudits";
+        public const string DaysToSplitDatabaseOn = "DaysToSplitDatabaseOn";
+        public const string EDIMessageTypeParseString = "EDIMessageTypeParseString";
+        public const string ImLogAccessRoles = "ImLogAccessRoles";
+        public const string ImLogLocations = "ImLogLocations";
+        public const string ImLogServiceUsers = "ImLogServiceUsers";
+        public const string LogDatabaseName = "LogDatabaseName";
+        public const string LogDatabaseRecovery = "LogDatabaseRecovery";
+        public const string MessageProcessingBatchSize = "MessageProcessingBatchSize";
+        public const string MessageProcessingMaxBodySize = "MessageProcessingMaxBodySize";
+        public const string MissingEventsDays = "MissingEventsDays";
+        public const string SearchFieldExpressionTypesPluginFolder = "SearchFieldExpressionTypesPluginFolder";
+        public const string SizeToSplitDatabaseOn = "SizeToSplitDatabaseOn";
+        public const string SqlPackageExecutable = "SqlPackageExecutable";
     }
 
     public class AuditManager

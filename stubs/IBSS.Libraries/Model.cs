@@ -5,10 +5,14 @@ using System.Collections.Generic;
 
 namespace IBSS.Libraries.Model.Config
 {
-    public class SystemParameter
+    public class Parameter
     {
         public string Key { get; set; }
         public string Value { get; set; }
+    }
+
+    public class SystemParameter : Parameter
+    {
         public string Description { get; set; }
         public DateTime? Changed { get; set; }
         public string ChangedBy { get; set; }
@@ -76,18 +80,27 @@ namespace IBSS.Libraries.Model.Log
 
     public enum ProcessingState
     {
-        Inbound = 0,
-        Outbound = 1,
+        None = 0,
+        Inbound,
+        Outbound,
+        Counted,
+        Completed,
+        CompletedWithWarnings,
+        Failed,
     }
 
     public enum LogAuditStatus
     {
+        None,
         Pending,
+        Ongoing,
         Completed,
+        Success,
         Information,
         Warning,
         Error,
         Failure,
+        Failed,
     }
 
     public class LogAudit

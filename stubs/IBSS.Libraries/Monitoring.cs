@@ -222,8 +222,13 @@ namespace IBSS.Libraries.Model.Config
     {
         public int? IntegrationId { get; set; }
         public string Name { get; set; }
+        public string Description { get; set; }
+        public string WebSite { get; set; }
         public bool IsActive { get; set; }
         public List<int> MonitorViewIds { get; set; } = new List<int>();
+        public List<int> ServiceIds { get; set; } = new List<int>();
+        [JsonIgnore] public List<Service> Services { get; set; } = new List<Service>();
+        [JsonIgnore] public List<Contract> Contracts { get; set; } = new List<Contract>();
         [JsonIgnore] public List<CustomField> CustomFields { get; set; } = new List<CustomField>();
         [JsonIgnore] public List<CustomMetaData> CustomMetaDatas { get; set; } = new List<CustomMetaData>();
     }
@@ -232,6 +237,8 @@ namespace IBSS.Libraries.Model.Config
     {
         public int? CustomFieldId { get; set; }
         public int IntegrationId { get; set; }
+        public int? ServiceId { get; set; }
+        public int? ContractId { get; set; }
         public string Name { get; set; }
         public string Value { get; set; }
     }
@@ -240,6 +247,8 @@ namespace IBSS.Libraries.Model.Config
     {
         public int? CustomMetaDataId { get; set; }
         public int IntegrationId { get; set; }
+        public int? ServiceId { get; set; }
+        public int? ContractId { get; set; }
         public string Name { get; set; }
         public string Value { get; set; }
     }
@@ -283,14 +292,18 @@ namespace IBSS.Libraries.Model.Config
     {
         public int? LogDatabaseId { get; set; }
         public string Server { get; set; }
-        public string DatabaseName { get; set; }
+        public string Database { get; set; }
+        public string Description { get; set; }
+        public bool IsRemoteServer { get; set; }
         public bool IsReadOnly { get; set; }
         public bool IsActive { get; set; }
         public bool IsAvailable { get; set; } = true;
         public DateTime StartDate { get; set; }
         public DateTime? EndDate { get; set; }
 
-        public string DatabaseOnServerToString() => $"[{DatabaseName}] on [{Server}]";
+        public string DatabaseOnServerToString() => $"[{Database}] on [{Server}]";
+
+        public string GetConnectionString() => $"Data Source={Server};Initial Catalog={Database};Integrated Security=True";
     }
 }
 
@@ -508,21 +521,21 @@ namespace IBSS.Libraries.Core
                                 && n.IsActive != inactive).ToList();
     }
 
-    public class IntegrationManager : StoreManager<Integration>
+    public partial class IntegrationManager : StoreManager<Integration>
     {
         public IntegrationManager(string connectionString, string user) : base(connectionString, user, Tables.Integrations) { }
 
         public List<Integration> GetAllActiveByMessageViewId(int monitorViewId) => All().Where(i => i.IsActive && i.MonitorViewIds.Contains(monitorViewId)).ToList();
     }
 
-    public class CustomFieldManager : StoreManager<CustomField>
+    public partial class CustomFieldManager : StoreManager<CustomField>
     {
         public CustomFieldManager(string connectionString, string user) : base(connectionString, user, Tables.CustomFields) { }
 
         public List<CustomField> GetCustomFieldsByIntegrationId(int integrationId) => All().Where(f => f.IntegrationId == integrationId).ToList();
     }
 
-    public class CustomMetaDataManager : StoreManager<CustomMetaData>
+    public partial class CustomMetaDataManager : StoreManager<CustomMetaData>
     {
         public CustomMetaDataManager(string connectionString, string user) : base(connectionString, user, Tables.CustomMetaDatas) { }
 
@@ -567,9 +580,14 @@ namespace IBSS.Libraries.Core
         });
     }
 
-    public class LogDatabasesManager : StoreManager<LogDatabase>
+    public partial class LogDatabasesManager : StoreManager<LogDatabase>
     {
-        public LogDatabasesManager(string connectionString, string user) : base(connectionString, user, Tables.LogDatabases) { }
+        public LogDatabasesManager(string connectionString, string user) : base(connectionString, user, Tables.LogDatabases)
+        {
+            ConnectionString = connectionString;
+        }
+
+        protected string ConnectionString { get; }
 
         public List<LogDatabase> GetAll() => All();
 

@@ -38,26 +38,39 @@ namespace IBSS.Libraries.Service.Models
 
 namespace IBSS.Libraries.Service.WorkItems.Enums
 {
-    public enum WorkItemState
+    /// <summary>
+    /// How a controller keeps a work item: on its timer, or for one run.
+    /// </summary>
+    public enum WorkItemSchedule
     {
-        Stopped,
-        Waiting,
-        Running,
+        Recurring,
+        RunOnlyOnce,
     }
 }
 
 namespace IBSS.Libraries.Service.WorkItems.Base
 {
+    public enum WorkItemState
+    {
+        Stopped,
+        Waiting,
+        Running,
+        StopPending,
+        Paused,
+    }
+
     /// <summary>
     /// Runs Run every Interval milliseconds on a timer, never two runs at once, and signals
-    /// CompletedRun after each run.
+    /// CompletedRun after each run. Pause waits for a running run to end, then holds the timer and
+    /// signals HasPaused until Resume.
     /// </summary>
-    public abstract class WorkItemBase
+    public abstract class WorkItem
     {
         private readonly object gate = new object();
         private Timer timer;
+        private bool pauseRequested;
 
-        protected WorkItemBase(double interval)
+        protected WorkItem(double interval)
         {
             Interval = interval;
         }
@@ -69,6 +82,8 @@ namespace IBSS.Libraries.Service.WorkItems.Base
         public WorkItemState State { get; private set; } = WorkItemState.Stopped;
 
         public AutoResetEvent CompletedRun { get; } = new AutoResetEvent(false);
+
+        public ManualResetEvent HasPaused { get; } = new ManualResetEvent(false);
 
         protected abstract void Run();
 
@@ -95,7 +110,35 @@ namespace IBSS.Libraries.Service.WorkItems.Base
             {
                 timer?.Dispose();
                 timer = null;
-                State = WorkItemState.Stopped;
+                State = State == WorkItemState.Running ? WorkItemState.StopPending : WorkItemState.Stopped;
+            }
+        }
+
+        public void Pause()
+        {
+            lock (gate)
+            {
+                pauseRequested = true;
+                timer?.Change(Timeout.Infinite, Timeout.Infinite);
+                if (State != WorkItemState.Running)
+                {
+                    if (State != WorkItemState.Stopped) State = WorkItemState.Paused;
+                    HasPaused.Set();
+                }
+            }
+        }
+
+        public void Resume()
+        {
+            lock (gate)
+            {
+                pauseRequested = false;
+                HasPaused.Reset();
+                if (timer != null)
+                {
+                    if (State == WorkItemState.Paused) State = WorkItemState.Waiting;
+                    timer.Change((long)Interval, (long)Interval);
+                }
             }
         }
 
@@ -104,7 +147,7 @@ namespace IBSS.Libraries.Service.WorkItems.Base
             lock (gate)
             {
                 Interval = interval;
-                timer?.Change((long)interval, (long)interval);
+                if (!pauseRequested) timer?.Change((long)interval, (long)interval);
             }
         }
 
@@ -116,7 +159,11 @@ namespace IBSS.Libraries.Service.WorkItems.Base
             }
             try
             {
-                State = WorkItemState.Running;
+                lock (gate)
+                {
+                    if (pauseRequested || timer == null) return;
+                    State = WorkItemState.Running;
+                }
                 Run();
             }
             catch (Exception ex)
@@ -125,7 +172,12 @@ namespace IBSS.Libraries.Service.WorkItems.Base
             }
             finally
             {
-                if (State == WorkItemState.Running) State = WorkItemState.Waiting;
+                lock (gate)
+                {
+                    if (State == WorkItemState.Running) State = pauseRequested ? WorkItemState.Paused : WorkItemState.Waiting;
+                    else if (State == WorkItemState.StopPending) State = WorkItemState.Stopped;
+                    if (pauseRequested) HasPaused.Set();
+                }
                 Monitor.Exit(this);
                 CompletedRun.Set();
             }
@@ -137,14 +189,19 @@ namespace IBSS.Libraries.Service.WorkItems
 {
     public class WorkItemController
     {
-        private readonly List<(WorkItemBase Item, bool RunOnlyOnce)> items = new List<(WorkItemBase, bool)>();
+        private readonly List<(WorkItem Item, Enums.WorkItemSchedule Schedule)> items = new List<(WorkItem, Enums.WorkItemSchedule)>();
 
-        public void AddWorkItem(WorkItemBase workItem, bool runOnlyOnce = false)
+        /// <summary>
+        /// Keeps the work item; a service's work item then finds its siblings through this
+        /// controller.
+        /// </summary>
+        public void AddWorkItem(WorkItem workItem, bool runOnlyOnce = false)
         {
-            lock (items) items.Add((workItem, runOnlyOnce));
+            lock (items) items.Add((workItem, runOnlyOnce ? Enums.WorkItemSchedule.RunOnlyOnce : Enums.WorkItemSchedule.Recurring));
+            (workItem as CoreServices.CoreServiceWorkItem)?.AttachController(this);
         }
 
-        public List<WorkItemBase> GetWorkItems()
+        public List<WorkItem> GetWorkItems()
         {
             lock (items) return items.Select(i => i.Item).ToList();
         }
@@ -270,7 +327,7 @@ namespace IBSS.Libraries.CoreServices
     /// A work item of a service, gated by the product key: IsSerialKeyValid asks the key check with
     /// the stored customer name and product key.
     /// </summary>
-    public abstract class CoreServiceWorkItem : WorkItemBase
+    public abstract class CoreServiceWorkItem : WorkItem
     {
         private readonly log4net.ILog log;
         protected SystemParameterManager systemParameterManager;
@@ -286,6 +343,8 @@ namespace IBSS.Libraries.CoreServices
         }
 
         public string CurrentUser { get; }
+
+        internal void AttachController(WorkItemController controller) => workItemController = controller;
 
         public bool IsSerialKeyValid
         {
@@ -306,5 +365,6 @@ namespace IBSS.Libraries.CoreServices
         protected void LogInformation(string message) => log.Info(message);
         protected void LogWarning(string message, Exception exception) => log.Warn(message, exception);
         protected void LogError(string message, Exception exception) => log.Error(message, exception);
+        protected void LogFatal(string message, Exception exception = null) => log.Fatal(message, exception);
     }
 }

@@ -25,20 +25,28 @@ namespace IBSS.Libraries.Utils.Helpers
         private readonly string operation;
         private readonly Stopwatch timer = new Stopwatch();
 
-        public LogAuditHelper(string application, string operation)
+        public LogAuditHelper(string application, string operation, string user = null)
         {
             this.application = application;
             this.operation = operation;
+            this.user = user;
             CorrelationId = Guid.NewGuid();
         }
 
-        public Guid CorrelationId { get; set; }
+        private readonly string user;
+
+        public Common.Generic.SequentialGuid CorrelationId { get; set; }
+
+        /// <summary>
+        /// The message with the operation and correlation id, for a log line.
+        /// </summary>
+        public string ToString(string message) => $"{application} - {operation} [{CorrelationId}]: {message}";
 
         public void StartTimer() => timer.Start();
 
         public void ResetTimer() => timer.Reset();
 
-        public LogAudit CreateLog(string message, LogAuditStatus status, LogAuditLevel level = LogAuditLevel.Information) => new LogAudit
+        public LogAudit CreateLog(string message, LogAuditStatus status = LogAuditStatus.Information, LogAuditLevel level = LogAuditLevel.Information) => new LogAudit
         {
             Id = Guid.NewGuid(),
             CorrelationId = CorrelationId,
@@ -49,6 +57,7 @@ namespace IBSS.Libraries.Utils.Helpers
             LogAuditLevel = level,
             Duration = timer.Elapsed.TotalMilliseconds,
             Created = DateTime.UtcNow,
+            CreatedBy = user,
         };
     }
 

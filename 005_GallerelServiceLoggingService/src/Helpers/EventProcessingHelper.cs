@@ -1,20 +1,20 @@
-using VALRITO.Libraries.Common.Data;
-using VALRITO.Libraries.Common.EDI;
-using VALRITO.Libraries.Common.Generic;
-using VALRITO.Libraries.Contracts.LogApi.Data;
-using VALRITO.Libraries.Contracts.LogRestApi;
-using VALRITO.Libraries.Core;
-using VALRITO.Libraries.Core.Helpers;
-using VALRITO.Libraries.DAL.Base;
-using VALRITO.Libraries.DAL.Config;
-using VALRITO.Libraries.DAL.Log;
-using VALRITO.Libraries.Model.Config;
-using VALRITO.Libraries.Model.Config.SystemParameters;
-using VALRITO.Libraries.Model.Log;
-using VALRITO.Libraries.Model.Log.MessageProcessing;
-using VALRITO.Libraries.Packager;
-using VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces;
-using VALRITO.Libraries.Plugins.Exceptions;
+using IBSS.Libraries.Common.Data;
+using IBSS.Libraries.Common.EDI;
+using IBSS.Libraries.Common.Generic;
+using IBSS.Libraries.Contracts.LogApi.Data;
+using IBSS.Libraries.Contracts.LogRestApi;
+using IBSS.Libraries.Core;
+using IBSS.Libraries.Core.Helpers;
+using IBSS.Libraries.DAL.Base;
+using IBSS.Libraries.DAL.Config;
+using IBSS.Libraries.DAL.Log;
+using IBSS.Libraries.Model.Config;
+using IBSS.Libraries.Model.Config.SystemParameters;
+using IBSS.Libraries.Model.Log;
+using IBSS.Libraries.Model.Log.MessageProcessing;
+using IBSS.Libraries.Packager;
+using IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces;
+using IBSS.Libraries.Plugins.Exceptions;
 using LazyCache;
 using log4net;
 using Newtonsoft.Json;
@@ -34,7 +34,7 @@ namespace Gallerel.Service.LoggingService.Helpers
     public partial class EventProcessingHelper
     {
         static readonly ILog _log = LogManager.GetLogger("EventProcessingHelper");
-        static IAppCache _cache = new CachingService(VALRITO.Libraries.Common.Cache.CacheManager.Instance.GetCache("EventProcessingHelper"));
+        static IAppCache _cache = new CachingService(IBSS.Libraries.Common.Cache.CacheManager.Instance.GetCache("EventProcessingHelper"));
 
         private StreamReader _cachedMessageBody;
         private string _cachedMessageBodyId;
@@ -63,7 +63,7 @@ namespace Gallerel.Service.LoggingService.Helpers
         private readonly int _batchSize;
         private readonly LogPointMetricHelper _logPointMetricHelper;
 
-        public EventProcessingHelper(ref VALRITO.Libraries.Service.Contracts.IServiceSettings settings, string domainUser, bool isTest, RepositoryBindingHelper repositoryBindingHelper, int batchSize)
+        public EventProcessingHelper(ref IBSS.Libraries.Service.Contracts.IServiceSettings settings, string domainUser, bool isTest, RepositoryBindingHelper repositoryBindingHelper, int batchSize)
         {
             _settings = (ExtendedServiceSettings)settings;
             _isTest = isTest;
@@ -85,13 +85,13 @@ namespace Gallerel.Service.LoggingService.Helpers
             _logPointMetricHelper = new LogPointMetricHelper(_connectionString, _domainUser);
         }
 
-        internal void ProcessEventsInDatabase(VALRITO.Libraries.Model.Config.LogDatabase logDatabase, VALRITO.Libraries.Service.WorkItems.Base.WorkItem workItem, ILog log, List<ProcessingPlugin> processingPlugins, string cacheKey, VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
+        internal void ProcessEventsInDatabase(IBSS.Libraries.Model.Config.LogDatabase logDatabase, IBSS.Libraries.Service.WorkItems.Base.WorkItem workItem, ILog log, List<ProcessingPlugin> processingPlugins, string cacheKey, IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
         {
             int processedCount;
 
             do
             {
-                if (workItem.State != VALRITO.Libraries.Service.WorkItems.Base.WorkItemState.StopPending && workItem.State != VALRITO.Libraries.Service.WorkItems.Base.WorkItemState.Stopped)
+                if (workItem.State != IBSS.Libraries.Service.WorkItems.Base.WorkItemState.StopPending && workItem.State != IBSS.Libraries.Service.WorkItems.Base.WorkItemState.Stopped)
                 {
                     if (!_logDatabasesContext.CheckAvailability(logDatabase))
                     {
@@ -116,7 +116,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             while (processedCount == _batchSize);
         }
 
-        public int ProcessEvents(string cacheKey, int batchSize, List<ProcessingPlugin> processingPlugins, VALRITO.Libraries.Model.Config.LogDatabase logDatabase, VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
+        public int ProcessEvents(string cacheKey, int batchSize, List<ProcessingPlugin> processingPlugins, IBSS.Libraries.Model.Config.LogDatabase logDatabase, IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
         {
             _logPoints = new Dictionary<KeyValuePair<int, int>, LogPoint>();
 
@@ -201,7 +201,7 @@ namespace Gallerel.Service.LoggingService.Helpers
 
                 sw.Stop();
 
-                _log.Info(string.Format("Statistics: Processing time: {0} milliseconds using [{1}].[{2}], #Number of messages: {3}, #Failed to process: {4}, #Search Field Values Inserted: {5}, Total Size in bytes: {6}, First Event time: {7}, Last Event time: {8}, Time difference: {9}", sw.ElapsedMilliseconds, logDatabase.Server, logDatabase.Database, statistics.NumberOfItems, statistics.NumberOfItemsFailed, statistics.TotalNumberOfSearchFieldValues, statistics.TotalSize, minLogDatetime, maxLogDatetime, VALRITO.Libraries.Common.Generic.TimeSpans.ToReadableString(VALRITO.Libraries.Common.Generic.TimeSpans.Floor(maxLogDatetime.Subtract(minLogDatetime), 1))));
+                _log.Info(string.Format("Statistics: Processing time: {0} milliseconds using [{1}].[{2}], #Number of messages: {3}, #Failed to process: {4}, #Search Field Values Inserted: {5}, Total Size in bytes: {6}, First Event time: {7}, Last Event time: {8}, Time difference: {9}", sw.ElapsedMilliseconds, logDatabase.Server, logDatabase.Database, statistics.NumberOfItems, statistics.NumberOfItemsFailed, statistics.TotalNumberOfSearchFieldValues, statistics.TotalSize, minLogDatetime, maxLogDatetime, IBSS.Libraries.Common.Generic.TimeSpans.ToReadableString(IBSS.Libraries.Common.Generic.TimeSpans.Floor(maxLogDatetime.Subtract(minLogDatetime), 1))));
 
                 return messagesToProcess.Count;
             }
@@ -216,13 +216,13 @@ namespace Gallerel.Service.LoggingService.Helpers
             }
         }
 
-        internal void CountEventsInDatabase(LogDatabase logDatabase, VALRITO.Libraries.Service.WorkItems.Base.WorkItem workItem, ILog log, VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
+        internal void CountEventsInDatabase(LogDatabase logDatabase, IBSS.Libraries.Service.WorkItems.Base.WorkItem workItem, ILog log, IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
         {
             int processedCount;
 
             do
             {
-                if (workItem.State != VALRITO.Libraries.Service.WorkItems.Base.WorkItemState.StopPending && workItem.State != VALRITO.Libraries.Service.WorkItems.Base.WorkItemState.Stopped)
+                if (workItem.State != IBSS.Libraries.Service.WorkItems.Base.WorkItemState.StopPending && workItem.State != IBSS.Libraries.Service.WorkItems.Base.WorkItemState.Stopped)
                 {
                     if (!_logDatabasesContext.CheckAvailability(logDatabase))
                     {
@@ -248,7 +248,7 @@ namespace Gallerel.Service.LoggingService.Helpers
 
         }
 
-        internal int ProcessCountEvents(int batchSize, LogDatabase logDatabase, VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
+        internal int ProcessCountEvents(int batchSize, LogDatabase logDatabase, IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
         {
             _logPoints = new Dictionary<KeyValuePair<int, int>, LogPoint>();
 
@@ -325,7 +325,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             }
         }
 
-        private MessageProcessingStatistic CountEvent(EventToProcess eventToProcess, VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
+        private MessageProcessingStatistic CountEvent(EventToProcess eventToProcess, IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper)
         {
             MessageProcessingStatistic statistics = new MessageProcessingStatistic();
 
@@ -368,7 +368,7 @@ namespace Gallerel.Service.LoggingService.Helpers
         {
             var statistics = new MessageProcessingStatistic();
 
-            var logAuditHelper = new VALRITO.Libraries.Utils.Helpers.LogAuditHelper("Logging Service", "Process Message") { CorrelationId = SequentialGuid.NewSequentialGuid() };
+            var logAuditHelper = new IBSS.Libraries.Utils.Helpers.LogAuditHelper("Logging Service", "Process Message") { CorrelationId = SequentialGuid.NewSequentialGuid() };
             logAuditHelper.StartTimer();
 
             var defaultContextPropertyValues = new DefaultContextPropertyValues { ProcessingState = ProcessingState.Completed };
@@ -603,7 +603,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return statistics;
         }
 
-        private void RemoveContextProperties(EventToProcess eventToProcess, VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper,
+        private void RemoveContextProperties(EventToProcess eventToProcess, IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper,
                     DefaultContextPropertyValues defaultContextPropertyValues, ref IDictionary<string, object> contextProperties, out bool removed)
         {
             removed = false;
@@ -697,17 +697,17 @@ namespace Gallerel.Service.LoggingService.Helpers
             // direction.
             if (messageToProcess.EventDirection != null && _logAgentManager.IsLogAgentBizTalkLogAgent(messageToProcess.LogAgentValueId))
             {
-                VALRITO.Libraries.Model.Log.EventDirection eventDirection;
+                IBSS.Libraries.Model.Log.EventDirection eventDirection;
 
                 // ReceivePortResponse takes precedence over SendPortRequest when both flags are
                 // set. Any other combination is kept unchanged.
-                if (messageToProcess.EventDirection.Value.HasFlag(VALRITO.Libraries.Model.Log.EventDirection.ReceivePortResponse))
+                if (messageToProcess.EventDirection.Value.HasFlag(IBSS.Libraries.Model.Log.EventDirection.ReceivePortResponse))
                 {
-                    eventDirection = VALRITO.Libraries.Model.Log.EventDirection.ReceivePortResponse;
+                    eventDirection = IBSS.Libraries.Model.Log.EventDirection.ReceivePortResponse;
                 }
-                else if (messageToProcess.EventDirection.Value.HasFlag(VALRITO.Libraries.Model.Log.EventDirection.SendPortRequest))
+                else if (messageToProcess.EventDirection.Value.HasFlag(IBSS.Libraries.Model.Log.EventDirection.SendPortRequest))
                 {
-                    eventDirection = VALRITO.Libraries.Model.Log.EventDirection.SendPortRequest;
+                    eventDirection = IBSS.Libraries.Model.Log.EventDirection.SendPortRequest;
                 }
                 else
                 {
@@ -732,27 +732,27 @@ namespace Gallerel.Service.LoggingService.Helpers
 
                         if (messageToProcess.EndPointDirection == Direction.Receive || messageToProcess.EndPointDirection == Direction.ReceiveReverse)
                         {
-                            if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.ReceivePortResponse && messageExchangePatternValue == 1)
+                            if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.ReceivePortResponse && messageExchangePatternValue == 1)
                             {
                                 // Detektera Request
-                                eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.ReceivePortRequest;
+                                eventDirection |= IBSS.Libraries.Model.Log.EventDirection.ReceivePortRequest;
                             }
-                            if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.SendPortRequest && messageExchangePatternValue == 1)
+                            if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.SendPortRequest && messageExchangePatternValue == 1)
                             {
                                 // Detektera Response
-                                eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.SendPortResponse;
+                                eventDirection |= IBSS.Libraries.Model.Log.EventDirection.SendPortResponse;
                             }
                         }
                         else if (messageToProcess.EndPointDirection == Direction.Send || messageToProcess.EndPointDirection == Direction.SendReverse)
                         {
-                            bool sendPortOrOrchestrationRequest = eventDirection.HasFlag(VALRITO.Libraries.Model.Log.EventDirection.SendPortRequest) ||
-                                        eventDirection.HasFlag(VALRITO.Libraries.Model.Log.EventDirection.OrchestrationPortResponse) ||
-                                                                    eventDirection.HasFlag(VALRITO.Libraries.Model.Log.EventDirection.PipelinePortOut);
+                            bool sendPortOrOrchestrationRequest = eventDirection.HasFlag(IBSS.Libraries.Model.Log.EventDirection.SendPortRequest) ||
+                                        eventDirection.HasFlag(IBSS.Libraries.Model.Log.EventDirection.OrchestrationPortResponse) ||
+                                                                    eventDirection.HasFlag(IBSS.Libraries.Model.Log.EventDirection.PipelinePortOut);
 
-                            if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.ReceivePortResponse && messageExchangePatternValue == 1)
+                            if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.ReceivePortResponse && messageExchangePatternValue == 1)
                             {
                                 // Detektera Request
-                                eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.OrchestrationPortRequest;
+                                eventDirection |= IBSS.Libraries.Model.Log.EventDirection.OrchestrationPortRequest;
                             }
                             else if (sendPortOrOrchestrationRequest && messageExchangePatternValue == 3)
                             {
@@ -764,15 +764,15 @@ namespace Gallerel.Service.LoggingService.Helpers
                                 if (Strings.Compare(isSolicitResponse, "true", true))
                                 {
                                     // Detektera Response
-                                    eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.SolicitPortResponse;
+                                    eventDirection |= IBSS.Libraries.Model.Log.EventDirection.SolicitPortResponse;
                                 }
                                 else
                                 {
                                     // Detektera Request
-                                    eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.SolicitPortRequest;
+                                    eventDirection |= IBSS.Libraries.Model.Log.EventDirection.SolicitPortRequest;
                                 }
                             }
-                            else if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.ReceivePortResponse && messageExchangePatternValue == 4)
+                            else if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.ReceivePortResponse && messageExchangePatternValue == 4)
                             {
                                 // For pattern 4 with a receive response, a missing
                                 // InterchangeSequenceNumber means relay request. If the number is
@@ -782,18 +782,18 @@ namespace Gallerel.Service.LoggingService.Helpers
                                 if (string.IsNullOrEmpty(interchangeSequenceNumber))
                                 {
                                     // Detektera Request
-                                    eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.RelayPortRequest;
+                                    eventDirection |= IBSS.Libraries.Model.Log.EventDirection.RelayPortRequest;
                                 }
                                 else
                                 {
                                     // Detektera Request
-                                    eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.OrchestrationPortRequest;
+                                    eventDirection |= IBSS.Libraries.Model.Log.EventDirection.OrchestrationPortRequest;
                                 }
                             }
-                            else if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.SendPortRequest && messageExchangePatternValue == 4)
+                            else if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.SendPortRequest && messageExchangePatternValue == 4)
                             {
                                 // Detektera Response
-                                eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.SendPortResponse;
+                                eventDirection |= IBSS.Libraries.Model.Log.EventDirection.SendPortResponse;
                             }
                         }
 
@@ -808,24 +808,24 @@ namespace Gallerel.Service.LoggingService.Helpers
                     // on the endpoint direction. Reverse endpoint directions are left as they are.
                     if (messageToProcess.EndPointDirection == Direction.Receive)
                     {
-                        if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.ReceivePortResponse)
+                        if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.ReceivePortResponse)
                         {
-                            eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.ReceivePortRequest;
+                            eventDirection |= IBSS.Libraries.Model.Log.EventDirection.ReceivePortRequest;
                         }
-                        if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.SendPortRequest)
+                        if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.SendPortRequest)
                         {
-                            eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.SendPortResponse;
+                            eventDirection |= IBSS.Libraries.Model.Log.EventDirection.SendPortResponse;
                         }
                     }
                     else if (messageToProcess.EndPointDirection == Direction.Send)
                     {
-                        if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.ReceivePortResponse)
+                        if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.ReceivePortResponse)
                         {
-                            eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.OrchestrationPortRequest;
+                            eventDirection |= IBSS.Libraries.Model.Log.EventDirection.OrchestrationPortRequest;
                         }
-                        if (eventDirection == VALRITO.Libraries.Model.Log.EventDirection.SendPortRequest)
+                        if (eventDirection == IBSS.Libraries.Model.Log.EventDirection.SendPortRequest)
                         {
-                            eventDirection |= VALRITO.Libraries.Model.Log.EventDirection.SolicitPortRequest;
+                            eventDirection |= IBSS.Libraries.Model.Log.EventDirection.SolicitPortRequest;
                         }
                     }
 
@@ -921,7 +921,7 @@ namespace Gallerel.Service.LoggingService.Helpers
         /// Returns 0 when no name can be resolved and the event has no type id, or when resolving
         /// fails. Failures are logged and audited, not thrown.
         /// </summary>
-        protected virtual int CreateMessageTypeIfNotExists(VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, IDictionary<string, object> contextProperties, ref EventToProcess messageToProcess)
+        protected virtual int CreateMessageTypeIfNotExists(IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, IDictionary<string, object> contextProperties, ref EventToProcess messageToProcess)
         {
             var originalMessageTypeName = messageToProcess.OriginalMessageTypeName;
 
@@ -991,7 +991,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                     {
                         if (messageProcessingBizTalkHelper == null)
                         {
-                            VALRITO.Libraries.Service.Contracts.IServiceSettings serviceSettings = _settings;
+                            IBSS.Libraries.Service.Contracts.IServiceSettings serviceSettings = _settings;
                             messageProcessingBizTalkHelper = new MessageProcessingBizTalkHelper(ref serviceSettings, _domainUser);
                         }
 
@@ -1130,7 +1130,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return false;
         }
 
-        protected virtual Dictionary<int, HashSet<string>> ExtractSearchFieldValuesFromContextKey(ref VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, IList<SearchField> searchFields, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, IDictionary<string, object> contextProperties)
+        protected virtual Dictionary<int, HashSet<string>> ExtractSearchFieldValuesFromContextKey(ref IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, IList<SearchField> searchFields, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, IDictionary<string, object> contextProperties)
         {
             var dict = new Dictionary<int, HashSet<string>>();
 
@@ -1192,7 +1192,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return defaultContextPropertyValues.ProcessingState == ProcessingState.Failed ? defaultContextPropertyValues.ProcessingState : ProcessingState.CompletedWithWarnings;
         }
 
-        public Dictionary<int, HashSet<string>> GetSearchFieldValuesFromPlugins(ref VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, IList<SearchField> searchFields, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, List<ProcessingPlugin> processingPlugin, IDictionary<string, object> contextProperties)
+        public Dictionary<int, HashSet<string>> GetSearchFieldValuesFromPlugins(ref IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, IList<SearchField> searchFields, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, List<ProcessingPlugin> processingPlugin, IDictionary<string, object> contextProperties)
         {
             int messageTypeId = defaultContextPropertyValues.MessageTypeId;
 
@@ -1201,7 +1201,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             // The expression list lives in the static cache for one minute under a key built only
             // from the message type id. Every instance of this helper shares that entry, so search
             // field changes show up within about a minute.
-            var pluginCollectionIdsForUdf = _cache.GetOrAdd<List<VALRITO.Libraries.Model.Config.SearchFieldExpression>>(cacheKey, () => this.GetSearchFieldExpressionsByMessageType(searchFields, messageTypeId, processingPlugin), DateTimeOffset.Now.AddMinutes(1));
+            var pluginCollectionIdsForUdf = _cache.GetOrAdd<List<IBSS.Libraries.Model.Config.SearchFieldExpression>>(cacheKey, () => this.GetSearchFieldExpressionsByMessageType(searchFields, messageTypeId, processingPlugin), DateTimeOffset.Now.AddMinutes(1));
 
             if (pluginCollectionIdsForUdf.Count > 0)
             {
@@ -1239,7 +1239,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return searchFieldExpressions;
         }
 
-        public Dictionary<int, HashSet<string>> ExtractSearchFieldValuesFromPlugins(ref VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, List<ProcessingPlugin> processingPlugins, List<SearchFieldExpression> pluginCollectionIdsForUdf, StreamReader streamReader, IDictionary<string, object> contextProperties)
+        public Dictionary<int, HashSet<string>> ExtractSearchFieldValuesFromPlugins(ref IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, List<ProcessingPlugin> processingPlugins, List<SearchFieldExpression> pluginCollectionIdsForUdf, StreamReader streamReader, IDictionary<string, object> contextProperties)
         {
 
             using (MemoryStream stream = new MemoryStream())
@@ -1294,11 +1294,11 @@ namespace Gallerel.Service.LoggingService.Helpers
                                 }
 
                                 Type pluginType = pluginSearchFieldExpressionType.Plugin.GetType();
-                                Type baseType1 = typeof(VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldExpressionType);
-                                Type baseType2 = typeof(VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldMultipleValuesExpressionType);
-                                Type baseType3 = typeof(VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldContextBodyExpressionType);
-                                Type baseType4 = typeof(VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldContextBodyMultipleExpressionType);
-                                Type baseType5 = typeof(VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldContextBodyResolverExpressionType);
+                                Type baseType1 = typeof(IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldExpressionType);
+                                Type baseType2 = typeof(IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldMultipleValuesExpressionType);
+                                Type baseType3 = typeof(IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldContextBodyExpressionType);
+                                Type baseType4 = typeof(IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldContextBodyMultipleExpressionType);
+                                Type baseType5 = typeof(IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.SearchFieldContextBodyResolverExpressionType);
 
                                 // Dispatch compares the direct base type exactly. A plugin that
                                 // derives from one of these bases through an intermediate class
@@ -1393,15 +1393,15 @@ namespace Gallerel.Service.LoggingService.Helpers
 
         private List<string> DoWorkGetValueFromMultipleValuesPlugin(ISearchFieldExpressionTypeBase plugin, string expression, IDictionary<string, object> contextPropertiesToPlugin, MemoryStream messageStreamToPlugin)
         {
-            return ((VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces.ISearchFieldMultipleValuesExpressionType)plugin).ExtractValuesFromMessage(expression, messageStreamToPlugin);
+            return ((IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces.ISearchFieldMultipleValuesExpressionType)plugin).ExtractValuesFromMessage(expression, messageStreamToPlugin);
         }
 
         private HashSet<string> DoWorkGetValueFromContextBodyPlugin(ISearchFieldExpressionTypeBase plugin, string expression, IDictionary<string, object> contextPropertiesToPlugin, MemoryStream messageStreamToPlugin)
         {
-            return ((VALRITO.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces.ISearchFieldContextBodyExpressionType)plugin).ExtractValuesFromEvent(expression, contextPropertiesToPlugin, messageStreamToPlugin);
+            return ((IBSS.Libraries.Plugins.Core.SearchFieldExpressionTypes.Interfaces.ISearchFieldContextBodyExpressionType)plugin).ExtractValuesFromEvent(expression, contextPropertiesToPlugin, messageStreamToPlugin);
         }
 
-        private Dictionary<int, HashSet<string>> GetValueFromContextBodyPlugin(ref VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, ISearchFieldExpressionTypeBase plugin, SearchFieldExpression searchFieldExpression, MemoryStream messageStreamToPlugin, IDictionary<string, object> contextPropertiesToPlugin, ref DefaultContextPropertyValues defaultContextPropertyValues)
+        private Dictionary<int, HashSet<string>> GetValueFromContextBodyPlugin(ref IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, ISearchFieldExpressionTypeBase plugin, SearchFieldExpression searchFieldExpression, MemoryStream messageStreamToPlugin, IDictionary<string, object> contextPropertiesToPlugin, ref DefaultContextPropertyValues defaultContextPropertyValues)
         {
             HashSet<string> values = null;
             var numberOfResults = 0;
@@ -1494,7 +1494,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return valuesList;
         }
 
-        private Dictionary<int, HashSet<string>> GetValueFromMultipleValuesPlugin(ref VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, SearchFieldExpression searchFieldExpression, ISearchFieldExpressionTypeBase plugin, MemoryStream messageStreamToPlugin, ref DefaultContextPropertyValues defaultContextPropertyValues)
+        private Dictionary<int, HashSet<string>> GetValueFromMultipleValuesPlugin(ref IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, SearchFieldExpression searchFieldExpression, ISearchFieldExpressionTypeBase plugin, MemoryStream messageStreamToPlugin, ref DefaultContextPropertyValues defaultContextPropertyValues)
         {
             List<string> values = null;
             var numberOfResults = 0;
@@ -1577,7 +1577,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return valuesList;
         }
 
-        private Dictionary<int, HashSet<string>> GetValueFromSingleValuePlugin(ref VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, SearchFieldExpression searchFieldExpression, ISearchFieldExpressionTypeBase plugin, MemoryStream messageStreamToPlugin, ref DefaultContextPropertyValues defaultContextPropertyValues)
+        private Dictionary<int, HashSet<string>> GetValueFromSingleValuePlugin(ref IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, Dictionary<int, HashSet<string>> valuesList, SearchFieldExpression searchFieldExpression, ISearchFieldExpressionTypeBase plugin, MemoryStream messageStreamToPlugin, ref DefaultContextPropertyValues defaultContextPropertyValues)
         {
             string value = ((ISearchFieldExpressionType)plugin).ExtractValueFromMessage(searchFieldExpression.Expression, messageStreamToPlugin);
 
@@ -1615,7 +1615,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return valuesList;
         }
 
-        private Dictionary<int, HashSet<string>> VerifyAndUpdateDataTypes(ref VALRITO.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, IList<SearchField> searchFields, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, Dictionary<int, HashSet<string>> searchFieldValuesToInsert)
+        private Dictionary<int, HashSet<string>> VerifyAndUpdateDataTypes(ref IBSS.Libraries.Utils.Helpers.LogAuditHelper logAuditHelper, IList<SearchField> searchFields, EventToProcess messageToProcess, ref DefaultContextPropertyValues defaultContextPropertyValues, Dictionary<int, HashSet<string>> searchFieldValuesToInsert)
         {
             var searchFieldValuesToDelete = new Dictionary<int, HashSet<string>>();
 
@@ -1917,7 +1917,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                 throw new ArgumentException("Gallerel Logging Service: Batch size value is not of a valid integer data type");
             }
 
-            var logAuditHelper = new VALRITO.Libraries.Utils.Helpers.LogAuditHelper("Logging Service", "Message Processing Worker") { CorrelationId = SequentialGuid.NewSequentialGuid() };
+            var logAuditHelper = new IBSS.Libraries.Utils.Helpers.LogAuditHelper("Logging Service", "Message Processing Worker") { CorrelationId = SequentialGuid.NewSequentialGuid() };
 
         }
     }

@@ -165,7 +165,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                 return this._cache.GetOrAdd(
                     key: "RepositoryBinding_AllowRepositoryBinding",
                     addItemFactory: () => RepositoryBinding_AllowRepositoryBinding(),
-                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                    expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
             }
         }
 
@@ -177,7 +177,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                     key: "RepositoryBinding_BindingOperationsOnIntegrations",
                     addItemFactory: () => GetAutomappingOperations(
                         key: RepositoryParameterKeys.AutomappingOperationsOnIntegrations),
-                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                    expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
             }
         }
 
@@ -189,7 +189,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                 key: "RepositoryBinding_BindingOperationsOnServices",
                 addItemFactory: () => GetAutomappingOperations(
                     key: RepositoryParameterKeys.AutomappingOperationsOnServices),
-                absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
             }
         }
 
@@ -201,7 +201,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                     key: "RepositoryBinding_BindingOperationsOnSystems",
                     addItemFactory: () => GetAutomappingOperations(
                         key: RepositoryParameterKeys.AutomappingOperationsOnSystems),
-                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                    expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
             }
         }
 
@@ -213,7 +213,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                     key: "RepositoryBinding_BindingOperationsOnContracts",
                     addItemFactory: () => GetAutomappingOperations(
                         key: RepositoryParameterKeys.AutomappingOperationsOnContracts),
-                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                    expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
             }
         }
 
@@ -225,7 +225,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                     key: "AllowRepositoryAutomapping",
                     addItemFactory: () => this.SystemParameterManager.GetByKey(
                         key: SystemParameterKeys.AllowRepositoryAutomapping).Value,
-                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5)),
+                    expires: DateTimeOffset.Now.AddMinutes(minutes: 5)),
                 out bool result);
 
             return result;
@@ -297,7 +297,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                         key: "Service_" + repositoryBinding.Service.Name,
                         addItemFactory: () => this._serviceManager.GetByName(
                             ourSystemName: repositoryBinding.Service.Name),
-                        absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                        expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
                 }
                 else if (repositoryBinding.Contract != null)
                 {
@@ -305,7 +305,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                         key: "Contract_" + repositoryBinding.Contract.Name,
                         addItemFactory: () => this._contractManager.GetByName(
                             name: repositoryBinding.Contract.Name),
-                        absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                        expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
                 }
 
                 // The integration is resolved before the service or contract so a newly created
@@ -455,8 +455,8 @@ namespace Gallerel.Service.LoggingService.Helpers
                 // binding.
                 this._cache.Add(
                     key: "RepositoryBinding_Cache_" + repositoryBinding.ToJson().GetHashCode(),
-                    value: true,
-                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(10));
+                    item: true,
+                    expires: DateTimeOffset.Now.AddMinutes(10));
             }
             catch (Exception ex)
             {
@@ -481,7 +481,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                         key: "Service_" + internalServiceRelation.Name,
                         addItemFactory: () => this._serviceManager.GetByName(
                             ourSystemName: internalServiceRelation.Name),
-                        absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                        expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
                     // The cached miss is removed first, because GetOrAdd would otherwise return
                     // the cached null instead of running the save.
                     if (relatedService == null)
@@ -504,7 +504,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                                             Direction = direction
                                         },
                                         correlationId: logAuditHelper.CorrelationId),
-                                absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                                expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
                     }
 
                     if (service.IsInboundWithinSystem.HasValue)
@@ -555,7 +555,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                         key: "Service_" + externalServiceRelation.Name,
                         addItemFactory: () => this._serviceManager.GetByName(
                             ourSystemName: externalServiceRelation.Name),
-                        absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                        expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
                     // Unlike internal relations, a created external service is not written back to
                     // the cache, so the cached null under its key can stay for up to five minutes;
                     // during that time further events may save the same name again.
@@ -720,7 +720,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                         key: "Integration_" + bindIntegration.Name,
                         addItemFactory: () => this._integrationManager.GetByName(
                             name: bindIntegration.Name),
-                        absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                        expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
                 // When creation is off or the integration exists, the cached entry is dropped, so
                 // the next event reads it from the repository again; a missing integration then
                 // stays null.
@@ -792,17 +792,17 @@ namespace Gallerel.Service.LoggingService.Helpers
                 key: string.Format("CustomFields_Service_{0}", service.ServiceId.Value),
                 addItemFactory: () => this._customFieldManager
                     .GetCustomFieldsByServiceId(serviceId: service.ServiceId.Value),
-                absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
             service.CustomMetaDatas = this._cache.GetOrAdd(
                 key: string.Format("CustomMetadatas_Service_{0}", service.ServiceId.Value),
                 addItemFactory: () => this._customMetaDataManager
                     .GetCustomMetaDatasByServiceId(serviceId: service.ServiceId.Value),
-                absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
             service.Contracts = this._cache.GetOrAdd(
                 key: string.Format("Contracts_Service_{0}", service.ServiceId.Value),
                 addItemFactory: () => this._contractManager
                     .GetLightByService(serviceId: service.ServiceId.Value),
-                absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
         }
 
         /// <summary>
@@ -1080,7 +1080,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                         key: string.Format("Endpoint_{0}", messageToProcess.EndPointId.Value),
                         addItemFactory: () => this._endPointManager
                             .GetById(id: messageToProcess.EndPointId.Value),
-                        absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 15));
+                        expires: DateTimeOffset.Now.AddMinutes(minutes: 15));
                     if (endPoint != null)
                     {
                         newDirection = endPoint.DirectionId;
@@ -1102,7 +1102,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                     key: "Service_" + bindService.Name,
                     addItemFactory: () => this._serviceManager.GetByName(
                         ourSystemName: bindService.Name),
-                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                    expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
                 if (serviceDb == null && this.BindingOperationsOnServices.Create)
                 {
                     var systemDb = CreateSystemIfNotExists(
@@ -1132,7 +1132,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                                 System = systemDb,
                             },
                             correlationId: correlationId),
-                        absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                        expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
                 }
 
                 return serviceDb;
@@ -1149,7 +1149,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                                     key: "System_" + bindSystem.Name,
                                     addItemFactory: () => this._systemManager.GetByName(
                                         ourSystemName: bindSystem.Name),
-                                    absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 1));
+                                    expires: DateTimeOffset.Now.AddMinutes(minutes: 1));
 
                 // A missing system with creation off returns null, and callers then save services
                 // or contracts without a system.
@@ -1169,7 +1169,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                                     WebSite = "",
                                 },
                                 correlationId: correlationId),
-                            absoluteExpiration: DateTimeOffset.Now.AddMinutes(minutes: 5));
+                            expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
                 }
 
                 return systemDb;

@@ -1,8 +1,8 @@
-using VALRITO.Libraries.Common.Cache;
-using VALRITO.Libraries.Core;
-using VALRITO.Libraries.CoreServices;
-using VALRITO.Libraries.Model.Config;
-using VALRITO.Libraries.Service.Contracts;
+using IBSS.Libraries.Common.Cache;
+using IBSS.Libraries.Core;
+using IBSS.Libraries.CoreServices;
+using IBSS.Libraries.Model.Config;
+using IBSS.Libraries.Service.Contracts;
 using log4net;
 using LazyCache;
 using System;

@@ -4,7 +4,7 @@ namespace Gallerel.Service.MonitoringService.Helpers
     using System.Linq;
     using IBSS.Libraries.Core;
     using IBSS.Libraries.Model.Log;
-    using IBSS.Libraries.Service.WorkItems.Enums;
+    using IBSS.Libraries.Service.WorkItems.Base;
     using IBSS.Libraries.Utils.Helpers;
     using Gallerel.Service.MonitoringService.WorkItems;
 
