@@ -1,0 +1,122 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Gallerel.Service.LoggingService.Helpers;
+using IBSS.Libraries.Common;
+using IBSS.Libraries.Model.Config;
+using IBSS.Libraries.Model.Log;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LoggingService.Tests
+{
+    /// <summary>
+    /// Runs the built service under mono-service, as the README starts it, from a copy in a folder
+    /// of its own (its store and logs are there), with a search-field plugin and a broken plugin
+    /// file in its plugins folder.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public ServiceFixture()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "logging-" + Guid.NewGuid().ToString("N"));
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (var file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(Folder, file.Substring(bin.Length).TrimStart('/'));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            Directory.CreateDirectory(Path.Combine(Folder, "plugins"));
+            File.Copy(Path.Combine(bin, "LoggingService.Tests.Plugin.dll"), Path.Combine(Folder, "plugins", "LoggingService.Tests.Plugin.dll"));
+            File.WriteAllText(Path.Combine(Folder, "plugins", "Broken.dll"), "not an assembly");
+
+            Process.Start(new ProcessStartInfo("mono-service", $"-l:{Folder}/lock -d:{Folder} {Folder}/Gallerel.Service.LoggingService.exe") { UseShellExecute = false }).WaitForExit();
+            for (var i = 0; i < 200 && !Log.Contains("EventProcessingActiveDatabaseWorkItem: the product key"); i++) Thread.Sleep(200);
+        }
+
+        public string Folder { get; }
+        public JsonStore Store => new JsonStore("Data Source=" + Path.Combine(Folder, "store"));
+        public string Log => File.Exists(Path.Combine(Folder, "logs", "LoggingService.log")) ? Read(Path.Combine(Folder, "logs", "LoggingService.log")) : "";
+
+        private static string Read(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return reader.ReadToEnd();
+        }
+
+        public bool Running => File.Exists(Path.Combine(Folder, "lock"));
+
+        public void Stop()
+        {
+            var lockFile = Path.Combine(Folder, "lock");
+            if (File.Exists(lockFile))
+            {
+                Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+                for (var i = 0; i < 50 && File.Exists(lockFile); i++) Thread.Sleep(200);
+            }
+        }
+
+        public void Dispose() => Stop();
+    }
+
+    public class LoggingServiceTests : IClassFixture<ServiceFixture>
+    {
+        private readonly ServiceFixture service;
+
+        public LoggingServiceTests(ServiceFixture service) => this.service = service;
+
+        private string[] Audits => service.Store.Read<LogAudit>("LogAudits").Select(a => a.Message).ToArray();
+
+        [Fact]
+        public void PluginCheckerLoadsAndRegistersPluginsAndAuditsABrokenFileOnce()
+        {
+            var registered = service.Store.Read<SearchFieldExpressionType>("SearchFieldExpressionTypes");
+            var type = Assert.Single(registered);
+            Assert.Equal("Upper case", type.Name);
+            Assert.Equal(new Guid("7d5f2e1c-6a4b-4c39-9c55-2f0a8c7b1e11"), type.PluginGUID);
+            Assert.Single(Audits, a => a.StartsWith("Could not load Search Field plugin \"Broken\""));
+        }
+
+        [Fact]
+        public void CreateDatabaseFindsNoLogDatabaseAndItsSqlServerConnectionFails()
+        {
+            Assert.Contains(Audits, a => a.StartsWith("Time to create a new Log Database. There is no active Log Database."));
+            Assert.Contains("An error occurred while checking/creating the Log database, exception: 'There is a critical problem accessing The SQL instance using the Linked Server 'localhost''", Audits);
+            Assert.Contains("System.Data.SqlClient.SqlException", service.Log);
+            Assert.Empty(service.Store.Read<LogDatabase>("LogDatabases"));
+        }
+
+        [Fact]
+        public void WorkItemsRunOnTheirTimersAndStopAtTheLicenceGate()
+        {
+            foreach (var item in new[] { "EventProcessingActiveDatabaseWorkItem", "EventProcessingArchiveDatabaseWorkItem", "CleanActiveDatabaseWorkItem", "CleanArchiveDatabaseWorkItem", "MaintenanceActiveDatabaseWorkItem", "MaintenanceArchiveDatabaseWorkItem" })
+            {
+                Assert.Contains(item + ": the product key is not valid; the work item does nothing.", service.Log);
+            }
+            Thread.Sleep(11000);
+            Assert.True(service.Log.Split('\n').Count(l => l.Contains("EventProcessingActiveDatabaseWorkItem: the product key")) >= 2);
+        }
+
+        [Fact]
+        public void ActionsOfferTheExpressionTestAndReindex()
+        {
+            var actions = ActionsHelper.GetActions();
+            Assert.Equal(new[] { "SearchFieldExpressionTest", "Reindex" }, actions.Select(a => a.Name).ToArray());
+            Assert.Equal(new Guid("c8a37006-fbd3-4f48-a1ff-58ffe34a7987"), actions[1].ActionId);
+            Assert.Equal("messageTypes", actions[1].Fields.Single().Name);
+            Assert.All(actions, a => Assert.Equal("POST", a.Method));
+        }
+
+        [Fact]
+        public void StopEndsTheService()
+        {
+            var other = new ServiceFixture();
+            Assert.True(other.Running);
+            other.Stop();
+            Assert.False(other.Running);
+        }
+    }
+}
