@@ -197,8 +197,7 @@ namespace IBSS.Libraries.Contracts.LogRestApi
     public enum LogEventEndPointDirection
     {
         Receive = 0,
-        Send = 1,
-        Sent = Send,
+        Sent = 1,
         TwoWayReceive = 2,
         TwoWaySend = 3,
     }

@@ -122,7 +122,7 @@ namespace GallerelLogApiHost.Tests
             Assert.Equal(LogReceiptStatus.Error, missing.Status);
             var titles = JArray.Parse(missing.ErrorMessage).Select(e => (string)e["title"]).ToList();
             Assert.Equal(new[] { "EndPointName", "EndPointUri", "LogDateTime", "EndPointDirection", "EventDirection" }, titles);
-            Assert.Contains("0 = Receive, 1 = Send, 2 = TwoWayReceive, 3 = TwoWaySend", missing.ErrorMessage);
+            Assert.Contains("0 = Receive, 1 = Sent, 2 = TwoWayReceive, 3 = TwoWaySend", missing.ErrorMessage);
 
             var batch = JsonConvert.DeserializeObject<List<LogReceipt>>(Send(HttpMethod.Post, "api/LogEvent/Batch/Validate", $"[{Event("a")},{{}}]").Body);
             Assert.Equal(new[] { LogReceiptStatus.Ok, LogReceiptStatus.Error }, batch.Select(r => r.Status).ToArray());
