@@ -432,6 +432,10 @@ namespace IBSS.Libraries.Core
         public int DeleteLogAudits(LogDatabase db, int days, LogAuditHelper log, Guid correlationId)
             => store.Update<LogAudit, int>("LogAudits", rows => rows.RemoveAll(a => a.Created < DateTime.UtcNow.AddDays(-days)));
 
+        /// <summary>
+        /// Corrects a body's stored size; the store keeps no size beside the bytes, so there is
+        /// nothing to correct.
+        /// </summary>
         public void Update(LogDatabase db, Guid eventId, Guid bodyId, long size) { }
     }
 

@@ -64,7 +64,7 @@ namespace IBSS.Libraries.Service.WorkItems.Base
     /// CompletedRun after each run. Pause waits for a running run to end, then holds the timer and
     /// signals HasPaused until Resume.
     /// </summary>
-    public abstract class WorkItem
+    public abstract class WorkItem : Interfaces.IWorkItem
     {
         private readonly object gate = new object();
         private Timer timer;

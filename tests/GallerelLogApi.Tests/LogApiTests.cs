@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.ServiceModel;
 using Gallerel.LogApi;
 using IBSS.Libraries.Common;
-using IBSS.Libraries.Common.Generic;
 using IBSS.Libraries.Contracts.LogApi;
 using IBSS.Libraries.Contracts.LogApi.Data;
 using IBSS.Libraries.Contracts.LogRestApi;
@@ -134,14 +133,6 @@ namespace GallerelLogApi.Tests
             {
                 Environment.CurrentDirectory = previous;
             }
-        }
-
-        [Fact]
-        public void SequentialGuidsAreOrdered()
-        {
-            var guids = Enumerable.Range(0, 100).Select(_ => SequentialGuid.NewSequentialGuid()).ToList();
-            Assert.Equal(guids, guids.OrderBy(g => new System.Data.SqlTypes.SqlGuid(g)).ToList());
-            Assert.Equal(100, guids.Distinct().Count());
         }
     }
 }

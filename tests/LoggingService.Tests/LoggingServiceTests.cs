@@ -7,6 +7,7 @@ using Gallerel.Service.LoggingService.Helpers;
 using IBSS.Libraries.Common;
 using IBSS.Libraries.Model.Config;
 using IBSS.Libraries.Model.Log;
+using Tests.Shared;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,52 +15,18 @@ using Xunit;
 namespace LoggingService.Tests
 {
     /// <summary>
-    /// Runs the built service under mono-service, as the README starts it, from a copy in a folder
-    /// of its own (its store and logs are there), with a search-field plugin and a broken plugin
-    /// file in its plugins folder.
+    /// The built service under mono-service, with a search-field plugin and a broken plugin file
+    /// in its plugins folder.
     /// </summary>
-    public sealed class ServiceFixture : IDisposable
+    public sealed class ServiceFixture : MonoService
     {
-        public ServiceFixture()
+        public ServiceFixture() : base("logging", "Gallerel.Service.LoggingService.exe", "LoggingService.log")
         {
-            Folder = Path.Combine(Path.GetTempPath(), "logging-" + Guid.NewGuid().ToString("N"));
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (var file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(Folder, file.Substring(bin.Length).TrimStart('/'));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
             Directory.CreateDirectory(Path.Combine(Folder, "plugins"));
-            File.Copy(Path.Combine(bin, "LoggingService.Tests.Plugin.dll"), Path.Combine(Folder, "plugins", "LoggingService.Tests.Plugin.dll"));
+            File.Copy(Path.Combine(Folder, "LoggingService.Tests.Plugin.dll"), Path.Combine(Folder, "plugins", "LoggingService.Tests.Plugin.dll"));
             File.WriteAllText(Path.Combine(Folder, "plugins", "Broken.dll"), "not an assembly");
-
-            Process.Start(new ProcessStartInfo("mono-service", $"-l:{Folder}/lock -d:{Folder} {Folder}/Gallerel.Service.LoggingService.exe") { UseShellExecute = false }).WaitForExit();
-            for (var i = 0; i < 200 && !Log.Contains("EventProcessingActiveDatabaseWorkItem: the product key"); i++) Thread.Sleep(200);
+            Start("EventProcessingActiveDatabaseWorkItem: the product key");
         }
-
-        public string Folder { get; }
-        public JsonStore Store => new JsonStore("Data Source=" + Path.Combine(Folder, "store"));
-        public string Log => File.Exists(Path.Combine(Folder, "logs", "LoggingService.log")) ? Read(Path.Combine(Folder, "logs", "LoggingService.log")) : "";
-
-        private static string Read(string path)
-        {
-            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return reader.ReadToEnd();
-        }
-
-        public bool Running => File.Exists(Path.Combine(Folder, "lock"));
-
-        public void Stop()
-        {
-            var lockFile = Path.Combine(Folder, "lock");
-            if (File.Exists(lockFile))
-            {
-                Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
-                for (var i = 0; i < 50 && File.Exists(lockFile); i++) Thread.Sleep(200);
-            }
-        }
-
-        public void Dispose() => Stop();
     }
 
     public class LoggingServiceTests : IClassFixture<ServiceFixture>

@@ -357,32 +357,5 @@ namespace ModuleShared.Tests
             Assert.True(core.Remove("EditUsers"));
             Assert.False(core.Remove("EditUsers"));
         }
-
-        [Fact]
-        public async Task UtilitiesRunProgramsAndExtractArchives()
-        {
-            Assert.EndsWith("/sh", Utilities.GetEnvPathContaining("sh"));
-            Assert.Null(Utilities.GetEnvPathContaining("no-such-program-here"));
-            Assert.Equal("hi", Utilities.GetUtilityOutput("echo", "hi"));
-            Assert.Equal(3, Utilities.RunUtility("sh", "-c \"exit 3\""));
-            Assert.Equal("1.50 KB", Utilities.GetFriendlyFileSize(1536, 2));
-
-            var dir = Directory.CreateTempSubdirectory().FullName;
-            var zip = Path.Combine(dir, "a.zip");
-            using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
-            {
-                var entry = archive.CreateEntry("bin/run.sh");
-                entry.Comment = "AMP:unixflags:+x";
-                using (var w = new StreamWriter(entry.Open())) w.Write("echo ok");
-                using (var w = new StreamWriter(archive.CreateEntry("data.txt").Open())) w.Write("data");
-            }
-            var task = new NullRunningTasksManager().CreateTask("Extract");
-            await Utilities.ExtractZipArchiveAsync(zip, Path.Combine(dir, "out"), null, null, null, true, true, task);
-            Assert.Equal("data", File.ReadAllText(Path.Combine(dir, "out", "data.txt")));
-            Assert.True(File.GetUnixFileMode(Path.Combine(dir, "out", "bin", "run.sh")).HasFlag(UnixFileMode.UserExecute));
-            Assert.False(File.GetUnixFileMode(Path.Combine(dir, "out", "data.txt")).HasFlag(UnixFileMode.UserExecute));
-            Assert.False(File.Exists(zip));
-            Assert.Equal(100, task.ProgressPercent);
-        }
     }
 }

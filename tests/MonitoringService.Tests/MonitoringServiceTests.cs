@@ -17,6 +17,7 @@ using IBSS.Libraries.Models.Generic.Api.Collection_Json;
 using IBSS.Libraries.Models.Generic.Artifacts;
 using IBSS.Libraries.Service.Contracts;
 using Newtonsoft.Json;
+using Tests.Shared;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,58 +25,23 @@ using Xunit;
 namespace MonitoringService.Tests
 {
     /// <summary>
-    /// Runs the built service under mono-service, as the README starts it, from a copy whose
-    /// endpoints are moved to a free port, in a folder of its own (its store is there).
+    /// The built service under mono-service, its endpoints moved to a free port.
     /// </summary>
-    public sealed class ServiceFixture : IDisposable
+    public sealed class ServiceFixture : MonoService
     {
-        public ServiceFixture()
+        public ServiceFixture() : base("monitoring", "Gallerel.Service.MonitoringService.exe", "MonitoringService.log")
         {
-            Folder = Path.Combine(Path.GetTempPath(), "monitoring-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
-            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-            {
-                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
-            }
-            Directory.CreateDirectory(Path.Combine(Folder, "data"));
-            foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")))
-            {
-                File.Copy(file, Path.Combine(Folder, "data", Path.GetFileName(file)));
-            }
-
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var config = Path.Combine(Folder, "Gallerel.Service.MonitoringService.exe.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:8734", "127.0.0.1:" + Port));
-
-            Process.Start(new ProcessStartInfo("mono-service", $"-l:{Folder}/lock -d:{Folder} {Folder}/Gallerel.Service.MonitoringService.exe") { UseShellExecute = false }).WaitForExit();
-            for (var i = 0; i < 150 && !Log.Contains("listening on"); i++) Thread.Sleep(200);
+            Start("listening on");
         }
 
-        public string Folder { get; }
         public int Port { get; }
         public string Url(string path) => $"http://127.0.0.1:{Port}/MonitoringService/{path}";
-        public string Log => File.Exists(Path.Combine(Folder, "logs", "MonitoringService.log")) ? ReadShared(Path.Combine(Folder, "logs", "MonitoringService.log")) : "";
-        public JsonStore Store => new JsonStore("Data Source=" + Path.Combine(Folder, "store"));
-
-        private static string ReadShared(string path)
-        {
-            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return reader.ReadToEnd();
-        }
-
-        public void Stop()
-        {
-            var lockFile = Path.Combine(Folder, "lock");
-            if (File.Exists(lockFile))
-            {
-                Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
-                for (var i = 0; i < 50 && File.Exists(lockFile); i++) Thread.Sleep(200);
-            }
-        }
-
-        public void Dispose() => Stop();
     }
 
     public class MonitoringServiceTests : IClassFixture<ServiceFixture>
