@@ -155,8 +155,11 @@ namespace ModuleShared
             if (other == null)
                 return false;
 
-            if (ReferenceEquals(this, other) || InstanceID == other.InstanceID)
+            if (ReferenceEquals(this, other))
                 return true;
+
+            if (InstanceID != other.InstanceID)
+                return false;
 
             if (State != other.State)
                 return false;

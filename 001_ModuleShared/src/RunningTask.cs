@@ -256,11 +256,11 @@ namespace ModuleShared
         /// <returns></returns>
         public RunningTask Run(Action<RunningTask> value)
         {
-            // The task is ended as Finished only if the action returns; an exception skips End and
-            // leaves the task in its current state.
+            // The task is ended as Finished only if the action returns without ending it itself; an
+            // exception skips End and leaves the task in its current state.
             Task.Run(() => {
                 value.Invoke(this);
-                this.End();
+                if (EndTime == null) this.End();
             });
 
             return this;
@@ -275,7 +275,7 @@ namespace ModuleShared
         {
             Task.Run(async () => {
                 await value.Invoke(this);
-                this.End();
+                if (EndTime == null) this.End();
             });
 
             return this;

@@ -14,7 +14,7 @@ namespace FirewallManagerPlugin
         private readonly string utilPath;
 
         private readonly Regex iptablesRegex =
-            new(@"^ACCEPT\s+(?:tcp|udp|\d).+(?<protocol>tcp|udp) dpt:(?<port>\d+)(?: \/\* (?<comment>.+?) \*\/)?$", 
+            new(@"^ACCEPT\s+(?:tcp|udp|\d).+(?<protocol>tcp|udp) dpt:(?<port>\d+)(?: \/\* (?<comment>.*?) \*\/)?$", 
                 RegexOptions.IgnoreCase|RegexOptions.Compiled);
         
         public IptablesFirewall()

@@ -37,7 +37,7 @@ namespace FirewallManagerPlugin
         /// "meta l4proto" prefix covers both line forms in the sample above.
         /// </summary>
         private readonly Regex nftRegex =
-            new(@"^\s+(?:meta l4proto )?(tcp|udp) (?:tcp|udp)? ?dport (\d+)( counter packets (\d+) bytes (\d+))? accept comment ""(.+?)""(?: # handle (\d+))?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            new(@"^\s+(?:meta l4proto )?(tcp|udp) (?:tcp|udp)? ?dport (\d+)( counter packets (\d+) bytes (\d+))? accept comment ""(.*?)""(?: # handle (\d+))?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         public NfTablesFirewall()
         {
             utilPath = Utilities.GetEnvPathContaining("nft");
@@ -122,8 +122,8 @@ namespace FirewallManagerPlugin
                     if (int.TryParse(match.Groups[2].Value, out int port))
                     {
                         NetProtocol ipprotocol = NetProtocol.IPv4;
-                        // Lines without a quoted comment fail the regex and are never listed, so
-                        // only commented rules can be deleted through this class.
+                        // Lines without a quoted comment fail the regex and are never listed; an
+                        // empty one is listed as an empty comment.
                         string comment = match.Groups[6].Value ?? "";
                         string ruleId = match.Groups[7].Value ?? "";
                         FirewallRule rule = new FirewallRule(protocol, port, ipprotocol, comment, ruleId);

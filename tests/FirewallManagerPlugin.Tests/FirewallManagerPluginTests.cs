@@ -35,6 +35,12 @@ namespace FirewallManagerPlugin.Tests
             Assert.True(fw.DeleteRule(new FirewallRule(PortProtocol.UDP, 34501, comment: "both quoted")).Status);
             Assert.DoesNotContain(fw.GetFirewallRules(), r => r.Port == 34501);
             Assert.False(fw.DeleteRule(PortProtocol.TCP, 34501, "both quoted").Status);
+
+            // A rule added with no comment is listed, and deleted, like any other.
+            Assert.True(fw.AddRule(PortProtocol.TCP, 34505).Status);
+            Assert.Equal("", fw.GetFirewallRules().Single(r => r.Port == 34505).Comment);
+            Assert.True(fw.DeleteRule(PortProtocol.TCP, 34505).Status);
+            Assert.DoesNotContain(fw.GetFirewallRules(), r => r.Port == 34505);
         }
 
         [Fact]
@@ -54,6 +60,8 @@ namespace FirewallManagerPlugin.Tests
                 Assert.Equal(PortProtocol.UDP, fw.GetFirewallRules().Single(r => r.Port == 34502).Protocol);
                 Assert.True(fw.DeleteRule(PortProtocol.UDP, 34502, "nft rule").Status);
                 Assert.False(fw.DeleteRule(PortProtocol.UDP, 34502, "nft rule").Status);
+                Assert.True(fw.AddRule(PortProtocol.TCP, 34506).Status);
+                Assert.True(fw.DeleteRule(PortProtocol.TCP, 34506).Status);
             }
             finally
             {

@@ -33,7 +33,7 @@ namespace ModuleShared.Tests
         public override ActionResult Kill() => Stop();
         public override RunningTask Update() => null;
         public override void WriteLine(string message) { }
-        public override int GetCPUUsage() => 42;
+        public override int GetCPUUsage() => 100;
     }
 
     public class ModuleSharedTests
@@ -82,6 +82,16 @@ namespace ModuleShared.Tests
             var ran = manager.CreateTask("Run").Run(t => t.ProgressPercent = 50);
             Assert.Equal(TaskState.Finished, await ran.WaitForCompletionAsync(5000));
             Assert.True(ran.Status);
+
+            // A task that the action ends itself keeps that end and is ended once.
+            var ends = 0;
+            var selfEnded = manager.CreateTask("SelfEnded");
+            selfEnded.TaskEnded += (_, _) => ends++;
+            var selfEndedWait = selfEnded.WaitForCompletionAsync(5000);
+            selfEnded.RunAsync(async t => { await Task.Delay(50); t.End(TaskState.Error, "refused"); });
+            Assert.Equal(TaskState.Failed, await selfEndedWait);
+            await Task.Delay(200);
+            Assert.Equal((TaskState.Failed, false, 1), (selfEnded.State, selfEnded.Status, ends));
 
             var failed = manager.CreateTask("Fail");
             var waiting = failed.WaitForCompletionAsync();
@@ -231,8 +241,16 @@ namespace ModuleShared.Tests
             publisher.UpdateMetrics();
             var packet = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
             Assert.Equal(instance.InstanceId, packet.InstanceID);
-            Assert.Equal(42, packet.Metrics["CPU Usage"].RawValue);
+            Assert.Equal(100, packet.Metrics["CPU Usage"].RawValue);
+            Assert.Equal(100, packet.Metrics["CPU Usage"].Percent);
             Assert.Equal(1, packet.Metrics["Active Users"].RawValue);
+
+            // Packets are equal only when instance, state, uptime and metrics all are.
+            var same = new MetricsInfoPacket(packet.InstanceID, packet.State, packet.Metrics, packet.Uptime);
+            Assert.True(packet.Equals(same));
+            Assert.Equal(packet.GetHashCode(), same.GetHashCode());
+            Assert.False(packet.Equals(new MetricsInfoPacket(packet.InstanceID, ApplicationState.Stopped, packet.Metrics, packet.Uptime)));
+            Assert.False(packet.Equals(new MetricsInfoPacket(Guid.NewGuid(), packet.State, packet.Metrics, packet.Uptime)));
         }
 
         private static int FreeUdpPort()
