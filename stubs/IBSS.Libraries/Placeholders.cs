@@ -144,3 +144,11 @@ namespace IBSS.Libraries.Contracts.RepositoryFramework.Config
         string Name { get; set; }
     }
 }
+
+namespace IBSS.Libraries.Service.WorkItems.Enums
+{
+    // The monitoring service's coordinator imports this namespace and uses none of its types.
+    internal static class ImportedNamespace
+    {
+    }
+}

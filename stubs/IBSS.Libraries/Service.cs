@@ -15,7 +15,6 @@ using IBSS.Libraries.Model.Parameter;
 using IBSS.Libraries.Service.Contracts;
 using IBSS.Libraries.Service.WorkItems;
 using IBSS.Libraries.Service.WorkItems.Base;
-using IBSS.Libraries.Service.WorkItems.Enums;
 
 namespace IBSS.Libraries.Service.Contracts
 {
@@ -33,18 +32,6 @@ namespace IBSS.Libraries.Service.Models
         public string ConnectionString { get; set; }
         public string ServiceName { get; set; }
         public bool EnableDebugOutput { get; set; }
-    }
-}
-
-namespace IBSS.Libraries.Service.WorkItems.Enums
-{
-    /// <summary>
-    /// How a controller keeps a work item: on its timer, or for one run.
-    /// </summary>
-    public enum WorkItemSchedule
-    {
-        Recurring,
-        RunOnlyOnce,
     }
 }
 
@@ -189,7 +176,7 @@ namespace IBSS.Libraries.Service.WorkItems
 {
     public class WorkItemController
     {
-        private readonly List<(WorkItem Item, Enums.WorkItemSchedule Schedule)> items = new List<(WorkItem, Enums.WorkItemSchedule)>();
+        private readonly List<WorkItem> items = new List<WorkItem>();
 
         /// <summary>
         /// Keeps the work item; a service's work item then finds its siblings through this
@@ -197,13 +184,13 @@ namespace IBSS.Libraries.Service.WorkItems
         /// </summary>
         public void AddWorkItem(WorkItem workItem, bool runOnlyOnce = false)
         {
-            lock (items) items.Add((workItem, runOnlyOnce ? Enums.WorkItemSchedule.RunOnlyOnce : Enums.WorkItemSchedule.Recurring));
+            lock (items) items.Add(workItem);
             (workItem as CoreServices.CoreServiceWorkItem)?.AttachController(this);
         }
 
         public List<WorkItem> GetWorkItems()
         {
-            lock (items) return items.Select(i => i.Item).ToList();
+            lock (items) return items.ToList();
         }
 
         public void StartAll()

@@ -152,10 +152,10 @@ namespace PluginHost
     }
 
     /// <summary>
-    /// Stand-in for the managed game server: a state, a user list and a console whose input is
-    /// printed.
+    /// Stand-in for the managed game server: a state, a user list, a console whose input is
+    /// printed, and quiescing that is printed.
     /// </summary>
-    public sealed class StandInApplication : AppServerBase, IApplicationWrapper, IHasSimpleUserList, IHasWriteableConsole, IHasReadableConsole
+    public sealed class StandInApplication : AppServerBase, IApplicationWrapper, IHasSimpleUserList, IHasWriteableConsole, IHasReadableConsole, IQuiescable
     {
         private readonly IRunningTasksManager tasks;
 
@@ -187,6 +187,9 @@ namespace PluginHost
                 await Task.Delay(200);
             });
         }
+
+        public ActionResult Quiesce() { Console.Error.WriteLine("[app] Quiesce"); return ActionResult.Success; }
+        public ActionResult DeQuiesce() { Console.Error.WriteLine("[app] DeQuiesce"); return ActionResult.Success; }
 
         public override void WriteLine(string message) => Console.Error.WriteLine($"[console] {message}");
 

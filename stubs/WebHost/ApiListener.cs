@@ -44,17 +44,18 @@ namespace WebHost
             try
             {
                 var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
+                // As Web API's own hosts do, every request has a content, empty when there is no body.
+                var body = new System.IO.MemoryStream();
                 if (context.Request.HasEntityBody)
                 {
-                    var body = new System.IO.MemoryStream();
                     await context.Request.InputStream.CopyToAsync(body);
                     body.Position = 0;
-                    request.Content = new StreamContent(body);
                 }
+                request.Content = new StreamContent(body);
                 foreach (var name in context.Request.Headers.AllKeys)
                 {
                     var values = context.Request.Headers.GetValues(name);
-                    if (!request.Headers.TryAddWithoutValidation(name, values) && request.Content != null)
+                    if (!request.Headers.TryAddWithoutValidation(name, values))
                     {
                         request.Content.Headers.TryAddWithoutValidation(name, values);
                     }

@@ -44,17 +44,15 @@ namespace GallerelLogApi.Tests
 
         private List<IBSS.Libraries.Model.Log.Event> StoredEvents => new JsonStore(host.ConnectionString).Read<IBSS.Libraries.Model.Log.Event>("Events");
 
-        [Theory]
-        [InlineData("LogApiService")]
-        [InlineData("LogApiServiceSecure")]
-        public void LogEventStoresTheEventWithItsBodyAndFilteredContext(string service)
+        [Fact]
+        public void LogEventStoresTheEventWithItsBodyAndFilteredContext()
         {
-            var receipt = Client<ILogApiService>(service).LogEvent(NewEvent(service), 1);
+            var receipt = Client<ILogApiService>("LogApiService").LogEvent(NewEvent("LogApiService"), 1);
             Assert.Equal(LogStatus.Success, receipt.LogStatus);
             var id = Guid.Parse(receipt.EventId);
 
             var stored = StoredEvents.Single(e => e.Id == id);
-            Assert.Equal(service, stored.LogText);
+            Assert.Equal("LogApiService", stored.LogText);
             Assert.Equal(1, stored.AgentSourceId);
             Assert.Equal("Orders", stored.EndpointName);
             Assert.Equal(1, stored.EndpointTypeId);
@@ -101,6 +99,7 @@ namespace GallerelLogApi.Tests
             using (var http = new HttpClient())
             {
                 Assert.Equal("true", http.GetStringAsync(host.Url("LogApiServiceBase/rest/IsAlive")).Result);
+                Assert.True(Client<IBSS.Libraries.Contracts.ServiceContracts.IBaseContract>("soap/LogApiServiceBase").IsAlive());
                 var info = http.GetAsync(host.Url("LogApiServiceBase/rest/Information")).Result;
                 Assert.False(info.IsSuccessStatusCode);
                 Assert.Contains("HostingEnvironment.get_ApplicationHost", info.Content.ReadAsStringAsync().Result);

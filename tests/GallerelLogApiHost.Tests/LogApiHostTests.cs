@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
-using System.Web.Http;
 using Gallerel.LogApiHost;
 using Gallerel.LogApiHost.App_Start;
 using IBSS.Libraries.Common;
@@ -13,6 +13,7 @@ using IBSS.Libraries.Contracts.LogRestApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Swagger.Net;
+using WebHost;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,32 +21,42 @@ using Xunit;
 namespace GallerelLogApiHost.Tests
 {
     /// <summary>
-    /// The REST log API in Web API's HttpServer, configured by its own WebApiConfig.Register, on a
-    /// store of its own (the connection string's Data Source is relative to the current folder).
+    /// The REST log API as the WebHost serves it (its HttpListener feeding Web API's HttpServer,
+    /// configured by the API's own WebApiConfig.Register), on a free port and a store of its own
+    /// (the connection string's Data Source is relative to the current folder).
     /// </summary>
     public class LogApiHostTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "logapihost-" + Guid.NewGuid().ToString("N"));
         private readonly string previous = Environment.CurrentDirectory;
-        private readonly HttpMessageInvoker server;
+        private readonly ApiListener listener;
+        private readonly HttpClient http = new HttpClient();
+        private readonly int port;
 
         public LogApiHostTests()
         {
             Directory.CreateDirectory(folder);
             Environment.CurrentDirectory = folder;
-            var config = new HttpConfiguration();
-            WebApiConfig.Register(config);
-            config.EnsureInitialized();
-            server = new HttpMessageInvoker(new HttpServer(config));
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            listener = new ApiListener($"http://127.0.0.1:{port}/");
+            listener.Start();
         }
 
-        public void Dispose() => Environment.CurrentDirectory = previous;
+        public void Dispose()
+        {
+            listener.Dispose();
+            http.Dispose();
+            Environment.CurrentDirectory = previous;
+        }
 
         private (HttpStatusCode Status, string Body) Send(HttpMethod method, string path, string json = null)
         {
-            var request = new HttpRequestMessage(method, "http://localhost/" + path);
+            var request = new HttpRequestMessage(method, $"http://127.0.0.1:{port}/" + path);
             if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            var response = server.SendAsync(request, default).Result;
+            var response = http.SendAsync(request).Result;
             return (response.StatusCode, response.Content?.ReadAsStringAsync().Result);
         }
 
@@ -106,6 +117,10 @@ namespace GallerelLogApiHost.Tests
             var empty = Send(HttpMethod.Post, "api/LogEvent/Batch", "[]");
             Assert.Equal(HttpStatusCode.InternalServerError, empty.Status);
             Assert.Contains("list of log events is empty", empty.Body);
+
+            var nothing = Send(HttpMethod.Post, "api/LogEvent/Batch", "");
+            Assert.Equal(HttpStatusCode.InternalServerError, nothing.Status);
+            Assert.Contains("Nothing to do, please attach a populated Gallerel JSON Log Event", nothing.Body);
 
             var garbage = JsonConvert.DeserializeObject<LogReceipt>(Send(HttpMethod.Post, "api/LogEvent", "not json").Body);
             Assert.Equal(LogReceiptStatus.Error, garbage.Status);

@@ -108,8 +108,16 @@ namespace LocalFileBackupPlugin.Tests
         {
             var b = new Backups(Settings());
             Assert.Equal(b.Store, b.Host.Directories.Directories["LocalBackups"].FullName);
-            var task = await b.Call("api.TakeBackup", "Title=First", "Description=desc", "Sticky=false");
+            var stderr = Console.Error;
+            var log = new StringWriter();
+            Console.SetError(log);
+            ActionResult task;
+            try { task = await b.Call("api.TakeBackup", "Title=First", "Description=desc", "Sticky=false"); }
+            finally { Console.SetError(stderr); }
             Assert.True(task.Status, task.Reason);
+            Assert.Equal(TaskState.Finished, ((RunningTask)task).State);
+            // The application is quiesced while the archive is written.
+            Assert.Matches(new System.Text.RegularExpressions.Regex(@"\[app\] Quiesce\n.*Saving archive.*\[app\] DeQuiesce", System.Text.RegularExpressions.RegexOptions.Singleline), log.ToString());
             Assert.Equal(new[] { "BackupStarting", "TakeBackupComplete" }, b.EventNames);
 
             var manifest = Assert.Single(b.List);
@@ -168,6 +176,12 @@ namespace LocalFileBackupPlugin.Tests
             Assert.StartsWith("This backup exceeds the size limit for an individual backup.", refused.Reason);
             Assert.Equal("BackupFailed", big.EventNames.Last());
             Assert.Empty(big.List);
+
+            var empty = new Backups(Settings());
+            foreach (var file in Directory.GetFiles(empty.App, "*", SearchOption.AllDirectories)) File.Delete(file);
+            var none = (RunningTask)await empty.Call("api.TakeBackup", "Title=none", "Description=", "Sticky=false");
+            Assert.Equal((TaskState.Failed, false), (none.State, none.Status));
+            Assert.StartsWith("No files were found to be backed up.", none.Reason);
 
             var counted = new Backups(Settings(maxCount: 1));
             await counted.Call("api.TakeBackup", "Title=one", "Description=", "Sticky=false");
