@@ -41,9 +41,9 @@ public static class ExtNetworkInfo
             return CachedExternalIP;
         }
         var IPFailureValid = LastFailedIPFetch.HasValue && DateTime.UtcNow.Subtract(LastFailedIPFetch.Value).TotalSeconds < 5; //If we've failed the loop, wait at least 5 seconds before attempting again
-        // Once an address is cached, an expired cache is never refetched: the else branch returns
+        // An expired cache is refetched; within 5 seconds of a failed fetch the else branch returns
         // the old value.
-        if (CachedExternalIP is null && !IPFailureValid)
+        if (!IPFailureValid)
         {
             foreach (var resolver in ipv4resolvers)
             {
@@ -71,7 +71,7 @@ public static class ExtNetworkInfo
             }
             LastFailedIPFetch = DateTime.UtcNow; //Something went wrong, set the timer
             if (IPFetchLimiter.CurrentCount == 0) IPFetchLimiter.Release();
-            return IPAddress.None;
+            return CachedExternalIP ?? IPAddress.None;
         }
         else
         {

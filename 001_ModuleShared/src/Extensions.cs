@@ -167,8 +167,8 @@ public static class Extensions
             sb.Append(counter.ToString("x7"));
             sb.Append(": ");
             // Short rows are padded so the ASCII column lines up with full rows.
-            if (hex.Length < 38)
-                hex.Append(new string(' ', 39 - hex.Length));
+            if (hex.Length < 40)
+                hex.Append(new string(' ', 40 - hex.Length));
             sb.Append(hex);
             sb.Append("  ");
             sb.Append(ascii);

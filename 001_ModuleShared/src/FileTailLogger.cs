@@ -125,11 +125,14 @@ namespace ModuleShared
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void ReadNewLines()
         {
             try
             {
-                // If the stream is gone, e.g. disposed by Stop, the read is skipped silently.
+                // If the stream is gone, e.g. disposed by Stop, the read is skipped silently. A file
+                // cut shorter than the last position is read again from its start.
+                if (fileStream.Length < lastPosition) lastPosition = 0;
                 fileStream.Seek(lastPosition, SeekOrigin.Begin);
             }
             catch { return; }

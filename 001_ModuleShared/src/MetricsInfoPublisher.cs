@@ -18,6 +18,7 @@ namespace ModuleShared
         private readonly string PSK;
         private readonly int reportingInterval;
         private UdpClient client;
+        private System.Timers.Timer timer;
         private bool MetricsSetup = false;
         private readonly SemaphoreSlim sendlock = new SemaphoreSlim(1, 1);
 
@@ -61,7 +62,7 @@ namespace ModuleShared
                 log.Info($"Metrics publishing is enabled at udp://{host}:{port}.");
 
                 MetricsSetup = true;
-                System.Timers.Timer timer = new System.Timers.Timer(reportingInterval);
+                timer = new System.Timers.Timer(reportingInterval);
                 timer.Elapsed += (object s, ElapsedEventArgs e) => UpdateMetrics();
                 timer.Start();
 
@@ -143,6 +144,8 @@ namespace ModuleShared
 
         public void Dispose()
         {
+            app.StateChanged -= App_StateChanged;
+            timer?.Dispose();
             client?.Dispose();
             sendlock.Dispose();
         }

@@ -10,7 +10,7 @@ namespace ModuleShared
     public sealed class MetricsInfoServer : IDisposable
     {
         private UdpClient client;
-        private CancellationToken token;
+        private CancellationTokenSource token;
         private readonly int port;
         public event EventHandler<EventArgs<MetricsInfoPacket>> MetricsReceived;
         private readonly ILogger log;
@@ -34,8 +34,8 @@ namespace ModuleShared
 
                 client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
                 client.Client.Bind(new IPEndPoint(IPAddress.Any, port));
-                token = new CancellationToken();
-                Task.Run(() => WaitForPackets(token));
+                token = new CancellationTokenSource();
+                Task.Run(() => WaitForPackets(token.Token));
                 log.Info($"Metrics server started OK on port {port}");
                 return true;
             }
@@ -49,15 +49,27 @@ namespace ModuleShared
         {
             while (!token.IsCancellationRequested)
             {
-                UdpReceiveResult data = await client.ReceiveAsync(token);
-                MetricsInfoPacket packet = MetricsInfoPacket.Parse(data.Buffer, keySource);
-                if (packet != null)
+                try
                 {
-                    MetricsReceived?.Invoke(this, new EventArgs<MetricsInfoPacket>(packet));
+                    UdpReceiveResult data = await client.ReceiveAsync(token);
+                    MetricsInfoPacket packet = MetricsInfoPacket.Parse(data.Buffer, keySource);
+                    if (packet != null)
+                    {
+                        MetricsReceived?.Invoke(this, new EventArgs<MetricsInfoPacket>(packet));
+                    }
+                }
+                catch (Exception ex) when (!token.IsCancellationRequested)
+                {
+                    // A failed receive or a throwing handler loses that packet, not the server.
+                    log.WriteException(ex);
                 }
             }
         }
 
-        public void Dispose() => client?.Dispose();
+        public void Dispose()
+        {
+            token?.Cancel();
+            client?.Dispose();
+        }
     }
 }

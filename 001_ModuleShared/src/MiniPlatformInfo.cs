@@ -30,14 +30,14 @@ namespace ModuleShared
 
         public static SupportedOS GetOS()
         {
-            if (!OperatingSystem.IsLinux())
+            if (OperatingSystem.IsWindows())
                 return SupportedOS.Windows;
 
             try
             {
-                if (File.Exists("/mach_kernel"))
+                if (OperatingSystem.IsMacOS() || File.Exists("/mach_kernel"))
                     return SupportedOS.MacOS;
-                else if (Directory.Exists("/compat/linux/") || File.Exists("/etc/freebsd-update.conf"))
+                else if (OperatingSystem.IsFreeBSD() || Directory.Exists("/compat/linux/") || File.Exists("/etc/freebsd-update.conf"))
                     return SupportedOS.BSD;
             }
             catch

@@ -41,12 +41,12 @@ public static partial class ProcessExtensions
         {
             var query = $"SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {ForProc.Id}";
             using var searcher = new ManagementObjectSearcher("root\\CIMV2", query);
-            var results = searcher.Get();
-            var item = results.GetEnumerator();
+            using var results = searcher.Get();
+            using var item = results.GetEnumerator();
             // When no row matches, Current does not return a result, and the resulting exception
             // falls into the catch and yields null.
             item.MoveNext();
-            var result = item.Current;
+            using var result = item.Current;
 
             uint parentPID = (uint)result["ParentProcessId"];
             var parent = Process.GetProcessById((int)parentPID);
@@ -112,8 +112,10 @@ public static partial class ProcessExtensions
         string Query = $"Select * From Win32_Process Where ParentProcessID={ForProc.Id}";
         using var mos = new ManagementObjectSearcher(Query);
 
-        foreach (var mo in mos.Get().OfType<ManagementObject>())
+        using var results = mos.Get();
+        foreach (var mo in results.OfType<ManagementObject>())
         {
+            using var managementObject = mo;
             if (!int.TryParse(mo["ProcessID"].ToString(), out int pid))
             {
                 continue;
@@ -182,8 +184,9 @@ public static partial class ProcessExtensions
     {
         try
         {
-            // A process can be attached to only one console at a time. This fails if the target
-            // has no console or if ours is already attached to another one.
+            // A process can be attached to only one console at a time, so our own is freed first.
+            // This fails if the target has no console.
+            NativeMethods.FreeConsole();
             if (!NativeMethods.AttachConsole((uint)proc.Id))
             {
                 return false;

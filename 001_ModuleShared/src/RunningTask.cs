@@ -243,6 +243,8 @@ namespace ModuleShared
                 }
             };
             this.TaskEnded += handler;
+            // A task that ended between the state check above and the subscription completes here.
+            if (EndTime != null) handler(this, new TaskStateChangedEventArgs(State, State));
 
             return tcs.Task;
         }
@@ -256,10 +258,11 @@ namespace ModuleShared
         /// <returns></returns>
         public RunningTask Run(Action<RunningTask> value)
         {
-            // The task is ended as Finished only if the action returns without ending it itself; an
-            // exception skips End and leaves the task in its current state.
+            // The task is ended as Finished if the action returns without ending it itself, and as
+            // Failed with the exception's message if the action throws.
             Task.Run(() => {
-                value.Invoke(this);
+                try { value.Invoke(this); }
+                catch (Exception ex) { if (EndTime == null) this.End(TaskState.Failed, ex.Message); return; }
                 if (EndTime == null) this.End();
             });
 
@@ -274,7 +277,8 @@ namespace ModuleShared
         public RunningTask RunAsync(Func<RunningTask, Task> value)
         {
             Task.Run(async () => {
-                await value.Invoke(this);
+                try { await value.Invoke(this); }
+                catch (Exception ex) { if (EndTime == null) this.End(TaskState.Failed, ex.Message); return; }
                 if (EndTime == null) this.End();
             });
 

@@ -28,8 +28,8 @@ namespace ModuleShared
         public string LastErrorReason { get; set; } = null;
         public override string ToString()
         {
-            // Throws when ParameterMapping is null, since it has no default value.
-            return TaskMethodName + " " + string.Join(",", ParameterMapping.Select(kvp => kvp.Key + ": " + kvp.Value));
+            // A null ParameterMapping, its default, lists no parameters.
+            return TaskMethodName + " " + string.Join(",", ParameterMapping?.Select(kvp => kvp.Key + ": " + kvp.Value) ?? []);
         }
     }
 }

@@ -99,9 +99,9 @@ namespace ModuleShared
                 }
                 else if (currentBinding.AddressFamily == AddressFamily.InterNetworkV6)
                 {
-                    // The source only holds IPv4 addresses, so this branch always yields null.
-                    var opts = sources.Values.Select(v => v.Split(' ')[0])
-                           .Where(v => IPAddress.TryParse(v, out IPAddress p) && p.AddressFamily == AddressFamily.InterNetworkV6 && !p.Equals(IPAddress.IPv6Loopback))
+                    // IPv6 addresses come from the source that lists both families.
+                    var opts = IPSelectionSourcev6(null, null).Values.Select(v => v.Split(' ')[0])
+                           .Where(v => IPAddress.TryParse(v, out IPAddress p) && p.AddressFamily == AddressFamily.InterNetworkV6 && !p.Equals(IPAddress.IPv6Loopback) && !p.Equals(IPAddress.IPv6Any))
                            .Select(IPAddress.Parse)
                            .ToList();
 

@@ -98,7 +98,7 @@ public static class StreamExtensions
             var write = destination.WriteAsync(writeBuffer, 0, bytesCopied);
             Task<int> bytesReadAsync;
 
-            if (bytesCopied == bufferSize)
+            if (bytesCopied > 0)
             {
                 bytesReadAsync = source.ReadAsync(buffer, 0, bufferSize);
                 Task.WaitAll(

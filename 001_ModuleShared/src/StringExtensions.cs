@@ -117,7 +117,7 @@ public static partial class StringExtensions
         }
 
         if (intoType == typeof(string)) return source;
-        else if (intoType == typeof(bool))
+        else if (t == typeof(bool) && (t == intoType || !string.IsNullOrEmpty(source)))
         {
             return source.GetBool();
         }
@@ -236,11 +236,11 @@ public static partial class StringExtensions
                     if (source.IsMatch("^\\d+$"))
                     {
                         value = Convert.ChangeType(source, t);
-                        value = Enum.ToObject(intoType, value);
+                        value = Enum.ToObject(Nullable.GetUnderlyingType(intoType) ?? intoType, value);
                     }
                     else
                     {
-                        value = Enum.Parse(intoType, source, true);
+                        value = Enum.Parse(Nullable.GetUnderlyingType(intoType) ?? intoType, source, true);
                     }
                 }
                 else

@@ -199,7 +199,7 @@ public static class TypeCoercion
 				ReadOnlySpan<char> sp = s.AsSpan().Trim();
 				return sp.Length == 1 ? sp[0] : null;
 			},
-			_ => (Func<string, object?>)(s => Convert.ChangeType(s, intoType))
+			_ => (Func<string, object?>)(s => { try { return Convert.ChangeType(s, intoType, Culture); } catch { return null; } })
 		};
 	}
 
@@ -294,8 +294,9 @@ public static class TypeCoercion
 
 		if (!long.TryParse(span, NumberStyles.Integer, Culture, out long ms)) return false;
 
-		// Magnitudes of at least 10^12 are read as milliseconds since the Unix epoch, smaller ones as seconds.
-		DateTime utc = Math.Abs(ms) >= 1_000_000_000_000L
+		// Magnitudes of at least 10^11 are read as milliseconds since the Unix epoch (dates from 1973 on),
+		// smaller ones as seconds (up to the year 5138), so neither form overflows the DateTime range.
+		DateTime utc = Math.Abs(ms) >= 100_000_000_000L
 			? DateTime.UnixEpoch.AddMilliseconds(ms)
 			: DateTime.UnixEpoch.AddSeconds(ms);
 		dt = utc.ToLocalTime();

@@ -57,12 +57,12 @@ namespace ModuleShared
 
 		private static VersionManifest cachedManifest;
 		private static DateTime lastCacheTime;
+		private static string cachedPlatform;
 
 		public static async Task<VersionManifest> GetCachedPlatformManifest(string forPlatform, bool ignoreCache = false, int maxAgeMinutes = 120)
 		{
-			// A cached manifest is returned for any platform argument, so a call for one platform
-			// can receive the copy filtered for another within the age window.
-			if (!ignoreCache && cachedManifest != null && DateTime.UtcNow.Subtract(lastCacheTime).TotalMinutes <= maxAgeMinutes)
+			// A cached manifest is returned only to a call for the platform it was filtered for.
+			if (!ignoreCache && cachedManifest != null && cachedPlatform == forPlatform && DateTime.UtcNow.Subtract(lastCacheTime).TotalMinutes <= maxAgeMinutes)
 				return cachedManifest;
 
 			var newManifest = await FetchAsync(forPlatform);
@@ -72,6 +72,7 @@ namespace ModuleShared
 			if (forPlatform != null)
 			{
 				cachedManifest = newManifest;
+				cachedPlatform = forPlatform;
 				lastCacheTime = DateTime.UtcNow;
 			}
 

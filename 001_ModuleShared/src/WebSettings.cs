@@ -321,7 +321,7 @@ namespace ModuleShared
         /// <summary>
         /// When true, marks the field in the WebUI with a "required" indicator
         /// </summary>
-        public bool Required { get; private set; }
+        public bool Required { get; set; }
     }
 
     /// <summary>

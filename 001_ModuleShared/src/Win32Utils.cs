@@ -105,9 +105,9 @@ namespace ModuleShared
 			{
 				var tp = new TOKEN_PRIVILEGES();
 
-				// Count is 2 while the struct carries a single LUID slot, which is reused for each
-				// of the two adjustments.
-				tp.PrivilegeCount = 2;
+				// The struct carries a single LUID slot, which is reused for each of the two
+				// adjustments.
+				tp.PrivilegeCount = 1;
 
 				if (!NativeMethods.LookupPrivilegeValue(null, SE_ASSIGNPRIMARYTOKEN_NAME, out tp.Privileges.Luid))
 				{

@@ -121,6 +121,13 @@ namespace ModuleShared.Tests
 
             var timeout = manager.CreateTask("Timeout").WaitForCompletionAsync(50);
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => timeout);
+
+            // An action that throws ends its task as Failed with the exception's message.
+            var thrown = manager.CreateTask("Throws").Run(t => throw new InvalidOperationException("sync"));
+            Assert.Equal(TaskState.Failed, await thrown.WaitForCompletionAsync(5000));
+            Assert.Equal("sync", thrown.Reason);
+            var thrownAsync = manager.CreateTask("ThrowsAsync").RunAsync(async t => { await Task.Delay(10); throw new InvalidOperationException("async"); });
+            Assert.Equal(TaskState.Failed, await thrownAsync.WaitForCompletionAsync(5000));
         }
 
         [Fact]
@@ -161,6 +168,8 @@ namespace ModuleShared.Tests
             Assert.Equal(Guid.Empty, TypeCoercion.CoerceOrThrow("", typeof(Guid)));
             Assert.Equal(true, TypeCoercion.CoerceOrThrow("true", typeof(bool)));
             Assert.Throws<ArgumentException>(() => TypeCoercion.CoerceOrThrow("abc", typeof(int)));
+            Assert.Null(TypeCoercion.CoerceOrNull("abc", typeof(sbyte)));
+            Assert.Equal(new DateTime(1985, 11, 5, 0, 53, 20, DateTimeKind.Utc), ((DateTime)TypeCoercion.CoerceOrThrow("/Date(500000000000)/", typeof(DateTime))).ToUniversalTime());
         }
 
         [Fact]
@@ -213,6 +222,15 @@ namespace ModuleShared.Tests
             var copy = new MemoryStream();
             new MemoryStream(data).CopyToDoubleBuffered(copy, 1000);
             Assert.Equal(data, copy.ToArray());
+            copy = new MemoryStream();
+            new TrickleStream(data).CopyToDoubleBuffered(copy, 1000);
+            Assert.Equal(data, copy.ToArray());
+        }
+
+        // Returns at most 300 bytes a read, as a pipe or socket may.
+        private sealed class TrickleStream(byte[] data) : MemoryStream(data)
+        {
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 300));
         }
 
         [Fact]
@@ -222,6 +240,9 @@ namespace ModuleShared.Tests
             var instance = new AMPInstanceInfo(Guid.NewGuid(), "test", false, new Version(1, 0), AMPReleaseStreams.Mainline, "", "Test");
             var received = new TaskCompletionSource<MetricsInfoPacket>();
             using var server = new MetricsInfoServer(port, NullLogger.Default, id => id == instance.InstanceId ? "secret" : null);
+            // A handler that throws on the first packet does not stop the server receiving the next.
+            var handlerThrew = false;
+            server.MetricsReceived += (_, e) => { if (!handlerThrew) { handlerThrew = true; throw new InvalidOperationException("handler"); } };
             server.MetricsReceived += (_, e) => received.TrySetResult(e.Data);
             Assert.True(server.Init());
 
@@ -240,6 +261,7 @@ namespace ModuleShared.Tests
             Assert.True(publisher.Init());
             publisher.UpdateMetrics();
             var packet = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(handlerThrew);
             Assert.Equal(instance.InstanceId, packet.InstanceID);
             Assert.Equal(100, packet.Metrics["CPU Usage"].RawValue);
             Assert.Equal(100, packet.Metrics["CPU Usage"].Percent);
@@ -286,6 +308,13 @@ namespace ModuleShared.Tests
             File.AppendAllText(file, "appended line\n");
             await gotTwo.Task.WaitAsync(TimeSpan.FromSeconds(5));
             Assert.Equal("appended line", tailed[2]);
+
+            // A file cut shorter is followed from its start again.
+            File.WriteAllText(file, "");
+            await Task.Delay(200);
+            File.WriteAllText(file, "after truncation\n");
+            await Task.Delay(500);
+            lock (tailed) Assert.Equal("after truncation", tailed.Last());
             tail.Stop();
         }
 
@@ -347,6 +376,9 @@ namespace ModuleShared.Tests
             Assert.Contains("127.0.0.1", ips.Keys);
             var viaAttribute = new StringSelectionSourceAttribute(typeof(SelectionSources), nameof(SelectionSources.IPSelectionSourcev6)).GetSelectionItems(null, null);
             Assert.Contains("::", viaAttribute.Keys);
+            // A specific IPv6 binding is swapped for a local IPv6 address where the machine has one.
+            if (viaAttribute.Keys.Any(k => k.Contains(':') && k != "::" && k != "::1"))
+                Assert.Equal(AddressFamily.InterNetworkV6, SelectionSources.DockerIPSelectionSource(IPAddress.Parse("2001:db8::1"))?.AddressFamily);
             Assert.Throws<ArgumentException>(() => new StringSelectionSourceAttribute(typeof(SelectionSources), "Nope").GetSelectionItems(null, null));
         }
 
