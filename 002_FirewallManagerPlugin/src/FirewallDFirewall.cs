@@ -75,14 +75,13 @@ namespace FirewallManagerPlugin
                 // effect on the running firewall until it is reloaded.
                 exitCode = Utilities.RunUtility(utilPath, "--reload");
             }
-            // The rule is recorded and saved even when the command failed, so the stored list can
-            // contain ports the firewall does not have.
-            existingRules.Add(new FirewallRule(Protocol,Port,InstanceManagerPlugin.NetProtocol.IPv4,Comment));
-            SaveRules();
             if (exitCode != 0)
             {
                 return ActionResult.FailureReason($"firewall-cmd add-port failed with return code {exitCode}");
             }
+            // Only a port that the firewall took is recorded and saved.
+            existingRules.Add(new FirewallRule(Protocol,Port,InstanceManagerPlugin.NetProtocol.IPv4,Comment));
+            SaveRules();
             return ActionResult.Success;
         }
 
@@ -93,6 +92,16 @@ namespace FirewallManagerPlugin
 
         public ActionResult DeleteRule(PortProtocol Protocol, int Port, string Comment = "")
         {
+            // As in AddRule, Both is the TCP rule then the UDP rule.
+            if (Protocol == PortProtocol.Both)
+            {
+                ActionResult result = DeleteRule(PortProtocol.TCP, Port, Comment);
+                if (!result.Status)
+                {
+                    return result;
+                }
+                return DeleteRule(PortProtocol.UDP, Port, Comment);
+            }
             if (string.IsNullOrWhiteSpace(utilPath))
             {
                 return ActionResult.FailureReason("firewall-cmd is not installed.");

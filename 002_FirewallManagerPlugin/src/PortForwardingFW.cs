@@ -34,26 +34,26 @@ namespace FirewallManagerPlugin
             try
             {
                 Device = await discoverer.DiscoverDeviceAsync(PortMapper.Upnp, source);
-                DiscoveryComplete?.Invoke(this, EventArgs.Empty);
                 // Wait is only signalled on success, so after a failed discovery every later call
-                // waits the full timeout before giving up.
+                // waits the full timeout before giving up; it is set before the handlers run, so
+                // one that throws cannot keep it unset.
                 Wait.Set();
+                DiscoveryComplete?.Invoke(this, EventArgs.Empty);
             }
             catch(NatDeviceNotFoundException)
             {
                 Utilities.DefaultLogger.Warning("No PMP device responded.");
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored
+                Utilities.DefaultLogger.WriteException(ex);
             }
         }
 
         /// <summary>
-        /// Static, so one successful discovery signals every instance, even those whose own Device
-        /// is still unset.
+        /// One per instance, so only this instance's own discovery signals it.
         /// </summary>
-        private static readonly EventWaitHandle Wait = new EventWaitHandle(false, EventResetMode.ManualReset);
+        private readonly EventWaitHandle Wait = new EventWaitHandle(false, EventResetMode.ManualReset);
 
         public bool Test()
         {

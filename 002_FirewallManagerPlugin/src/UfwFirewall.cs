@@ -64,6 +64,17 @@ namespace FirewallManagerPlugin
 
         public ActionResult DeleteRule(PortProtocol Protocol, int Port, string Comment = "")
         {
+            // ufw takes one protocol per rule, so Both removes the TCP rule then the UDP rule that
+            // AddRule made.
+            if (Protocol == PortProtocol.Both)
+            {
+                ActionResult result = DeleteRule(PortProtocol.TCP, Port, Comment);
+                if (!result.Status)
+                {
+                    return result;
+                }
+                return DeleteRule(PortProtocol.UDP, Port, Comment);
+            }
             if (string.IsNullOrWhiteSpace(utilPath))
             {
                 return ActionResult.FailureReason("UFW is not installed.");

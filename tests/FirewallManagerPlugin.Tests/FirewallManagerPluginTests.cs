@@ -84,6 +84,10 @@ namespace FirewallManagerPlugin.Tests
                 Assert.Equal("UfwFirewall", PluginMain.GetPlatformFirewallManager().GetType().Name);
                 Assert.True(fw.DeleteRule(PortProtocol.TCP, 34503).Status);
                 Assert.DoesNotContain(fw.GetFirewallRules(), r => r.Port == 34503);
+                // Both is deleted as the TCP and the UDP rule it was added as.
+                Assert.True(fw.AddRule(PortProtocol.Both, 34503, "ufw both").Status);
+                Assert.True(fw.DeleteRule(PortProtocol.Both, 34503).Status);
+                Assert.DoesNotContain(fw.GetFirewallRules(), r => r.Port == 34503);
             }
             finally
             {
@@ -114,6 +118,16 @@ namespace FirewallManagerPlugin.Tests
                 Assert.False(fw.DeleteRule(PortProtocol.TCP, 34504, "game").Status);
                 Assert.Equal("--remove-port=34504/tcp --permanent", File.ReadAllLines(log)[4]);
                 Assert.DoesNotContain(fw.GetFirewallRules(), r => r.Port == 34504 && r.Protocol == PortProtocol.TCP);
+                // A port that the firewall did not take is not recorded.
+                Assert.False(fw.AddRule(PortProtocol.TCP, 34507, "game").Status);
+                Assert.DoesNotContain(fw.GetFirewallRules(), r => r.Port == 34507);
+
+                // Both is removed as its TCP and UDP entries.
+                File.Delete(Path.Combine(dir, "fail"));
+                Assert.True(fw.AddRule(PortProtocol.TCP, 34504, "game").Status);
+                Assert.True(fw.DeleteRule(PortProtocol.Both, 34504, "game").Status);
+                Assert.Contains("--remove-port=34504/udp --permanent", File.ReadAllLines(log));
+                Assert.DoesNotContain(fw.GetFirewallRules(), r => r.Port == 34504);
             }
             finally
             {
@@ -127,6 +141,10 @@ namespace FirewallManagerPlugin.Tests
         {
             var fw = new PortForwardingFW();
             Assert.True(fw.Test());
+            // Another instance waits for its own discovery, not the first one's.
+            for (var i = 0; i < 20; i++)
+                Assert.True(new PortForwardingFW().AddRule(PortProtocol.TCP, 34508, "upnp").Status);
+            Assert.True(fw.DeleteRule(PortProtocol.TCP, 34508, "upnp").Status);
             Assert.True(fw.AddRule(PortProtocol.UDP, 34505, "upnp").Status);
             Assert.Contains(new FirewallRule(PortProtocol.UDP, 34505, NetProtocol.IPv4, "upnp"), fw.GetFirewallRules());
             Assert.True(fw.DeleteRule(new FirewallRule(PortProtocol.UDP, 34505, comment: "upnp")).Status);
