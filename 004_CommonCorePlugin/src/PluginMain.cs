@@ -141,7 +141,12 @@ namespace CommonCorePlugin
 		[ScheduleableTask("Schedule an update and restart once the last user leaves, or immediately if empty.", "Application")]
 		public async Task ScheduleEmptyUpdate()
 		{
-			// UserList is dereferenced without a null check here, unlike RestartIfEmpty.
+			// As in RestartIfEmpty, without a user list emptiness cannot be known, so nothing is done.
+			if (UserList is null)
+			{
+				return;
+			}
+
 			if (UserList.Users.Count > 0)
 			{
 				PendingUpdate = true;
@@ -154,6 +159,11 @@ namespace CommonCorePlugin
 		[ScheduleableTask("Schedule a restart once the last user leaves, or immediately if empty.", "Application")]
 		public void ScheduleEmptyRestart()
 		{
+			if (UserList is null)
+			{
+				return;
+			}
+
 			if (UserList.Users.Count > 0)
 			{
 				PendingRestart = true;
@@ -451,7 +461,7 @@ namespace CommonCorePlugin
 
 			try
 			{
-				var client = new UdpClient();
+				using var client = new UdpClient();
 				// Sent to the limited broadcast address on UDP port 9, so it reaches only the
 				// local segment.
 				client.Connect(IPAddress.Broadcast, 9);

@@ -76,6 +76,25 @@ namespace CommonCorePlugin.Tests
             (host, plugin) = Start("Running");
             await host.RunAsync("ScheduleEmptyUpdate", new Dictionary<string, string>());
             Assert.Equal(ApplicationState.Running, host.App.State);
+
+            // Without a user list nothing is scheduled or done.
+            var noUsers = new NoUserListApp();
+            noUsers.Start();
+            plugin = new PluginMain(noUsers, NullLogger.Default);
+            plugin.ScheduleEmptyRestart();
+            await plugin.ScheduleEmptyUpdate();
+            Assert.Equal(ApplicationState.Running, noUsers.State);
+        }
+
+        private sealed class NoUserListApp : AppServerBase, IApplicationWrapper
+        {
+            public NoUserListApp() : base(null) { }
+            public string BaseDirectory => ".";
+            public override ActionResult Start() { State = ApplicationState.Running; return ActionResult.Success; }
+            public override ActionResult Stop() { State = ApplicationState.Stopped; return ActionResult.Success; }
+            public override ActionResult Kill() => Stop();
+            public override RunningTask Update() => null;
+            public override void WriteLine(string message) { }
         }
 
         [Fact]
