@@ -351,6 +351,8 @@ namespace LocalFileBackupPlugin
                 // The previous archive is opened once and reused for every file in the walk.
                 LastBackup = ZipFile.OpenRead(lastBackupPath);
             }
+            // Closed when the walk ends, whichever way it ends.
+            using var lastBackupArchive = LastBackup;
 
             var fileFilter = basedOn != null ?
                 new Func<FileInfo, List<Regex>, bool>((f, Exclusions) =>
@@ -873,8 +875,7 @@ namespace LocalFileBackupPlugin
                 return RunningTask.FailureReason("The maximum number of remote backups has been reached. Please delete some S3 backups before archiving more.");
             }
 
-            // Only the existing remote total is tested against the pool limit, not the total
-            // including this backup.
+            // The remote total including this backup is tested against the pool limit.
             long totalArchivedSize = Manifests.Values.Where(m => m.StoredRemotely).Sum(m => m.CompressedSizeBytes);
             long newTotalSizeAfterArchive = totalArchivedSize + toArchive.CompressedSizeBytes;
 
@@ -889,7 +890,7 @@ namespace LocalFileBackupPlugin
             log.Debug($"Max S3 individual size: {maxIndividualSize}");
             log.Debug($"Size of this backup: {toArchive.CompressedSizeBytes}");
 
-            if (totalArchivedSize > maxTotalSize)
+            if (newTotalSizeAfterArchive > maxTotalSize)
             {
                 return RunningTask.FailureReason("The maximum storage pool size for S3 backups has been reached. Please delete some S3 backups or search for the \"S3 Backup Space Limit\" setting in the top right of AMP before archiving more.");
             }
@@ -1156,6 +1157,12 @@ namespace LocalFileBackupPlugin
                 // Extraction targets SourcePath, and the archive is read from the store under the
                 // manifest's file name.
                 await Utilities.ExtractZipArchiveAsync(Path.Combine(StorePath, toRestore.Filename), SourcePath, null, null, null, true, deleteAfter, task);
+                if (deleteAfter)
+                {
+                    // The temporary download is gone again, so the backup is remote only as before.
+                    toRestore.StoredLocally = false;
+                    WriteBackupsList();
+                }
                 task.End(TaskState.Completed);
                 BackupActionComplete?.Invoke(this, new BackupStatusChangeEventArgs(toRestore, BackupAction.Restore));
             }
@@ -1191,7 +1198,7 @@ namespace LocalFileBackupPlugin
             return localBackupList.Count() < settings.Limits.MaxBackupCount &&
                    totalSize < settings.Limits.MaxTotalSizeMB &&
                    totalSize + newBackupSize < settings.Limits.MaxTotalSizeMB ||
-                   AccountForCycling && DeletingWouldAllowCycling();
+                   AccountForCycling && DeletingWouldAllowCycling(newBackupSize);
         }
 
         #endregion
@@ -1417,7 +1424,7 @@ namespace LocalFileBackupPlugin
                 if (!MayTakeBackup(newBackupSize, false))
                 {
                     log.Info("Cycling Backups...");
-                    CycleBackups();
+                    CycleBackups(newBackupSize);
                 }
             }
 
@@ -1456,6 +1463,9 @@ namespace LocalFileBackupPlugin
                     {
                         if (task.CancelPending)
                         {
+                            // As on a failure, the partial zip is closed and removed.
+                            archive.Dispose();
+                            File.Delete(filePath);
                             task.End(TaskState.Stopped);
                             return;
                         }
@@ -1554,8 +1564,9 @@ namespace LocalFileBackupPlugin
                     log.Debug("Saving archive...");
                 }
 
-                // Hashing happens after the using block, so the archive is fully written and
-                // closed before SHA-1 is taken over the complete file.
+                // The size and the hash are taken after the using block, so the archive is fully
+                // written and closed before they are read from the complete file.
+                manifest.CompressedSizeBytes = new FileInfo(filePath).Length;
                 using (var sha = System.Security.Cryptography.SHA1.Create())
                 {
                     await using var stream = File.OpenRead(filePath);
@@ -1580,11 +1591,10 @@ namespace LocalFileBackupPlugin
                     }
                 }
 
-                if (!local)
+                if (!local && manifest.StoredRemotely)
                 {
-                    // For a remote-only backup the local copy is removed after upload. If the
-                    // upload failed, StoredRemotely is still false, so DeleteLocalBackup also
-                    // drops the manifest.
+                    // For a remote-only backup the local copy is removed after upload. If there
+                    // was no upload, or it failed, the local copy is the only one and is kept.
                     var deleteTask = DeleteLocalBackup(manifest, IsAutomatic: true);
                     if (!deleteTask.Status)
                     {
@@ -1666,8 +1676,9 @@ namespace LocalFileBackupPlugin
         /// Logic for determining what if any backups should be deleted from the store in order to make room.
         /// According to the configured replacement policy.
         /// </summary>
+        /// <param name="newBackupSize">MB of the new backup that the room is made for.</param>
         /// <returns>List of <see cref="BackupManifest" /> that should be deleted to make room</returns>
-        private List<BackupManifest> GetDeleteList()
+        private List<BackupManifest> GetDeleteList(long newBackupSize)
         {
             var none = new List<BackupManifest>();
 
@@ -1693,11 +1704,11 @@ namespace LocalFileBackupPlugin
 
             var toDelete = new List<BackupManifest>();
 
-            // Removes the oldest non-sticky local backups one at a time until usage drops below
-            // MaxTotalSizeMB. If the candidates run out first, an empty list is returned, meaning
-            // no solution, and nothing is deleted at all. Example: with a limit of 1000 MB, a
-            // usage of 1200 MB and oldest backups of 150 MB and 100 MB, the usage goes 1050 then
-            // 950, so both are returned.
+            // Removes the oldest non-sticky local backups one at a time until usage plus the new
+            // backup drops below MaxTotalSizeMB. If the candidates run out first, an empty list is
+            // returned, meaning no solution, and nothing is deleted at all. Example: with a limit
+            // of 1000 MB, a usage of 1200 MB, a new backup of 0 MB and oldest backups of 150 MB
+            // and 100 MB, the usage goes 1050 then 950, so both are returned.
             while (true)
             {
                 var deleteBackup = sorted.FirstOrDefault();
@@ -1712,11 +1723,11 @@ namespace LocalFileBackupPlugin
                 sorted.Remove(deleteBackup);
 
                 // ReplaceOldest may remove exactly one backup. If dropping the oldest one still
-                // leaves usage at or above the limit, the whole attempt counts as failed and an
-                // empty list is returned, rather than a partial list.
+                // leaves usage plus the new backup at or above the limit, the whole attempt counts
+                // as failed and an empty list is returned, rather than a partial list.
                 if (settings.Limits.ReplacePolicy == Settings.BackupReplacePolicy.ReplaceOldest)
                 {
-                    if (currentUsedSpace >= settings.Limits.MaxTotalSizeMB)
+                    if (currentUsedSpace + newBackupSize >= settings.Limits.MaxTotalSizeMB)
                     {
                         return new List<BackupManifest>();
                     }
@@ -1724,7 +1735,7 @@ namespace LocalFileBackupPlugin
                     return toDelete;
                 }
 
-                if (currentUsedSpace < settings.Limits.MaxTotalSizeMB)
+                if (currentUsedSpace + newBackupSize < settings.Limits.MaxTotalSizeMB)
                 {
                     break;
                 }
@@ -1736,9 +1747,9 @@ namespace LocalFileBackupPlugin
         /// <summary>
         /// Cycle and delete backups according to the determined <see cref="GetDeleteList"/>
         /// </summary>
-        private void CycleBackups()
+        private void CycleBackups(long newBackupSize)
         {
-            var toDelete = GetDeleteList();
+            var toDelete = GetDeleteList(newBackupSize);
             foreach (var b in toDelete)
             {
                 DeleteLocalBackup(b, IsAutomatic: true);
@@ -1750,11 +1761,11 @@ namespace LocalFileBackupPlugin
         /// to exceed the set <see cref="Settings.Limits"/> according to the configured <see cref="Settings.BackupReplacePolicy"/>.
         /// </summary>
         /// <returns>True if backups need to be cycled to accommodate a new backup</returns>
-        private bool DeletingWouldAllowCycling()
+        private bool DeletingWouldAllowCycling(long newBackupSize)
         {
             // An empty delete list means either that the policy forbids deleting or that no
             // combination of deletions fits. Both cases count as "cycling cannot help".
-            return GetDeleteList().Count != 0;
+            return GetDeleteList(newBackupSize).Count != 0;
         }
 
         /// <summary>

@@ -96,10 +96,10 @@ namespace LocalFileBackupPlugin.Tests
 
         public LocalFileBackupPluginTests(S3ServerFixture s3) => this.s3 = s3;
 
-        private object Settings(int maxCount = 28, int maxIndividualMB = 10140, int policy = 0, bool useS3 = false) => new
+        private object Settings(int maxCount = 28, int maxIndividualMB = 10140, int policy = 0, bool useS3 = false, int maxTotalMB = 20280) => new
         {
             Storage = new { StorePath = "STORE" },
-            Limits = new { MaxBackupCount = maxCount, MaxIndividualSizeMB = maxIndividualMB, ReplacePolicy = policy, QuiesceDelay = 0, ShutdownTimeout = 5 },
+            Limits = new { MaxBackupCount = maxCount, MaxIndividualSizeMB = maxIndividualMB, MaxTotalSizeMB = maxTotalMB, ReplacePolicy = policy, QuiesceDelay = 0, ShutdownTimeout = 5 },
             Cloud = new { UseS3Storage = useS3, S3ServiceURL = s3.Url, S3ForcePathStyle = true, S3AccessKey = "S3RVER", S3SecretKey = "S3RVER", S3AuthenticationRegion = "us-east-1", S3DisablePayloadSigning = true, S3BucketName = "b" + Guid.NewGuid().ToString("N")[..12] },
         };
 
@@ -198,6 +198,16 @@ namespace LocalFileBackupPlugin.Tests
             await b.Call("api.TakeBackup", "Title=new", "Description=", "Sticky=false");
             Assert.Equal(new[] { "new", "sticky" }, b.List.Select(m => m.Name));
             Assert.Equal(2, Directory.GetFiles(b.Store, "*.zip").Length);
+
+            // Cycling makes room for the new backup too: 2 + 2 MB stored, 3 MB more under a 5 MB
+            // limit, so both old backups go.
+            var sized = new Backups(Settings(policy: 2, maxTotalMB: 5));
+            File.WriteAllBytes(Path.Combine(sized.App, "large.bin"), new byte[2 << 20]);
+            await sized.Call("api.TakeBackup", "Title=first", "Description=", "Sticky=false");
+            await sized.Call("api.TakeBackup", "Title=second", "Description=", "Sticky=false");
+            File.WriteAllBytes(Path.Combine(sized.App, "large.bin"), new byte[3 << 20]);
+            Assert.True((await sized.Call("api.TakeBackup", "Title=third", "Description=", "Sticky=false")).Status);
+            Assert.Equal(new[] { "third" }, sized.List.Select(m => m.Name));
         }
 
         [Fact]
@@ -256,6 +266,9 @@ namespace LocalFileBackupPlugin.Tests
             File.WriteAllText(Path.Combine(b.App, "data.txt"), "changed");
             Assert.True((await b.Call("api.RestoreBackup", $"BackupId={id}")).Status);
             Assert.Equal("original", File.ReadAllText(Path.Combine(b.App, "data.txt")));
+            // The download for the restore is removed again, and the backup stays remote only.
+            Assert.False(b.List[0].StoredLocally);
+            Assert.Empty(Directory.GetFiles(b.Store, "*.zip"));
 
             var again = new Backups(settings, dir: Path.GetDirectoryName(b.App));
             var download = await again.Call("api.DownloadFromS3", $"BackupId={id}");
@@ -272,6 +285,12 @@ namespace LocalFileBackupPlugin.Tests
             Assert.True(remoteOnly.Status);
             var remote = b.List.Single(m => m.Name == "remote");
             Assert.True(remote.StoredRemotely && !remote.StoredLocally);
+
+            // With S3 off, a backup asked to be remote only keeps its local copy.
+            var noCloud = new Backups(Settings());
+            Assert.True((await noCloud.Call("api.TakeBackup", "Title=kept", "Description=", "Sticky=false", "Local=false", "S3=true")).Status);
+            Assert.True(Assert.Single(noCloud.List).StoredLocally);
+            Assert.Single(Directory.GetFiles(noCloud.Store, "*.zip"));
         }
 
         [Fact]
