@@ -82,6 +82,8 @@ namespace GallerelLogApiHost.Tests
             var error = JObject.Parse(body)["collection"]["error"];
             Assert.Equal("500", (string)error["code"]);
             Assert.StartsWith("Error: Get LogApi version, Exception:", (string)error["message"]);
+            // Inner exceptions are told by their messages, without stack traces.
+            Assert.DoesNotContain("  at ", (string)error["message"]);
         }
 
         [Fact]
@@ -124,6 +126,11 @@ namespace GallerelLogApiHost.Tests
 
             var garbage = JsonConvert.DeserializeObject<LogReceipt>(Send(HttpMethod.Post, "api/LogEvent", "not json").Body);
             Assert.Equal(LogReceiptStatus.Error, garbage.Status);
+            Assert.StartsWith("Log Event was not formated as a valid JSON", garbage.ErrorMessage);
+            // Any other failure is told by its message, without a stack trace.
+            var list = JsonConvert.DeserializeObject<LogReceipt>(Send(HttpMethod.Post, "api/LogEvent", "[]").Body);
+            Assert.Equal(LogReceiptStatus.Error, list.Status);
+            Assert.DoesNotContain("  at ", list.ErrorMessage);
             Assert.Empty(Stored);
         }
 

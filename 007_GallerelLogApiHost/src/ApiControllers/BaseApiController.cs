@@ -82,8 +82,8 @@ namespace Gallerel.LogApiHost.ApiControllers
 
 		/// <summary>
 		/// Recurses down the InnerException chain, appending each one. For A wrapping B wrapping C
-		/// the text becomes "msg, InnerException: 'B', InnerException: 'C'", and each interpolated
-		/// inner exception includes its own ToString output.
+		/// the text becomes "msg, InnerException: 'B', InnerException: 'C'", each with its message
+		/// only.
 		/// </summary>
 		internal string GetInnerException(string exceptionMessage, Exception exception)
 		{
@@ -91,7 +91,7 @@ namespace Gallerel.LogApiHost.ApiControllers
 
 			if (innerException != null)
 			{
-				exceptionMessage = string.Format("{0}, InnerException: '{1}'", exceptionMessage, innerException);
+				exceptionMessage = string.Format("{0}, InnerException: '{1}'", exceptionMessage, innerException.Message);
 
 				exceptionMessage = GetInnerException(exceptionMessage, innerException);
 			}

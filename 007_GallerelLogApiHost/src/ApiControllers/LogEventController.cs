@@ -200,16 +200,17 @@ namespace Gallerel.LogApiHost.ApiControllers
         {
             try
             {
-                var data = await LogEventInternal(new List<LogEvent> { logEvent }, isValidate);
+                var data = await LogEventInternal(logEvent == null ? null : new List<LogEvent> { logEvent }, isValidate);
 
                 // A single call is wrapped in a one-item list so both routes share
-                // LogEventInternal, and only the first receipt is returned.
+                // LogEventInternal, and only the first receipt is returned; an event that did not
+                // bind is passed on as null, so that the reason is found.
                 return Response_Json_FromObject(data.Item1, Request, data.Item2.FirstOrDefault());
             }
             catch (LogEventJsonException e)
             {
                 // The JSON exception message is written for clients; other exceptions below return
-                // the full ToString, stack trace included.
+                // their message only, the full exception going to the log.
                 var errorReceipt = new LogReceipt
                 {
                     Status = LogReceiptStatus.Error,
@@ -222,10 +223,11 @@ namespace Gallerel.LogApiHost.ApiControllers
             }
             catch (Exception e)
             {
+                log.Error("Log of Event failed", e);
                 var errorReceipt = new LogReceipt
                 {
                     Status = LogReceiptStatus.Error,
-                    ErrorMessage = e.ToString()
+                    ErrorMessage = e.Message
                 };
 
                 return Response_Json_FromObject(HttpStatusCode.InternalServerError, Request, errorReceipt);
@@ -254,10 +256,11 @@ namespace Gallerel.LogApiHost.ApiControllers
             }
             catch (Exception e)
             {
+                log.Error("Log of Event failed", e);
                 var errorReceipt = new LogReceipt
                 {
                     Status = LogReceiptStatus.Error,
-                    ErrorMessage = e.ToString()
+                    ErrorMessage = e.Message
                 };
 
                 return Response_Json_FromObject(HttpStatusCode.InternalServerError, Request, new List<LogReceipt> { errorReceipt });

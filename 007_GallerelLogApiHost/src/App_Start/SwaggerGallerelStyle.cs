@@ -24,9 +24,9 @@ namespace Gallerel.LogApiHost.App_Start
 				foreach (var path in oldPaths)
 				{
 					var newKey = path.Key.ToLower();
-					// Keys already lowercase are left where they are; only mixed-case routes are
-					// moved.
-					if (newKey != path.Key)
+					// Keys already lowercase are left where they are; only mixed-case routes whose
+					// lowercase form is still free are moved.
+					if (newKey != path.Key && !oldPaths.ContainsKey(newKey) && !newPaths.ContainsKey(newKey))
 					{
 						keysToRemove.Add(path.Key);
 						newPaths.Add(newKey, path.Value);
@@ -36,8 +36,8 @@ namespace Gallerel.LogApiHost.App_Start
 				// Add the new paths to the definitions
 				foreach (var newPath in newPaths)
 				{
-					// Two routes differing only in case lower to the same key, and Add then throws
-					// on the duplicate.
+					// A lowercase key that was taken kept its mixed-case route, so Add meets no
+					// duplicate.
 					swaggerDoc.paths.Add(newPath.Key, newPath.Value);
 				}
 
