@@ -6,6 +6,7 @@ using System.Threading;
 using Gallerel.Service.LoggingService.Helpers;
 using IBSS.Libraries.Common;
 using IBSS.Libraries.Model.Config;
+using IBSS.Libraries.Model.Config.SystemParameters;
 using IBSS.Libraries.Model.Log;
 using Tests.Shared;
 using Xunit;
@@ -20,11 +21,20 @@ namespace LoggingService.Tests
     /// </summary>
     public sealed class ServiceFixture : MonoService
     {
-        public ServiceFixture() : base("logging", "Gallerel.Service.LoggingService.exe", "LoggingService.log")
+        public ServiceFixture() : this(false) { }
+
+        /// <summary>
+        /// With movedInstall, the configured plugins folder is an old install's that is gone, and
+        /// the plugins are in the new install's folder beside it.
+        /// </summary>
+        internal ServiceFixture(bool movedInstall) : base("logging", "Gallerel.Service.LoggingService.exe", "LoggingService.log")
         {
-            Directory.CreateDirectory(Path.Combine(Folder, "plugins"));
-            File.Copy(Path.Combine(Folder, "LoggingService.Tests.Plugin.dll"), Path.Combine(Folder, "plugins", "LoggingService.Tests.Plugin.dll"));
-            File.WriteAllText(Path.Combine(Folder, "plugins", "Broken.dll"), "not an assembly");
+            var plugins = Path.Combine(Folder, movedInstall ? "Logging Service" : "", "plugins");
+            if (movedInstall)
+                Store.Update<SystemParameter>("SystemParameters", rows => rows.Single(p => p.Key == "SearchFieldExpressionTypesPluginFolder").Value = Path.Combine(Folder, "IM Logging Service", "plugins"));
+            Directory.CreateDirectory(plugins);
+            File.Copy(Path.Combine(Folder, "LoggingService.Tests.Plugin.dll"), Path.Combine(plugins, "LoggingService.Tests.Plugin.dll"));
+            File.WriteAllText(Path.Combine(plugins, "Broken.dll"), "not an assembly");
             Start("EventProcessingActiveDatabaseWorkItem: the product key");
         }
     }
@@ -45,6 +55,14 @@ namespace LoggingService.Tests
             Assert.Equal("Upper case", type.Name);
             Assert.Equal(new Guid("7d5f2e1c-6a4b-4c39-9c55-2f0a8c7b1e11"), type.PluginGUID);
             Assert.Single(Audits, a => a.StartsWith("Could not load Search Field plugin \"Broken\""));
+
+            // An old install's folder that is gone is followed to the new install's, which is
+            // saved and scanned.
+            using (var moved = new ServiceFixture(movedInstall: true))
+            {
+                Assert.Equal("Upper case", Assert.Single(moved.Store.Read<SearchFieldExpressionType>("SearchFieldExpressionTypes")).Name);
+                Assert.Equal(Path.Combine(moved.Folder, "Logging Service", "plugins"), moved.Store.Read<SystemParameter>("SystemParameters").Single(p => p.Key == "SearchFieldExpressionTypesPluginFolder").Value);
+            }
         }
 
         [Fact]

@@ -38,6 +38,7 @@ namespace Gallerel.Service.LoggingService.Helpers
 
         private StreamReader _cachedMessageBody;
         private string _cachedMessageBodyId;
+        private MessageDataPartStream _cachedMessagePartStream;
 
         private readonly string _connectionString;
         private readonly string _domainUser;
@@ -339,8 +340,9 @@ namespace Gallerel.Service.LoggingService.Helpers
 
                 defaultContextPropertyValues.MessageTypeId = CreateMessageTypeIfNotExists(logAuditHelper, null, ref eventToProcess);
 
-                // Counting and the status update share one transaction. A failure in either is
-                // swallowed, and that event is skipped for this run.
+                // Counting and the status update share one transaction. As in ProcessMessage, a
+                // failure in either is logged and the event recorded as Failed outside it, so the
+                // event is not selected again.
                 using (TransactionScope tc = new TransactionScope(TransactionScopeOption.Required))
                 {
                     CountAndAddToMetrics(eventToProcess, defaultContextPropertyValues);
@@ -350,8 +352,17 @@ namespace Gallerel.Service.LoggingService.Helpers
                     tc.Complete();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                var message = string.Format("Failed to count event in Log database [{0}].[{1}], EventId='{2}', MessageGUID='{3}', Error: {4}", eventToProcess.LogDatabase.Server, eventToProcess.LogDatabase.Database, eventToProcess.EventId, eventToProcess.MessageGUID, ex.Message);
+
+                _log.Error(message, ex);
+
+                _auditManager.Save(logAuditHelper.CreateLog(message, LogAuditStatus.Error, LogAuditLevel.Error));
+
+                defaultContextPropertyValues.ProcessingState = ProcessingState.Failed;
+
+                _eventManager.UpdateProcessedEvent(eventToProcess, defaultContextPropertyValues);
             }
 
             return statistics;
@@ -1058,8 +1069,9 @@ namespace Gallerel.Service.LoggingService.Helpers
             {
             }
 
-            // The body is read to the end once here and shared by the JSON and EDIFACT attempts.
-            var bodyString = GetMessageStreamReader(messageToProcess, bodyToProcess).ReadToEnd();
+            // The body is read to the end once here and shared by the JSON and EDIFACT attempts; a
+            // body with no content gives null, which both attempts reject.
+            var bodyString = GetMessageStreamReader(messageToProcess, bodyToProcess)?.ReadToEnd();
 
             try
             {
@@ -1104,8 +1116,9 @@ namespace Gallerel.Service.LoggingService.Helpers
 
                         // Field names in the configured format become positional placeholders. For
                         // example, "{MessageType}_{MessageVersionNumber}" becomes "{1}_{2}" and is
-                        // then filled from the UNH parts.
-                        stringFormat = stringFormat.Replace("MessageReferenceNumber", "0").Replace("MessageType", "1").Replace("MessageVersionNumber", "2").Replace("MessageReleaseNumber", "3").Replace("ControllingAgencyCoded", "4").Replace("AssociationAssignedCode", "5").Replace("CodeListDirectoryVersionNumber", "6").Replace("MessageTypeSubFunctionIdentification", "7");
+                        // then filled from the UNH parts. MessageTypeSubFunctionIdentification goes
+                        // first, since it holds the shorter MessageType.
+                        stringFormat = stringFormat.Replace("MessageTypeSubFunctionIdentification", "7").Replace("MessageReferenceNumber", "0").Replace("MessageType", "1").Replace("MessageVersionNumber", "2").Replace("MessageReleaseNumber", "3").Replace("ControllingAgencyCoded", "4").Replace("AssociationAssignedCode", "5").Replace("CodeListDirectoryVersionNumber", "6");
 
                         // Now replace the placeholders using values from current message
                         messageTypeName = string.Format(stringFormat, unhParts["MessageReferenceNumber"], unhParts["MessageType"], unhParts["MessageVersionNumber"], unhParts["MessageReleaseNumber"], unhParts["ControllingAgencyCoded"], unhParts["AssociationAssignedCode"], unhParts["CodeListDirectoryVersionNumber"], unhParts["MessageTypeSubFunctionIdentification"]);
@@ -1357,7 +1370,7 @@ namespace Gallerel.Service.LoggingService.Helpers
 
                             if (!searchFieldExpression.IsGlobal && !searchFieldExpression.SuppressWarnings)
                             {
-                                defaultContextPropertyValues.ProcessingState = ProcessingState.CompletedWithWarnings;
+                                defaultContextPropertyValues.ProcessingState = SetCompletedWithWarnings(defaultContextPropertyValues);
                                 if (!_isTest)
                                 {
                                     // Skip log errors/exceptions IN Test Mode since we are not asserting using Exceptions!
@@ -1856,16 +1869,24 @@ namespace Gallerel.Service.LoggingService.Helpers
                 _cachedMessageBody.BaseStream.CanRead && _cachedMessageBody.BaseStream.CanSeek)
             {
                 // Earlier readers such as the size check or the XML probe leave the position at
-                // the end. Rewinding here lets each later reader start from the first byte.
+                // the end. Rewinding here, and dropping what the reader buffered, lets each later
+                // reader start from the first byte.
                 _cachedMessageBody.BaseStream.Position = 0;
+                _cachedMessageBody.DiscardBufferedData();
                 return _cachedMessageBody;
             }
+
+            // The previous body's reader, and the part stream behind it, are released first.
+            _cachedMessageBody?.Dispose();
+            _cachedMessagePartStream?.Dispose();
+            _cachedMessagePartStream = null;
 
             StreamReader streamReader;
 
             if (bodyToProcess.IsFragmented)
             {
-                streamReader = new MessageDataPartStream(_connectionString, messageToProcess.MessageGUID.Value, _domainUser, messageToProcess.LogDatabase).GetMessageBodyStream();
+                _cachedMessagePartStream = new MessageDataPartStream(_connectionString, messageToProcess.MessageGUID.Value, _domainUser, messageToProcess.LogDatabase);
+                streamReader = _cachedMessagePartStream.GetMessageBodyStream();
             }
             else
             {

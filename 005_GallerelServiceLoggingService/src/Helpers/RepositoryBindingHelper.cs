@@ -418,14 +418,13 @@ namespace Gallerel.Service.LoggingService.Helpers
                     {
                         var updated = false;
                         contractDb.Integrations = AddIntegrationIfNotFound(contractDb.Integrations, integrationDb, updated: ref updated);
-                        // The contract's single transport contract is wrapped in a list to reuse
-                        // the list helper; Single expects the helper to return exactly one item,
-                        // so a name mismatch that appends a second one throws here and the whole
-                        // binding is audited as failed.
+                        // The contract's single transport contract, if any, is wrapped in a list to
+                        // reuse the list helper; its last item is the one it matched and updated, or
+                        // the one it appended when the name differs or the contract has none.
                         contractDb.TransportContract = this.CreateOrUpdateTransportContract(
                             messageToProcess, messageTypeId, repositoryBinding,
-                            transportContracts: new List<TransportContract>() { contractDb.TransportContract },
-                            updated: ref updated).Single();
+                            transportContracts: contractDb.TransportContract == null ? null : new List<TransportContract>() { contractDb.TransportContract },
+                            updated: ref updated).Last();
                         serviceDb = CreateServiceIfNotExists(
                             bindService: repositoryBinding.Contract.Service,
                             integrations: integrations,
@@ -556,11 +555,11 @@ namespace Gallerel.Service.LoggingService.Helpers
                         addItemFactory: () => this._serviceManager.GetByName(
                             ourSystemName: externalServiceRelation.Name),
                         expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
-                    // Unlike internal relations, a created external service is not written back to
-                    // the cache, so the cached null under its key can stay for up to five minutes;
-                    // during that time further events may save the same name again.
+                    // The cached miss is dropped once the external service is created, so the next
+                    // event finds the saved service instead of saving the same name again.
                     if (relatedService == null)
                     {
+                        this._cache.Remove(key: "Service_" + externalServiceRelation.Name);
                         var systemDb = CreateSystemIfNotExists(externalServiceRelation.System, logAuditHelper.CorrelationId);
                         // The created service gets the opposite direction of the bound service, so
                         // that a relation from it to the bound service can pass the direction
@@ -649,14 +648,13 @@ namespace Gallerel.Service.LoggingService.Helpers
         }
 
         /// <summary>
-        /// Appends the integration only when no entry matches it by id, setting updated. The
-        /// integration may be null when none was resolved; how the comparer handles null is up to
-        /// the comparer.
+        /// Appends the integration only when no entry matches it by id, setting updated. A null
+        /// integration, when none was resolved, leaves the list as it is.
         /// </summary>
         private List<Integration> AddIntegrationIfNotFound(List<Integration> integrations, Integration integration, ref bool updated)
         {
             var comparer = new Integration_Id_Comparer();
-            if (!integrations.Any(i => comparer.Equals(i, integration)))
+            if (integration != null && !integrations.Any(i => comparer.Equals(i, integration)))
             {
                 integrations.Add(integration);
                 updated = true;
@@ -721,9 +719,9 @@ namespace Gallerel.Service.LoggingService.Helpers
                         addItemFactory: () => this._integrationManager.GetByName(
                             name: bindIntegration.Name),
                         expires: DateTimeOffset.Now.AddMinutes(minutes: 5));
-                // When creation is off or the integration exists, the cached entry is dropped, so
-                // the next event reads it from the repository again; a missing integration then
-                // stays null.
+                // The cached entry is dropped in every case, so the next event reads it from the
+                // repository again, a created integration included; a missing integration that
+                // may not be created stays null.
                 if (integrationDb == null && this.BindingOperationsOnIntegrations.Create)
                 {
                     integrationDb = this._integrationManager.Save(
@@ -736,6 +734,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                             Contracts = new List<Contract>()
                         },
                         correlationId: logAuditHelper.CorrelationId);
+                    this._cache.Remove(key: "Integration_" + bindIntegration.Name);
                 }
                 else
                 {
@@ -1087,8 +1086,9 @@ namespace Gallerel.Service.LoggingService.Helpers
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                log.Warn("Failed to resolve the service direction, Error is used", ex);
             }
 
             return (newDirection ?? Direction.Error);

@@ -104,7 +104,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
                             // Cached tracking dates are gathered only for databases whose end date
                             // falls inside the missing-events window. For older ones the list
                             // stays null rather than empty.
-                            if (logDatabase.EndDate > DateTime.Now.AddDays(-missingEventsDays))
+                            if (logDatabase.EndDate > DateTime.UtcNow.AddDays(-missingEventsDays))
                             {
                                 lastDatesTracked = new List<LastDateTimeForTracked>();
 

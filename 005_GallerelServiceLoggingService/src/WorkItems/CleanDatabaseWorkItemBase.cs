@@ -42,13 +42,13 @@ namespace Gallerel.Service.LoggingService.WorkItems
 
         /// <summary>
         /// Returns the time left until now plus hours, measured on the time of day. With hours 1
-        /// and now 10:00, a check at 10:20 waits 40 minutes and one at 11:00 throws. From 23:00 on
-        /// a flat hour is returned, since adding hours could pass midnight and never compare as
-        /// later.
+        /// and now 10:00, a check at 10:20 waits 40 minutes and one at 11:00 throws. From 24 - hours
+        /// o'clock on a flat hour is returned, since adding hours would pass midnight and never
+        /// compare as later.
         /// </summary>
         protected TimeSpan GetMaxWaitTime(TimeSpan now)
         {
-            if (now < TimeSpan.FromHours(23))
+            if (now < TimeSpan.FromHours(24 - hours))
             {
                 TimeSpan maxtime = now.Add(TimeSpan.FromHours(hours));
 

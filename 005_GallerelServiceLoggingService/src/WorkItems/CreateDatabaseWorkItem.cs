@@ -703,7 +703,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
 
                 // When the failure marker is found, only the text after it is kept for the
                 // exception message.
-                if (indexAfterStart < output.Length)
+                if (output.Contains(searchStringToIndex) && indexAfterStart < output.Length)
                 {
                     newOutput = output.Substring(indexAfterStart);
                 }

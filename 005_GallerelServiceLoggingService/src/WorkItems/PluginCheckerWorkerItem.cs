@@ -36,7 +36,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
         private readonly IServiceSettings _settings;
 
         // Value retrieved from the SystemParameter with key SearchFieldExpressionTypesPluginFolder.
-        private readonly string _searchFieldExpressionTypesPluginFolderValue;
+        private string _searchFieldExpressionTypesPluginFolderValue;
 
         /// <summary>
         /// The plugin list is held by reference, so plugins added in Run land in the caller's list.
@@ -99,8 +99,8 @@ namespace Gallerel.Service.LoggingService.WorkItems
         /// Only acts when the parent of the configured folder is named "IM Logging Service"
         /// (case-insensitive). For example, a configured value of C:\Program Files\IM Logging
         /// Service\plugins is checked against C:\Program Files\Logging Service\plugins. When that
-        /// folder exists it is saved as the new parameter value. Otherwise the input flag is
-        /// returned unchanged.
+        /// folder exists it is saved as the new parameter value and is the folder scanned.
+        /// Otherwise the input flag is returned unchanged.
         /// </summary>
         private bool UpdatePluginsFolderToGallerel5from4(bool foundFolder)
         {
@@ -123,6 +123,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
                     systemParameter.Value = gallerel5FolderPath;
 
                     systemParameterManager.Save(systemParameter, SequentialGuid.NewSequentialGuid());
+                    _searchFieldExpressionTypesPluginFolderValue = gallerel5FolderPath;
                 }
             }
 
