@@ -95,7 +95,7 @@ namespace Gallerel.Service.MonitoringService
 
                 // The Windows event log gets its own entry here because log4net may not be
                 // configured when the constructor fails.
-                var _eventLog = new System.Diagnostics.EventLog
+                using var _eventLog = new System.Diagnostics.EventLog
                 {
                     Source = _settings.ServiceName
                 };

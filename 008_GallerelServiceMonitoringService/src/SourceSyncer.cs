@@ -216,7 +216,7 @@ namespace Gallerel.Service.MonitoringService
             // lands in the catch with HttpStatusCode set, Exception set and Result left null.
             try
             {
-                var wrp = wrq.GetResponse();
+                using var wrp = wrq.GetResponse();
                 var body = new StreamReader(wrp.GetResponseStream()).ReadToEnd();
                 var eTag = wrp.Headers.Get("ETag");
 
@@ -357,7 +357,7 @@ namespace Gallerel.Service.MonitoringService
 
             try
             {
-                var wrp = wrq.GetResponse();
+                using var wrp = wrq.GetResponse();
                 var body = new StreamReader(wrp.GetResponseStream()).ReadToEnd();
 
                 var eTag = wrp.Headers.Get("ETag");
@@ -534,7 +534,7 @@ namespace Gallerel.Service.MonitoringService
         {
             if (oldResource.ResourceId.HasValue)
             {
-                resourcesWereUpdated = UpdateOldStatus(oldResource, _monitorViewManager.GetMonitorViewsByResource(oldResource.ResourceId.Value).ToList());
+                resourcesWereUpdated |= UpdateOldStatus(oldResource, _monitorViewManager.GetMonitorViewsByResource(oldResource.ResourceId.Value).ToList());
                 return true;
             }
             return false;
@@ -941,12 +941,14 @@ namespace Gallerel.Service.MonitoringService
 
             var monitorViewsStatus = _monitorViewManager.GetAllStatus();
 
-            // The dictionary is used only as a set of view ids in maintenance. ToDictionary throws
-            // if one view appears under two notifications.
+            // The dictionary is used only as a set of view ids in maintenance; a view under several
+            // notifications is taken once.
             var monitorViewsInMaintenanceMode = _userNotificationManager.GetByMonitorViewIds(null, null, true)
                 .SelectMany(a => a.MonitorViews)
                 .Where(mv => mv.MonitorViewId.HasValue)
-                .ToDictionary(mv => mv.MonitorViewId.Value, mv => true);
+                .Select(mv => mv.MonitorViewId.Value)
+                .Distinct()
+                .ToDictionary(id => id, id => true);
 
             foreach (var changedResource in changedResources)
             {

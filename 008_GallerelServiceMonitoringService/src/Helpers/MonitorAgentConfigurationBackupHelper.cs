@@ -75,11 +75,11 @@ namespace Gallerel.Service.MonitoringService.Helpers
 
             try
             {
-                var resp = webRequest.GetResponse() as HttpWebResponse;
+                using var resp = webRequest.GetResponse() as HttpWebResponse;
 
                 var respStream = resp.GetResponseStream();
 
-                var reader = new StreamReader(respStream);
+                using var reader = new StreamReader(respStream);
 
                 var respStr = reader.ReadToEnd();
 
@@ -136,6 +136,8 @@ namespace Gallerel.Service.MonitoringService.Helpers
 
                     }
                     serverData.HttpStatusCode = status;
+                    // The error response holds the connection until it is closed.
+                    webEx.Response.Close();
                 }
                 else
                 {
@@ -209,11 +211,11 @@ namespace Gallerel.Service.MonitoringService.Helpers
 
             try
             {
-                var resp = webRequest.GetResponse() as HttpWebResponse;
+                using var resp = webRequest.GetResponse() as HttpWebResponse;
 
                 var respStream = resp.GetResponseStream();
 
-                var reader = new StreamReader(respStream);
+                using var reader = new StreamReader(respStream);
 
                 var respStr = reader.ReadToEnd();
 
@@ -259,6 +261,8 @@ namespace Gallerel.Service.MonitoringService.Helpers
                     }
 
                     serverData.HttpStatusCode = status;
+                    // The error response holds the connection until it is closed.
+                    webEx.Response.Close();
                 }
                 else
                 {

@@ -92,8 +92,9 @@ namespace Gallerel.Service.MonitoringService.WorkItems
                     //Remove stopped workeritems
                     foreach (var wkSourceKey in _sourceSynchronizerWorkerItems.Where(f => !sources.Any(s => s.MonitorAgentId == f.Key)).Select(f => f.Key).ToList())
                     {
-                        // This only drops the reference; the removed worker item is neither
-                        // stopped nor taken out of workItemController here.
+                        // The worker item of an agent that is no longer active is stopped before
+                        // its reference is dropped, so it polls no more.
+                        _sourceSynchronizerWorkerItems[wkSourceKey].Stop();
                         _sourceSynchronizerWorkerItems.Remove(wkSourceKey);
                     }
 
