@@ -134,10 +134,11 @@ namespace ModuleShared
 
             if (Metrics != null)
             {
+                // Entries are combined with XOR, so their order changes the hash no more than it
+                // changes Equals.
                 foreach (var kvp in Metrics)
                 {
-                    hash = hash * 397 ^ kvp.Key.GetHashCode();
-                    hash = hash * 397 ^ (kvp.Value?.GetHashCode() ?? 0);
+                    hash ^= kvp.Key.GetHashCode() * 397 ^ (kvp.Value?.GetHashCode() ?? 0);
                 }
             }
 

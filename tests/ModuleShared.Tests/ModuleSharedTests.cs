@@ -271,6 +271,9 @@ namespace ModuleShared.Tests
             var same = new MetricsInfoPacket(packet.InstanceID, packet.State, packet.Metrics, packet.Uptime);
             Assert.True(packet.Equals(same));
             Assert.Equal(packet.GetHashCode(), same.GetHashCode());
+            var reordered = new MetricsInfoPacket(packet.InstanceID, packet.State, packet.Metrics.Reverse().ToDictionary(m => m.Key, m => m.Value), packet.Uptime);
+            Assert.True(packet.Equals(reordered));
+            Assert.Equal(packet.GetHashCode(), reordered.GetHashCode());
             Assert.False(packet.Equals(new MetricsInfoPacket(packet.InstanceID, ApplicationState.Stopped, packet.Metrics, packet.Uptime)));
             Assert.False(packet.Equals(new MetricsInfoPacket(Guid.NewGuid(), packet.State, packet.Metrics, packet.Uptime)));
         }
