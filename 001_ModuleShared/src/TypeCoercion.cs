@@ -199,7 +199,7 @@ public static class TypeCoercion
 				ReadOnlySpan<char> sp = s.AsSpan().Trim();
 				return sp.Length == 1 ? sp[0] : null;
 			},
-			_ => (Func<string, object?>)(s => { try { return Convert.ChangeType(s, intoType, Culture); } catch { return null; } })
+			_ => (Func<string, object?>)(s => { try { return Convert.ChangeType(s, intoType); } catch { return null; } })
 		};
 	}
 
