@@ -71,7 +71,7 @@ namespace ModuleShared
             return receivedHmacSignature != null && CryptographicOperations.FixedTimeEquals(hmac, receivedHmacSignature);
         }
 
-        public static MetricsInfoPacket Parse(byte[] packet, Func<Guid, string> HMAKKeySource)
+        public static MetricsInfoPacket Parse(byte[] packet, Func<Guid, string> HMACKeySource)
         {
             try
             {
@@ -88,7 +88,7 @@ namespace ModuleShared
 
                     if (headerString != "AMP64")
                     {
-                        return (AllowLegacyPacketParsing && HMAKKeySource == null) ? JsonConvert.DeserializeObject<MetricsInfoPacket>(Encoding.UTF8.GetString(packet)) : null;
+                        return (AllowLegacyPacketParsing && HMACKeySource == null) ? JsonConvert.DeserializeObject<MetricsInfoPacket>(Encoding.UTF8.GetString(packet)) : null;
                     }
 
                     int hashLength = reader.ReadInt32(); // Read the HMAC length
@@ -99,12 +99,12 @@ namespace ModuleShared
 
                     MetricsInfoPacket result = JsonConvert.DeserializeObject<MetricsInfoPacket>(jsonString);
 
-                    if (HMAKKeySource == null)
+                    if (HMACKeySource == null)
                     {
                         return result;
                     }
 
-                    string hmacKey = HMAKKeySource(result.InstanceID);
+                    string hmacKey = HMACKeySource(result.InstanceID);
                     if (hmacKey == null)
                     {
                         return null;

@@ -22,7 +22,7 @@ namespace ModuleShared
         private bool MetricsSetup = false;
         private readonly SemaphoreSlim sendlock = new SemaphoreSlim(1, 1);
 
-        public MetricsInfoPublisher(IApplicationWrapper app, IPlatformInfo platform, IAMPInstanceInfo instance, ILogger log, string Host, int Port, string HMAKPSK, int ReportingInterval = 5000)
+        public MetricsInfoPublisher(IApplicationWrapper app, IPlatformInfo platform, IAMPInstanceInfo instance, ILogger log, string Host, int Port, string HMACPSK, int ReportingInterval = 5000)
         {
             this.app = app;
             userList = app as IHasSimpleUserList ?? throw new ArgumentException("App must have a user list");
@@ -31,7 +31,7 @@ namespace ModuleShared
             this.log = log;
             host = Host;
             port = Port;
-            PSK = HMAKPSK;
+            PSK = HMACPSK;
             reportingInterval = Math.Max(ReportingInterval, 500);
 
             app.StateChanged += App_StateChanged;

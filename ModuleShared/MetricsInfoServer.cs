@@ -16,11 +16,11 @@ namespace ModuleShared
         private readonly ILogger log;
         private readonly Func<Guid, string> keySource;
 
-        public MetricsInfoServer(int Port, ILogger log, Func<Guid, string> HMAKKeySource)
+        public MetricsInfoServer(int Port, ILogger log, Func<Guid, string> HMACKeySource)
         {
             port = Port;
             this.log = log;
-            keySource = HMAKKeySource;
+            keySource = HMACKeySource;
         }
 
         public bool Init()
