@@ -9,9 +9,9 @@ public class ThrottledStream : Stream
     private readonly Stream _baseStream;
 
     [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private readonly int _DownloadSpeedKbps;
+    private readonly int _readBytesPerSecond;
     [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private readonly int _UploadSpeedKbps;
+    private readonly int _writeBytesPerSecond;
 
     private long _readBytesThisInterval = 0;
     private long _writeBytesThisInterval = 0;
@@ -25,8 +25,8 @@ public class ThrottledStream : Stream
     /// </summary>
     public ThrottledStream(Stream baseStream, int readBytesPerSec, int writeBytesPerSec)
     {
-        _DownloadSpeedKbps = readBytesPerSec;
-        _UploadSpeedKbps = writeBytesPerSec;
+        _readBytesPerSecond = readBytesPerSec;
+        _writeBytesPerSecond = writeBytesPerSec;
         _baseStream = baseStream ?? throw new ArgumentNullException(nameof(baseStream));
         _readIntervalStart = DateTime.UtcNow;
         _writeIntervalStart = DateTime.UtcNow;
@@ -41,7 +41,7 @@ public class ThrottledStream : Stream
 
     public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
     {
-        if (_DownloadSpeedKbps > 0)
+        if (_readBytesPerSecond > 0)
         {
             var now = DateTime.UtcNow;
             var elapsed = (now - _readIntervalStart).TotalSeconds;
@@ -53,7 +53,7 @@ public class ThrottledStream : Stream
 
             // If this request would exceed the budget, the call waits out the rest of the current
             // second and then starts a new window.
-            if (_readBytesThisInterval + buffer.Length > _DownloadSpeedKbps)
+            if (_readBytesThisInterval + buffer.Length > _readBytesPerSecond)
             {
                 var waitTime = 1 - elapsed;
                 if (waitTime > 0) await Task.Delay((int)(waitTime * 1000), cancellationToken);
@@ -70,7 +70,7 @@ public class ThrottledStream : Stream
 
     public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
     {
-        if (_UploadSpeedKbps > 0)
+        if (_writeBytesPerSecond > 0)
         {
             var now = DateTime.UtcNow;
             var elapsed = (now - _writeIntervalStart).TotalSeconds;
@@ -80,7 +80,7 @@ public class ThrottledStream : Stream
                 _writeBytesThisInterval = 0;
             }
 
-            if (_writeBytesThisInterval + buffer.Length > _UploadSpeedKbps)
+            if (_writeBytesThisInterval + buffer.Length > _writeBytesPerSecond)
             {
                 var waitTime = 1 - elapsed;
                 if (waitTime > 0) await Task.Delay((int)(waitTime * 1000), cancellationToken);
@@ -143,7 +143,7 @@ public class ThrottledStream : Stream
 
     public override int Read(Span<byte> buffer)
     {
-        Throttle(ref _readIntervalStart, ref _readBytesThisInterval, _DownloadSpeedKbps, buffer.Length);
+        Throttle(ref _readIntervalStart, ref _readBytesThisInterval, _readBytesPerSecond, buffer.Length);
         var bytesRead = _baseStream.Read(buffer);
         _readBytesThisInterval += bytesRead;
         return bytesRead;
@@ -155,7 +155,7 @@ public class ThrottledStream : Stream
         if (offset < 0 || count < 0 || offset + count > buffer.Length)
             throw new ArgumentOutOfRangeException(nameof(buffer), "Offset + Count is outside of the range of the buffer length.");
 
-        Throttle(ref _readIntervalStart, ref _readBytesThisInterval, _DownloadSpeedKbps, count);
+        Throttle(ref _readIntervalStart, ref _readBytesThisInterval, _readBytesPerSecond, count);
         var bytesRead = _baseStream.Read(buffer, offset, count);
         _readBytesThisInterval += bytesRead;
         return bytesRead;
@@ -163,7 +163,7 @@ public class ThrottledStream : Stream
 
     public override void Write(ReadOnlySpan<byte> buffer)
     {
-        Throttle(ref _writeIntervalStart, ref _writeBytesThisInterval, _UploadSpeedKbps, buffer.Length);
+        Throttle(ref _writeIntervalStart, ref _writeBytesThisInterval, _writeBytesPerSecond, buffer.Length);
         _baseStream.Write(buffer);
         _writeBytesThisInterval += buffer.Length;
     }
@@ -174,7 +174,7 @@ public class ThrottledStream : Stream
         if (offset < 0 || count < 0 || offset + count > buffer.Length)
             throw new ArgumentOutOfRangeException(nameof(buffer), "Offset + Count is outside of the range of the buffer length.");
 
-        Throttle(ref _writeIntervalStart, ref _writeBytesThisInterval, _UploadSpeedKbps, count);
+        Throttle(ref _writeIntervalStart, ref _writeBytesThisInterval, _writeBytesPerSecond, count);
         _baseStream.Write(buffer, offset, count);
         _writeBytesThisInterval += count;
     }
