@@ -79,11 +79,11 @@ namespace ModuleShared
 
         public void Activity(FormattableString message) => Activity((RawString)message);
 
-        public void Chat(string who, FormattableString message) => Chat(who, (RawString)message.ToString());
+        public void Chat(string who, FormattableString message) => Chat(who, message.ToString());
 
         public void Debug(FormattableString message) => Debug((RawString)message);
 
-        public void Developer(FormattableString message) => Developer((RawString)message.ToString());
+        public void Developer(FormattableString message) => Developer(message.ToString());
 
         public void Error(FormattableString message) => Error((RawString)message);
 

@@ -8,7 +8,7 @@ namespace ModuleShared
         public int MaxValue { get; set; } = 0;
         public int Percent
         {
-            get => (RawValue > 0 && MaxValue >= RawValue) ? (int)(((float)RawValue / (float)MaxValue) * 100f) : 0;
+            get => (RawValue > 0 && MaxValue >= RawValue) ? (int)((float)RawValue / MaxValue * 100f) : 0;
         }
 
         public string Color { get; set; } = null;

@@ -60,8 +60,7 @@ namespace ModuleShared
 
             using (HMACSHA256 hmac = new HMACSHA256(keyBytes))
             {
-                byte[] hashmessage = hmac.ComputeHash(messageBytes);
-                return hashmessage;
+                return hmac.ComputeHash(messageBytes);
             }
         }
 

@@ -130,7 +130,7 @@ namespace ModuleShared
             }
             catch (Exception ex)
             {
-                log.Debug((RawString)"Exception posting server metrics.");
+                log.Debug("Exception posting server metrics.");
                 log.WriteException(ex);
             }
             finally

@@ -20,7 +20,7 @@ namespace ModuleShared
 
         }
 
-        public void Chat(string who, FormattableString message) => Chat(who, (RawString)message.ToString());
+        public void Chat(string who, FormattableString message) => Chat(who, message.ToString());
 
         public void Debug(RawString message)
         {
@@ -34,7 +34,7 @@ namespace ModuleShared
 
         }
 
-        public void Developer(FormattableString message) => Developer((RawString)message.ToString());
+        public void Developer(FormattableString message) => Developer(message.ToString());
 
         public void Error(RawString message)
         {
@@ -76,7 +76,7 @@ namespace ModuleShared
 
         }
 
-        public void ConsoleOutput(FormattableString message) => ConsoleOutput((RawString)message.ToString());
+        public void ConsoleOutput(FormattableString message) => ConsoleOutput(message.ToString());
 
         public string Query(string Prompt, string DefaultValue = "", bool Hidden = false)
         {

@@ -25,8 +25,7 @@ public static partial class ProcessExtensions
             {
                 return null;
             }
-            var parentProc = Process.GetProcessById(parentPID);
-            return parentProc;
+            return Process.GetProcessById(parentPID);
         }
         catch
         {
@@ -49,8 +48,7 @@ public static partial class ProcessExtensions
             using var result = item.Current;
 
             uint parentPID = (uint)result["ParentProcessId"];
-            var parent = Process.GetProcessById((int)parentPID);
-            return parent;
+            return Process.GetProcessById((int)parentPID);
         }
         catch
         {

@@ -19,8 +19,7 @@ namespace ModuleShared
 
         public override void WriteJson(JsonWriter writer, SimpleTimespan? value, JsonSerializer serializer)
         {
-            string output = value.ToString();
-            writer.WriteValue(output);
+            writer.WriteValue(value.ToString());
         }
     }
 }

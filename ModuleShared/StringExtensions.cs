@@ -17,15 +17,13 @@ public static partial class StringExtensions
 
     public static bool Match(this string check, string pattern, out Match match)
     {
-        var m = Regex.Match(check ?? "", pattern);
-        match = m;
-        return m.Success;
+        match = Regex.Match(check ?? "", pattern);
+        return match.Success;
     }
     public static bool Match(this string check, Regex regex, out Match match)
     {
-        var m = regex.Match(check ?? "");
-        match = m;
-        return m.Success;
+        match = regex.Match(check ?? "");
+        return match.Success;
     }
 
     /// <summary>

@@ -22,9 +22,7 @@ namespace ModuleShared
 			if (method == null)
 				return null;
 
-			object result = method.Invoke(this, args);
-
-			return result;
+			return method.Invoke(this, args);
 		}
 
 		public MethodInfo FindMethod(string methodName)
