@@ -23,7 +23,7 @@ public static class ExtNetworkInfo
         "https://api.ipify.org/",
         "https://v4.ident.me/"
     ];
-    private static readonly System.Net.Http.HttpClient wc = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+    private static readonly System.Net.Http.HttpClient httpClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(2) };
     /// <summary>
     /// One caller at a time; a good result is cached for an hour, and after every resolver fails,
     /// calls within 5 seconds return IPAddress.None without a fetch.
@@ -55,7 +55,7 @@ public static class ExtNetworkInfo
                     }
                     // Each resolver has the client's 2-second timeout; errors and unparseable
                     // replies move on to the next resolver.
-                    var response = wc.GetStringAsync(resolver).UnwrapTask();
+                    var response = httpClient.GetStringAsync(resolver).UnwrapTask();
                     if (!IPAddress.TryParse(response, out var IP))
                         continue;
                     CachedExternalIP = IP;

@@ -52,8 +52,8 @@ public static class Extensions
         }
         // Types from the same assembly as ActionResult always keep their plain name, even when
         // DynamicForComplex is set.
-        var IsBuildInType = t.Assembly == typeof(ActionResult).Assembly; //Since we import the ModuleShared assembly, the result will also consider friendly
-        return IsBuildInType == false && IsComplexType(t) && DynamicForComplex == true ? "JObject" : t.Name;
+        var IsBuiltInType = t.Assembly == typeof(ActionResult).Assembly; //Since we import the ModuleShared assembly, the result will also consider friendly
+        return IsBuiltInType == false && IsComplexType(t) && DynamicForComplex == true ? "JObject" : t.Name;
     }
     /// <summary>
     /// A type counts as complex when it lives outside the core library or any generic argument
@@ -262,7 +262,7 @@ public static class Extensions
     /// <summary>
     /// Only a timeout above -1 brings a kill; with -1 the task waits until the app reports Stopped.
     /// </summary>
-    public async static Task StopAndWaitAsync(this IApplicationWrapper app, int millsecondsTimeout = -1)
+    public async static Task StopAndWaitAsync(this IApplicationWrapper app, int millisecondsTimeout = -1)
     {
         if (app.State == ApplicationState.Stopped) return;
         var tcs = new TaskCompletionSource<object>();
@@ -276,9 +276,9 @@ public static class Extensions
         }
         app.StateChanged += onChange;
         app.Stop();
-        if (millsecondsTimeout > -1)
+        if (millisecondsTimeout > -1)
         {
-            if (await Task.WhenAny(tcs.Task, Task.Delay(millsecondsTimeout)) != tcs.Task)
+            if (await Task.WhenAny(tcs.Task, Task.Delay(millisecondsTimeout)) != tcs.Task)
             {
                 // Unsubscribed before the kill so the original handler cannot complete a source
                 // nobody awaits any more.

@@ -65,7 +65,7 @@ public static partial class ProcessExtensions
         {
             // Captures the leading PID digits of each ps row, then the command text. The "PID
             // COMMAND" header has no leading digits, so it fails the match and is skipped.
-            var match = parsePsOutput().Match(line);
+            var match = ParsePsOutput().Match(line);
 
             if (!match.Success)
             {
@@ -174,7 +174,7 @@ public static partial class ProcessExtensions
         }
     }
     [GeneratedRegex(@"^\s*(\d+)\s+-?(.+?) ?(?:[: ]+(.+?))?$")]
-    private static partial Regex parsePsOutput();
+    private static partial Regex ParsePsOutput();
     /// <summary>
     /// The default ctrlEvent of 0 corresponds to Ctrl-C.
     /// </summary>

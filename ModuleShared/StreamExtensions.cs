@@ -49,8 +49,8 @@ public static class StreamExtensions
             throw new ArgumentNullException(nameof(source), "Source stream can not be null");
         }
 
-        using StreamReader sw = new(source);
-        return sw.ReadToEnd();
+        using StreamReader reader = new(source);
+        return reader.ReadToEnd();
     }
 
     public static async Task<string> ReadToEndAsync(this Stream source)
@@ -60,8 +60,8 @@ public static class StreamExtensions
             throw new ArgumentNullException(nameof(source), "Source stream can not be null");
         }
 
-        using StreamReader sw = new(source);
-        return await sw.ReadToEndAsync();
+        using StreamReader reader = new(source);
+        return await reader.ReadToEndAsync();
     }
 
     public static void BufferedCopyTo(this Stream source, Stream destination, int bufferSize = 65536, int bufferScale = 4)

@@ -180,7 +180,7 @@ namespace ModuleShared
 		/// Specificity counts dots minus stars plus one: "Core.Users.Edit" scores 3, "Core.Users.*"
 		/// scores 2, "Core.*" scores 1.
 		/// </summary>
-		private static int PermissionSpecicifity(string Permission) => Permission.Count(c => c == '.') - Permission.Count(c => c == '*') + 1;
+		private static int PermissionSpecificity(string Permission) => Permission.Count(c => c == '.') - Permission.Count(c => c == '*') + 1;
 
 		/// <summary>
 		/// Removes grants that are less specific than some denial and whose wildcard matches that
@@ -196,7 +196,7 @@ namespace ModuleShared
 
 			exceptions.ForEach(r =>
 			{
-				var _removePerm = sample.Where(p => !p.EndsWith(".*") && PermissionSpecicifity(p) < PermissionSpecicifity(r) && Wildcard.ToRegex(p).IsMatch(r)).ToList();
+				var _removePerm = sample.Where(p => !p.EndsWith(".*") && PermissionSpecificity(p) < PermissionSpecificity(r) && Wildcard.ToRegex(p).IsMatch(r)).ToList();
 				_removePerm.ForEach(tr => Permissions.Remove(tr));
 			});
 		}
@@ -222,7 +222,7 @@ namespace ModuleShared
 
 				// Specificity is taken before the leading '-' is stripped, so the dash itself does
 				// not affect the score.
-				int localSpec = PermissionSpecicifity(node);
+				int localSpec = PermissionSpecificity(node);
 
 				bool explicitlyDenying = false;
 				if (node.StartsWith('-'))
