@@ -60,8 +60,7 @@ namespace FirewallManagerPlugin
                 {
                     return result;
                 }
-                result = AddRule(PortProtocol.UDP, Port, Comment);
-                return result;
+                return AddRule(PortProtocol.UDP, Port, Comment);
             }
             if (string.IsNullOrWhiteSpace(utilPath))
             {

@@ -38,8 +38,7 @@ namespace FirewallManagerPlugin
                 {
                     return result;
                 }
-                result = AddRule(PortProtocol.UDP, Port, Comment);
-                return result;
+                return AddRule(PortProtocol.UDP, Port, Comment);
             }
             if (string.IsNullOrWhiteSpace(utilPath))
             {
@@ -100,8 +99,7 @@ namespace FirewallManagerPlugin
                         // "iptables" lists only IPv4 rules, so every parsed rule is marked IPv4.
                         NetProtocol ipprotocol = NetProtocol.IPv4;
                         string comment = match.Groups["comment"].Value ?? "";
-                        FirewallRule rule = new FirewallRule(protocol, port, ipprotocol, comment);
-                        yield return rule;
+                        yield return new FirewallRule(protocol, port, ipprotocol, comment);
                     }
                 }
             }

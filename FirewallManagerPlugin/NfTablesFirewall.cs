@@ -57,8 +57,7 @@ namespace FirewallManagerPlugin
                 {
                     return result;
                 }
-                result = AddRule(PortProtocol.UDP, Port, Comment);
-                return result;
+                return AddRule(PortProtocol.UDP, Port, Comment);
             }
             if (string.IsNullOrWhiteSpace(utilPath))
             {
@@ -126,8 +125,7 @@ namespace FirewallManagerPlugin
                         // empty one is listed as an empty comment.
                         string comment = match.Groups[6].Value ?? "";
                         string ruleId = match.Groups[7].Value ?? "";
-                        FirewallRule rule = new FirewallRule(protocol, port, ipprotocol, comment, ruleId);
-                        yield return rule;
+                        yield return new FirewallRule(protocol, port, ipprotocol, comment, ruleId);
                     }
                 }
             }

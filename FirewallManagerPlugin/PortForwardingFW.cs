@@ -57,10 +57,10 @@ namespace FirewallManagerPlugin
 
         public bool Test()
         {
-            return WaitForAvailibility();
+            return WaitForAvailability();
         }
 
-        private bool WaitForAvailibility()
+        private bool WaitForAvailability()
         {
             // Blocks for up to 3000 ms; returns true straight away once discovery has succeeded.
             return Wait.WaitOne(discoveryTimeout);
@@ -73,7 +73,7 @@ namespace FirewallManagerPlugin
 
         public ActionResult AddRule(PortProtocol Protocol, int Port, string Comment = "")
         {
-            if (!WaitForAvailibility())
+            if (!WaitForAvailability())
             {
                 return ActionResult.FailureReason(TimedoutMsg);
             }
@@ -95,7 +95,7 @@ namespace FirewallManagerPlugin
 
         public ActionResult DeleteRule(PortProtocol Protocol, int Port, string Comment = "")
         {
-            if (!WaitForAvailibility())
+            if (!WaitForAvailability())
             {
                 return ActionResult.FailureReason(TimedoutMsg);
             }
@@ -105,7 +105,7 @@ namespace FirewallManagerPlugin
 
         public IEnumerable<FirewallRule> GetFirewallRules()
         {
-            if (!WaitForAvailibility())
+            if (!WaitForAvailability())
             {
                 yield break;
             }

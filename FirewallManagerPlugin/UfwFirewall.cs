@@ -37,8 +37,7 @@ namespace FirewallManagerPlugin
                 {
                     return result;
                 }
-                result = AddRule(PortProtocol.UDP, Port, Comment);
-                return result;
+                return AddRule(PortProtocol.UDP, Port, Comment);
             }
             if (string.IsNullOrWhiteSpace(utilPath))
             {
@@ -112,8 +111,7 @@ namespace FirewallManagerPlugin
                     {
                         NetProtocol ipprotocol = match.Groups[3].Success ? NetProtocol.IPv6 : NetProtocol.IPv4;
                         string comment = match.Groups[4].Value ?? "";
-                        FirewallRule rule = new FirewallRule(protocol, port, ipprotocol, comment);
-                        yield return rule;
+                        yield return new FirewallRule(protocol, port, ipprotocol, comment);
                     }
                 }
             }
