@@ -43,8 +43,7 @@ namespace Gallerel.LogApi
             // Remove unwanted broker context properties
             RemoveContextPropertiesUsingSP(e.KeyValues);
 
-            var result = _logManager.Log(GetModelFromLogApiContract(e, logAgentValueId), e.Message, e.KeyValues, correlationId);
-            return result;
+            return _logManager.Log(GetModelFromLogApiContract(e, logAgentValueId), e.Message, e.KeyValues, correlationId);
         }
 
         public List<IBSS.Libraries.Contracts.LogRestApi.LogReceipt> Log(
@@ -120,12 +119,12 @@ namespace Gallerel.LogApi
             // Add Bodies
             if (e.Bodies != null)
             {
-                foreach (var ebodies in e.Bodies)
+                foreach (var body in e.Bodies)
                 {
-                    if (ebodies != null && ebodies.LongLength > 0)
+                    if (body != null && body.LongLength > 0)
                     {
-                        bodies.Add(ebodies);
-                        totalSize += ebodies.Length;
+                        bodies.Add(body);
+                        totalSize += body.Length;
                     }
                 }
             }
@@ -171,7 +170,7 @@ namespace Gallerel.LogApi
             IBSS.Libraries.Model.Log.EventDirection? direction = null;
             if (inEventDirection != null)
             {
-                direction = (IBSS.Libraries.Model.Log.EventDirection)Convert.ToInt32((int)inEventDirection);
+                direction = (IBSS.Libraries.Model.Log.EventDirection)(int)inEventDirection;
             }
 
             return direction;
@@ -284,9 +283,7 @@ namespace Gallerel.LogApi
             Regex regEx = new Regex(regExpression, RegexOptions.IgnoreCase, regExTimeout);
 
             // True if match.
-            bool isMatch = regEx.Match(contextProperty).Success;
-
-            return isMatch;
+            return regEx.Match(contextProperty).Success;
         }
     }
 }
