@@ -939,51 +939,51 @@ namespace Gallerel.Service.LoggingService.Helpers
             try
             {
                 var messageTypeName = originalMessageTypeName;
-                string v = null;
+                string contextValue = null;
 
                 if (contextProperties != null)
                 {
                     // The name comes from one of three context keys, tried in order. Body sniffing
                     // and BizTalk resolution run only when none of them has a value.
-                    v = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContextProperties.MessageTypeName);
+                    contextValue = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContextProperties.MessageTypeName);
 
-                    if (string.IsNullOrWhiteSpace(v))
+                    if (string.IsNullOrWhiteSpace(contextValue))
                     {
-                        v = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContexProperties.MessageTypeName);
+                        contextValue = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContexProperties.MessageTypeName);
                     }
 
-                    if (!String.IsNullOrWhiteSpace(v))
+                    if (!String.IsNullOrWhiteSpace(contextValue))
                     {
-                        messageTypeName = v;
+                        messageTypeName = contextValue;
                     }
                     else
                     {
-                        v = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContexProperties.MessageTypeNameFromBizTalk);
+                        contextValue = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContexProperties.MessageTypeNameFromBizTalk);
 
-                        if (!string.IsNullOrWhiteSpace(v))
+                        if (!string.IsNullOrWhiteSpace(contextValue))
                         {
-                            messageTypeName = v;
+                            messageTypeName = contextValue;
                         }
                     }
                 }
 
-                if (string.IsNullOrWhiteSpace(v))
+                if (string.IsNullOrWhiteSpace(contextValue))
                 {
                     // Try to the resolve the message type based on the body content 
                     if (contextProperties != null)
                     {
-                        string value2 = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContextProperties.MessageTypeExtractFromBody);
+                        string extractFromBody = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContextProperties.MessageTypeExtractFromBody);
 
-                        if (string.IsNullOrWhiteSpace(value2))
+                        if (string.IsNullOrWhiteSpace(extractFromBody))
                         {
-                            value2 = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContexProperties.MessageTypeExtractFromBody);
+                            extractFromBody = DataDictionary.GetStringValueFromDictionary(contextProperties, DefaultContexProperties.MessageTypeExtractFromBody);
                         }
 
                         bool useDynamicMessageType;
 
                         // Body sniffing requires the extract-from-body flag to parse as true. The
                         // first body that yields a name wins.
-                        if (messageToProcess.BodiesToProcess != null && messageToProcess.BodiesToProcess.Count > 0 && bool.TryParse(value2, out useDynamicMessageType) && useDynamicMessageType)
+                        if (messageToProcess.BodiesToProcess != null && messageToProcess.BodiesToProcess.Count > 0 && bool.TryParse(extractFromBody, out useDynamicMessageType) && useDynamicMessageType)
                         {
                             foreach (BodyToProcess bodyToProcess in messageToProcess.BodiesToProcess)
                             {
@@ -1006,7 +1006,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                             messageProcessingBizTalkHelper = new MessageProcessingBizTalkHelper(ref serviceSettings, _domainUser);
                         }
 
-                        messageTypeName = messageProcessingBizTalkHelper.ResolveMessageTypeFromBizTalk(contextProperties, ref messageToProcess, originalMessageTypeName, messageTypeName, ref v);
+                        messageTypeName = messageProcessingBizTalkHelper.ResolveMessageTypeFromBizTalk(contextProperties, ref messageToProcess, originalMessageTypeName, messageTypeName, ref contextValue);
                     }
                 }
 

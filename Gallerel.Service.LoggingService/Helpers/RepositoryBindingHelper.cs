@@ -564,7 +564,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                         // The created service gets the opposite direction of the bound service, so
                         // that a relation from it to the bound service can pass the direction
                         // check; for example, a Sent binding gives a Received related service.
-                        var direction = OppositDirection(repositoryBinding);
+                        var direction = OppositeDirection(repositoryBinding);
 
                         relatedService = this._serviceManager.Save(
                             new Service()
@@ -753,7 +753,7 @@ namespace Gallerel.Service.LoggingService.Helpers
         /// Maps a service direction to the one the other end of an external relation has; any other
         /// value, including null, throws and fails the binding.
         /// </summary>
-        private static Direction OppositDirection(RepositoryBinding.RepositoryBinding repositoryBinding)
+        private static Direction OppositeDirection(RepositoryBinding.RepositoryBinding repositoryBinding)
         {
             Direction direction;
             if (repositoryBinding.Service.Direction == LogEventEndPointDirection.Sent)

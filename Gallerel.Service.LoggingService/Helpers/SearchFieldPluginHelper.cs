@@ -66,7 +66,7 @@ namespace Gallerel.Service.LoggingService.Helpers
             return plugins;
         }
 
-        public List<ISearchFieldExpressionType> GetSingelValuePlugins(string folder, out List<PluginLoadingError> notLoaded)
+        public List<ISearchFieldExpressionType> GetSingleValuePlugins(string folder, out List<PluginLoadingError> notLoaded)
             => GetPlugins<ISearchFieldExpressionType>(folder, out notLoaded);
 
         public List<ISearchFieldMultipleValuesExpressionType> GetMultipleValuesPlugins(string folder, out List<PluginLoadingError> notLoaded)

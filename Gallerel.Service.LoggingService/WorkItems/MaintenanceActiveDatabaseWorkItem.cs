@@ -120,7 +120,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
                                     )
                                 .Single();
 
-                    var eventActivetWorkItem =
+                    var eventActiveWorkItem =
                         workItemController
                             .GetWorkItems()
                             .Where((wi) =>
@@ -146,8 +146,8 @@ namespace Gallerel.Service.LoggingService.WorkItems
                         cleanActiveWorkItem.Pause();
                         cleanActiveWorkItem.HasPaused.WaitOne(GetMaxWaitTime(now));
 
-                        eventActivetWorkItem.Pause();
-                        eventActivetWorkItem.HasPaused.WaitOne(GetMaxWaitTime(now));
+                        eventActiveWorkItem.Pause();
+                        eventActiveWorkItem.HasPaused.WaitOne(GetMaxWaitTime(now));
 
                         _log.Info("Start to reorganize indexes on active log " + logDatabase.DatabaseOnServerToString());
 
@@ -162,7 +162,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
                         // first, then clean.
                         if (_hasPausedThreads)
                         {
-                            eventActivetWorkItem.Resume();
+                            eventActiveWorkItem.Resume();
                             cleanActiveWorkItem.Resume();
                         }
                     }

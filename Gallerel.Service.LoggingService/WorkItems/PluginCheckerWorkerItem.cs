@@ -147,7 +147,7 @@ namespace Gallerel.Service.LoggingService.WorkItems
             // All four scans report their failures into one list, so one pass of
             // LogNotLoadedPlugins covers them all. A null out list adds nothing.
             var notLoadedPluginInstances = new List<PluginLoadingError>();
-            var singleValuePlugins = searchFieldPluginHelper.GetSingelValuePlugins(_searchFieldExpressionTypesPluginFolderValue, out List<PluginLoadingError> notLoadedPlugins);
+            var singleValuePlugins = searchFieldPluginHelper.GetSingleValuePlugins(_searchFieldExpressionTypesPluginFolderValue, out List<PluginLoadingError> notLoadedPlugins);
             if (notLoadedPlugins != null) notLoadedPluginInstances.AddRange(notLoadedPlugins);
 
             var multipleValuePlugins = searchFieldPluginHelper.GetMultipleValuesPlugins(_searchFieldExpressionTypesPluginFolderValue, out notLoadedPlugins);
