@@ -173,10 +173,10 @@ namespace Gallerel.Service.LoggingService.Helpers
                         // Only statistics come back from each event. An event's failures are
                         // handled inside ProcessMessage, so the loop continues with the next
                         // event.
-                        var statistics2 = ProcessMessage(message.Value, processingPlugins);
-                        statistics.TotalSize += statistics2.TotalSize;
-                        statistics.NumberOfItemsFailed += statistics2.NumberOfItemsFailed;
-                        statistics.TotalNumberOfSearchFieldValues += statistics2.TotalNumberOfSearchFieldValues;
+                        var messageStatistics = ProcessMessage(message.Value, processingPlugins);
+                        statistics.TotalSize += messageStatistics.TotalSize;
+                        statistics.NumberOfItemsFailed += messageStatistics.NumberOfItemsFailed;
+                        statistics.TotalNumberOfSearchFieldValues += messageStatistics.TotalNumberOfSearchFieldValues;
                     }
                 }
                 catch
@@ -853,7 +853,7 @@ namespace Gallerel.Service.LoggingService.Helpers
         /// </summary>
         private long? GetAndUpdateBodySize(EventToProcess messageToProcess)
         {
-            long l = 0;
+            long totalBodySize = 0;
 
             if (messageToProcess.BodiesToProcess != null)
             {
@@ -909,7 +909,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                                 }
                             }
 
-                            l += bodyLength;
+                            totalBodySize += bodyLength;
                         }
                     }
                     catch (Exception)
@@ -918,7 +918,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                 }
             }
 
-            return l > 0 ? l : (long?)null;
+            return totalBodySize > 0 ? totalBodySize : (long?)null;
         }
 
         private void SaveCompressedContext(EventToProcess messageToProcess, IDictionary<string, object> context)
@@ -1860,12 +1860,12 @@ namespace Gallerel.Service.LoggingService.Helpers
         {
 
             // Cache/reuse stream for performance!
-            var cachId = string.Format("{0}-{1}-{2}", messageToProcess.MessageGUID, bodyToProcess.BodyId, messageToProcess.LogDatabase.LogDatabaseId);
+            var cacheId = string.Format("{0}-{1}-{2}", messageToProcess.MessageGUID, bodyToProcess.BodyId, messageToProcess.LogDatabase.LogDatabaseId);
 
             // Only one body stream is kept, keyed on message, body and log database. Callers that
             // ask for the same body get the same reader back, rewound to the start. Asking for
             // another body replaces the cached one.
-            if (_cachedMessageBody != null && String.Compare(_cachedMessageBodyId, cachId) == 0 &&
+            if (_cachedMessageBody != null && String.Compare(_cachedMessageBodyId, cacheId) == 0 &&
                 _cachedMessageBody.BaseStream.CanRead && _cachedMessageBody.BaseStream.CanSeek)
             {
                 // Earlier readers such as the size check or the XML probe leave the position at
@@ -1900,7 +1900,7 @@ namespace Gallerel.Service.LoggingService.Helpers
                 }
             }
 
-            _cachedMessageBodyId = cachId;
+            _cachedMessageBodyId = cacheId;
             _cachedMessageBody = streamReader;
 
             return _cachedMessageBody;
