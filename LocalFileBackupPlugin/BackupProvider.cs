@@ -803,10 +803,10 @@ namespace LocalFileBackupPlugin
                     var allRemoteBackups = allRemote.Skip(settings.Cloud.S3MaxBackupCount - 1).ToList();
                     foreach (var remote in allRemoteBackups)
                     {
-                        var deleteResult2 = DeleteS3Backup(remote.Id).Result;
-                        if (!deleteResult2.Status)
+                        var remoteDeleteResult = DeleteS3Backup(remote.Id).Result;
+                        if (!remoteDeleteResult.Status)
                         {
-                            return deleteResult2;
+                            return remoteDeleteResult;
                         }
                     }
 
@@ -1653,7 +1653,7 @@ namespace LocalFileBackupPlugin
 
                     // The result is clamped to 0 through 100, because the per-file length read at
                     // copy time can differ from the size measured when the list was built.
-                    var progress = (int)((float)bytesWritten / (float)totalSize * 100.0);
+                    var progress = (int)((float)bytesWritten / totalSize * 100.0);
                     task.Speed = $"ETA {etaText} @{speedText}";
                     task.ProgressPercent = Math.Max(0, Math.Min(progress, 100));
                 }

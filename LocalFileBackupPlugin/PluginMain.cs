@@ -24,7 +24,6 @@ public sealed class PluginMain : AMPPlugin, IDisposable
         this.tasks = tasks;
         this.app = app;
         methods = new WebMethods(provider, app.GetType().Namespace, log, tasks);
-        this.features = features;
 
         // Translates provider events into the plugin's schedulable events. Every archive raises
         // TakeBackupComplete, and automatic ones also raise ScheduledBackupComplete. Transfer
