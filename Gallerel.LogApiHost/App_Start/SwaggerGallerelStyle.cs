@@ -54,7 +54,7 @@ namespace Gallerel.LogApiHost.App_Start
 		/// Hides the audit fields from every model schema except LogAudit, where they are the data
 		/// being shown.
 		/// </summary>
-		public class ApplySkipCreatedChangedTimestapSchemaFilters : ISchemaFilter
+		public class ApplySkipCreatedChangedTimestampSchemaFilters : ISchemaFilter
 		{
 			public void Apply(Schema schema, SchemaRegistry schemaRegistry, Type type)
 			{

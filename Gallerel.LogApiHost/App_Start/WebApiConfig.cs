@@ -21,7 +21,7 @@ namespace Gallerel.LogApiHost
 			{
 				c.SingleApiVersion("v1", "Gallerel Log API");
 				c.DocumentFilter<SwaggerGallerelStyle.LowercaseDocumentFilter>();
-				c.SchemaFilter<SwaggerGallerelStyle.ApplySkipCreatedChangedTimestapSchemaFilters>();
+				c.SchemaFilter<SwaggerGallerelStyle.ApplySkipCreatedChangedTimestampSchemaFilters>();
 			});
 		}
 	}

@@ -175,7 +175,7 @@ namespace GallerelLogApiHost.Tests
             Assert.All(paths, p => Assert.Equal(p.ToLowerInvariant(), p));
             Assert.NotNull(JObject.Parse(body)["paths"]["/api/logevent"]["post"]["responses"]["400"]["examples"]);
 
-            var registry = new SchemaRegistry(new[] { new SwaggerGallerelStyle.ApplySkipCreatedChangedTimestapSchemaFilters() });
+            var registry = new SchemaRegistry(new[] { new SwaggerGallerelStyle.ApplySkipCreatedChangedTimestampSchemaFilters() });
             registry.GetOrRegister(typeof(IBSS.Libraries.Model.Log.Event));
             registry.GetOrRegister(typeof(IBSS.Libraries.Model.Log.LogAudit));
             Assert.DoesNotContain("Created", registry.Definitions["Event"].properties.Keys);
