@@ -448,7 +448,7 @@ namespace Gallerel.Service.MonitoringService
 
             // The flag is captured and cleared before the request, so updates that arrive during
             // this cycle count toward the next one.
-            bool rWUBeforeRequest = resourcesWereUpdated;
+            bool resourcesWereUpdatedBeforeRequest = resourcesWereUpdated;
             resourcesWereUpdated = false;
 
             var serverData = this.RequestSourceData(source);
@@ -458,7 +458,7 @@ namespace Gallerel.Service.MonitoringService
                 // A 304 with pending resource updates or view status changes still needs alarms
                 // evaluated. Any other 304 falls through to HandleRequestException, which only
                 // marks the agent alive.
-                if (serverData.HttpStatusCode == HttpStatusCode.NotModified && (rWUBeforeRequest || statusChanged))
+                if (serverData.HttpStatusCode == HttpStatusCode.NotModified && (resourcesWereUpdatedBeforeRequest || statusChanged))
                 {
                     // ServerData.Result is null when HttpStatusCode is 304
                     this.Notify(ref logAuditHelper);
@@ -1204,10 +1204,10 @@ namespace Gallerel.Service.MonitoringService
                         }
                         catch (Exception ex)
                         {
-                            var erroMsg = string.Format("Alarm plugin failed to handle distributed alarm. Alarm '{0}' with id {1} Exception '{2}'", alarm.Name, alarm.AlarmPluginId, ex);
-                            _auditManager.Save(logAuditHelper.CreateLog(erroMsg, LogAuditStatus.Failure, LogAuditLevel.Critical));
+                            var errorMsg = string.Format("Alarm plugin failed to handle distributed alarm. Alarm '{0}' with id {1} Exception '{2}'", alarm.Name, alarm.AlarmPluginId, ex);
+                            _auditManager.Save(logAuditHelper.CreateLog(errorMsg, LogAuditStatus.Failure, LogAuditLevel.Critical));
 
-                            _sourceHelper.Log(erroMsg, SourceHelper.LogLevel.FATAL);
+                            _sourceHelper.Log(errorMsg, SourceHelper.LogLevel.FATAL);
                         }
                     }
                     else

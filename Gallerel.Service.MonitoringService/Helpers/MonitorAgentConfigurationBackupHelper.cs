@@ -83,11 +83,11 @@ namespace Gallerel.Service.MonitoringService.Helpers
 
                 var respStr = reader.ReadToEnd();
 
-                var ApiCollectionJsonObj = JsonConvert.DeserializeObject<ApiCollection>(respStr);
+                var apiCollection = JsonConvert.DeserializeObject<ApiCollection>(respStr);
 
                 // The body is a collection+json envelope; only the unwrapped string is returned as
                 // the result.
-                var collectionStr = ApiCollectionJsonObj.ToObject<string>();
+                var collectionStr = apiCollection.ToObject<string>();
 
                 var eTagReceived = resp.Headers.Get("ETag");
 

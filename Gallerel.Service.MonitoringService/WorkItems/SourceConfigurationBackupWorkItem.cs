@@ -103,15 +103,15 @@ namespace Gallerel.Service.MonitoringService.WorkItems
                                 // Success
                                 if (response.HttpStatusCode == HttpStatusCode.OK && response.Result != null)
                                 {
-                                    MonitorAgentConfigurationBackup previousCongfigBackup = null;
+                                    MonitorAgentConfigurationBackup previousConfigBackup = null;
 
                                     // Only insert if the config is diffrent from previous
-                                    previousCongfigBackup = content.SingleOrDefault(obj => obj.MonitorAgent.MonitorAgentId.Value == source.MonitorAgentId.Value);
+                                    previousConfigBackup = content.SingleOrDefault(obj => obj.MonitorAgent.MonitorAgentId.Value == source.MonitorAgentId.Value);
                                     byte[] contentBytes = GetBytes(response.Result);
                                     string contentHash = GetHash(contentBytes);
 
                                     // Always save if not same as old config
-                                    if (previousCongfigBackup == null || !contentHash.Equals(previousCongfigBackup.Hash))
+                                    if (previousConfigBackup == null || !contentHash.Equals(previousConfigBackup.Hash))
                                     {
                                         var configToBeSaved = new MonitorAgentConfigurationBackup()
                                         {

@@ -141,10 +141,10 @@ namespace Gallerel.Service.MonitoringService.WorkItems
             catch (Exception messageException)
             {
                 message = "SourceCoordinatorWorkerItem: There is a problem managing the source threads. " + messageException.Message;
-                var log1 = log.CreateLog(message, LogAuditStatus.Error, LogAuditLevel.Error);
-                string oldMessage = message + " Duration: " + TimeSpans.ToReadableString(TimeSpan.FromMilliseconds(log1.Duration));
+                var auditLog = log.CreateLog(message, LogAuditStatus.Error, LogAuditLevel.Error);
+                string oldMessage = message + " Duration: " + TimeSpans.ToReadableString(TimeSpan.FromMilliseconds(auditLog.Duration));
                 this.LogError(oldMessage, messageException);
-                auditManager.Save(log1);
+                auditManager.Save(auditLog);
             }
         }
 
