@@ -251,7 +251,7 @@ namespace ModuleShared
             this.Name = Name;
             this.Description = Description;
             this.Tag = Tag;
-            // 006 names the field type inputType and the suffix options.
+            // LocalFileBackupPlugin names the field type inputType and the suffix options.
             this.CustomFieldType = string.IsNullOrEmpty(CustomFieldType) ? inputType : CustomFieldType;
             this.Keywords = Keywords;
             this.AlwaysAllowRead = AlwaysAllowRead;

@@ -1,4 +1,4 @@
-// The panel's use of its licensing client (009): checks the licence file and talks to the
+// The panel's use of its licensing client (ActivationService): checks the licence file and talks to the
 // licensing server, which LICENCE_SERVER_URI may point at.
 using System.Security.Cryptography;
 using CaldaNix.LicencingClient;
