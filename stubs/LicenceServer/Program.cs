@@ -1,5 +1,5 @@
-// Stand-in for the licensing server (the SOAP service the licensing client in ActivationService calls). It
-// serves that contract over HTTPS on 127.0.0.1 and refuses everything: no activation or refresh
+// Stand-in for the licensing server (the SOAP service the licensing client in ActivationService
+// calls). It serves that contract over HTTPS on 127.0.0.1 and refuses everything: no activation or refresh
 // succeeds, licence summaries are refused with a fault, and UpdateActivation answers false.
 //   LicenceServer [--port=8443] [--cert=../localhost.crt] [--key=../localhost.key]  (made by stubs/make-cert.sh)
 using System.Security.Cryptography.X509Certificates;

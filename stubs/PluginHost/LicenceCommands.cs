@@ -1,5 +1,5 @@
-// The panel's use of its licensing client (ActivationService): checks the licence file and talks to the
-// licensing server, which LICENCE_SERVER_URI may point at.
+// The panel's use of its licensing client (ActivationService): checks the licence file and talks
+// to the licensing server, which LICENCE_SERVER_URI may point at.
 using System.Security.Cryptography;
 using CaldaNix.LicencingClient;
 using Newtonsoft.Json;
